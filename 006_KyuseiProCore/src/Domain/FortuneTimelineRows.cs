@@ -1,4 +1,3 @@
-using FortuneKit.Core;
 
 namespace KyuseiPro.Core.Domain;
 

@@ -22,5 +22,5 @@ public interface IKyuseiCalculationEngine
     /// flag.
     /// </summary>
     IReadOnlyList<KyuseiPlate> BuildPlates(DateTime momentJst, bool includeHour);
-    string CheckBirthBoundaryWarning(BirthProfile profile, CalculationProfile calc);
+    string? CheckBirthBoundaryWarning(BirthProfile profile, CalculationProfile calc);
 }

@@ -67,27 +67,27 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
         string engineInfo = "Data/solar_terms_jst.csv (embedded, 1900-2101, JST分単位) / 日家九星=C#導出（主流閏遁方式・master/days_jst.csv と全行一致検証） / KyuseiStarTables (C#) v1";
 
         return new KyuseiChart(
-            profile: profile,
-            calculation: calc,
-            warning: "",
-            yearBasedNumber: setsuYear,
-            monthBasedNumber: monthNo,
-            honmei: KyuseiStarTables.Get(yearStarNo),
-            getsumei: KyuseiStarTables.Get(monthStarNo),
-            nichimei: KyuseiStarTables.Get(daytonInfo.DayStarNo),
-            yearKanshiName: KyuseiCalendar.YearKanshiName(setsuYear),
-            dayKanshiName: daytonInfo.KanshiName,
-            keishaPalace: keishaPalace,
-            keishaLabel: keishaLabel,
-            chuguuReferencePalace: chuguuReferen,
-            hourStarNo: hourStarNo,
-            kichiStars: kichiStars,
-            maxKichiStars: maxKichiStars,
-            yearPlate: yearPlate,
-            monthPlate: monthPlate,
-            boundaryInfo: boundaryInfo,
-            engineInfo: engineInfo,
-            appVersion: Version);
+            Profile: profile,
+            Calculation: calc,
+            RuleSetId: "",
+            SetsuYear: setsuYear,
+            SetsuMonthNo: monthNo,
+            Honmei: KyuseiStarTables.Get(yearStarNo),
+            Getsumei: KyuseiStarTables.Get(monthStarNo),
+            Nichimei: KyuseiStarTables.Get(daytonInfo.DayStarNo),
+            YearKanshi: KyuseiCalendar.YearKanshiName(setsuYear),
+            DayKanshi: daytonInfo.KanshiName,
+            KeishaPalace: keishaPalace,
+            KeishaName: keishaLabel,
+            KeishaReferencePalace: chuguuReferen,
+            JiseiStarNo: hourStarNo,
+            KichiStars: kichiStars,
+            MaxKichiStars: maxKichiStars,
+            BirthYearPlate: yearPlate,
+            BirthMonthPlate: monthPlate,
+            BoundaryBasis: boundaryInfo,
+            MastersUsed: engineInfo,
+            EngineVersion: Version);
     }
 
     /// <summary>

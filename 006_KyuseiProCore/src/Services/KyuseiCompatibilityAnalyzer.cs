@@ -57,7 +57,7 @@ public static class KyuseiCompatibilityAnalyzer
             GetsumeiRelationLabel: KyuseiStarTables.RelationLabel(getsumei),
             CrossAbRelation: crossAb,
             CrossBaRelation: crossBa,
-            Overall: overall,
+            TotalScore: overall,
             ThemeScores: scores,
             Summary: $"本命同士は{KyuseiStarTables.RelationLabel(honmei)}、月命同士は{KyuseiStarTables.RelationLabel(getsumei)}という関係性の傾向です。");
     }
