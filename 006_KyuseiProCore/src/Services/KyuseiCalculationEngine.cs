@@ -14,7 +14,7 @@ namespace KyuseiPro.Core.Services;
 public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
 {
     /// <summary>
-    /// Reported on every chart as its appVersion.
+    /// Reported on every chart as its EngineVersion.
     /// </summary>
     public const string Version = "1.0.0";
     /// <summary>
