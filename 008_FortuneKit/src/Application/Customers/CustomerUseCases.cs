@@ -1,0 +1,64 @@
+/*
+ * Customer use cases the shell and the headless exports resolve from the container. Each one is a
+ * thin rule over ICustomerRepository: names are trimmed and required, and deletion goes ahead only
+ * after the confirmation dialog says yes.
+ */
+using FortuneKit.Presentation.Services;
+
+namespace FortuneKit.Application.Customers;
+
+public sealed class InitializeCustomerStoreUseCase(ICustomerRepository repository)
+{
+    public Task ExecuteAsync() => repository.InitializeAsync();
+}
+
+public sealed class SearchCustomersUseCase(ICustomerRepository repository)
+{
+    public Task<IReadOnlyList<CustomerSummaryDto>> ExecuteAsync(CustomerSearchQuery query) =>
+        repository.SearchAsync(query with { Keyword = (query.Keyword ?? "").Trim() });
+}
+
+public sealed class CreateCustomerUseCase(ICustomerRepository repository)
+{
+    public Task<CustomerDetailDto> ExecuteAsync(CreateCustomerRequest request) =>
+        repository.CreateAsync(CustomerRequestRules.Normalize(request));
+}
+
+public sealed class UpdateCustomerUseCase(ICustomerRepository repository)
+{
+    /// <summary>Replaces every field of the customer; throws KeyNotFoundException for an unknown id.</summary>
+    public async Task<CustomerDetailDto> ExecuteAsync(string customerId, CreateCustomerRequest request) =>
+        await repository.UpdateAsync(customerId, CustomerRequestRules.Normalize(request)).ConfigureAwait(false)
+        ?? throw new KeyNotFoundException($"顧客 {customerId} が見つかりません。");
+}
+
+public sealed class DeleteCustomerUseCase(ICustomerRepository repository, IConfirmationDialog confirmationDialog)
+{
+    /// <summary>
+    /// Asks first; a "no" throws OperationCanceledException so the caller keeps the customer on
+    /// screen. Returns false when the id is unknown.
+    /// </summary>
+    public Task<bool> ExecuteAsync(string customerId)
+    {
+        if (!confirmationDialog.Confirm("顧客データの削除", "顧客データと鑑定履歴をデータベースから削除します。よろしいですか？"))
+            throw new OperationCanceledException("顧客の削除を取り消しました。");
+        return repository.DeleteAsync(customerId);
+    }
+}
+
+internal static class CustomerRequestRules
+{
+    public static CreateCustomerRequest Normalize(CreateCustomerRequest request)
+    {
+        var name = (request.DisplayName ?? "").Trim();
+        if (name.Length == 0)
+            throw new ArgumentException("お名前を入力してください。", nameof(request));
+        return request with
+        {
+            DisplayName = name,
+            Kana = (request.Kana ?? "").Trim(),
+            Phone = (request.Phone ?? "").Trim(),
+            Memo = request.Memo ?? ""
+        };
+    }
+}
