@@ -146,7 +146,7 @@ public sealed class FortuneKitServicesTests : IDisposable
 
         Assert.Equal(new RevenueSummaryDto(2, 18000, 5, 27000, 2), await Get<GetRevenueSummaryUseCase>().ExecuteAsync());
         Assert.Equal(
-            [new MonthlyRevenueDto(2025, 12, 0, 0), new MonthlyRevenueDto(2026, 1, 1, 5000), new MonthlyRevenueDto(2026, 2, 1, 1000), new MonthlyRevenueDto(2026, 3, 2, 18000)],
+            [new MonthlyRevenueDto("2025/12", 0, 0), new MonthlyRevenueDto("2026/01", 1, 5000), new MonthlyRevenueDto("2026/02", 1, 1000), new MonthlyRevenueDto("2026/03", 2, 18000)],
             await Get<GetMonthlyRevenueUseCase>().ExecuteAsync(4));
     }
 

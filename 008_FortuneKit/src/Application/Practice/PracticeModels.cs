@@ -29,7 +29,5 @@ public sealed record RevenueSummaryDto(
     long TotalRevenue,
     int UpcomingCount);
 
-public sealed record MonthlyRevenueDto(int Year, int Month, int Count, long Revenue)
-{
-    public string Label => $"{Year}/{Month:00}";
-}
+/// <summary>Month is "yyyy/MM", the same columns as the presentation's MonthlyRevenueRow.</summary>
+public sealed record MonthlyRevenueDto(string Month, int Count, long Revenue);

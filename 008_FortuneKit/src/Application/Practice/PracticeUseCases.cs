@@ -62,7 +62,7 @@ public sealed class GetMonthlyRevenueUseCase(IPracticeRepository repository, Tim
         {
             var start = PracticeCalendar.MonthStart(_time, now, -back);
             var (count, revenue) = await repository.SumAsync(start, PracticeCalendar.MonthStart(_time, now, 1 - back)).ConfigureAwait(false);
-            result.Add(new MonthlyRevenueDto(start.Year, start.Month, count, revenue));
+            result.Add(new MonthlyRevenueDto($"{start.Year:0000}/{start.Month:00}", count, revenue));
         }
         return result;
     }
