@@ -178,7 +178,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         // The reference-palace sentence is written only for a center-palace inclination, and only
         // when the chart supplies a reference palace. A center chart without one gets just the
         // center description.
-        if (chart.KeishaPalace == Palace.Center && chart.KeishaReferencePalace is { } referencePalace)
+        if (chart.KeishaPalace == Palace.Chu && chart.KeishaReferencePalace is { } referencePalace)
         {
             var referenceName = KyuseiStarTables.PalaceName(referencePalace);
             sb.AppendLine($"中宮傾斜の方の参考情報として、多数派の振替表では{referenceName}に相当する性質も併せ持つとされます。中宮傾斜そのものの読みを主としつつ、参考として捉えるとよいでしょう。");
@@ -246,7 +246,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             sb.AppendLine($"生年時点では本命星は{KyuseiStarTables.PalaceName(palace)}（{KyuseiStarTables.DirectionName(honmeiDirection)}）に回座しており、{KyuseiReadingMaster.DoukaiTheme(palace)}");
 
             // A center palace adds the 八方塞がり paragraph on top of that palace's own theme sentence.
-            if (palace == Palace.Center)
+            if (palace == Palace.Chu)
             {
                 sb.AppendLine("本命星が年盤（または月盤）の中宮に回座する年・月は「八方塞がり」と呼ばれ、どの方位を取っても凶方位となる特別な期間です。エネルギー自体は一年（一月）の中でも最も強まりますが、外へ向けて動くよりも、内面の充実・健康管理・これまでの総点検に力を注ぐのが本来の過ごし方です。新規の契約・引っ越し・大きな投資などは可能であれば時期をずらし、静観の姿勢で力を蓄えることで、次の「発展」の時期を力強く迎えられます。");
             }
@@ -326,25 +326,25 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         sb.AppendLine("【凶方位の心得】");
         sb.AppendLine("九星気学では、吉方位を活かすのと同じくらい、凶方位を避ける意識が大切だとされています。とりわけ次の方位には注意が必要です。");
 
-        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.GoouOrMeppou)}");
-        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.AnkenSatsu)}");
-        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.SaiSatsu)}");
-        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.GesshouSatsu)}");
+        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.Goousatsu)}");
+        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.Ankensatsu)}");
+        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.Saiha)}");
+        sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.Geppa)}");
 
         // The month-star satsu warning is added only when the chart's calculation settings enable
         // it. The four warnings above it are always written.
         if (chart.Calculation.UseGetsumeiSatsu)
         {
-            sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.GetsumeiSatsu)}");
+            sb.AppendLine($"・{KyuseiReadingMaster.SatsuWarning(SatsuKind.Getsumeisatsu)}");
         }
 
         sb.AppendLine("凶方位は、年盤・月盤・日盤によって毎年・毎月・毎日入れ替わります。大きな決断や長期の外出の前には、その時点の方位盤で凶方位が重なっていないかを確認する習慣をおすすめします。");
 
         if (PremiumReadingLibrary.Enabled)
         {
-            // The premium passage is always the GoouOrMeppou entry under the imi key, whatever the
+            // The premium passage is always the Goousatsu entry under the imi key, whatever the
             // chart, and the heading names that satsu.
-            var entry = KyouhouLibrary.Find(SatsuKind.GoouOrMeppou, "imi");
+            var entry = KyouhouLibrary.Find(SatsuKind.Goousatsu, "imi");
             if (entry != null)
             {
                 AppendBlank(sb);

@@ -65,7 +65,7 @@ public static class SnsContentBuilder
             // First throws unless every star from 1 to 9 sits in some direction of the plate.
             var dir = plate.Stars.First(kv => kv.Value == starNo).Key;
             var palace = KyuseiStarTables.PalaceOfDirection(dir);
-            var (phaseName, _, symbol) = KyuseiStarTables.DoukaiPhase(palace, FortuneCurveModel.Standard);
+            var (phaseName, _, symbol) = KyuseiStarTables.DoukaiPhase(palace, FortuneCurveModel.StandardAction);
             var star = KyuseiStarTables.Get(starNo);
             rows.Add(new SnsYearlyStarThemeRow(starNo, star.Name, phaseName, symbol, KyuseiReadingMaster.DoukaiTheme(palace)));
         }

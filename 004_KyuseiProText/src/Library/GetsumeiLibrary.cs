@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using KyuseiPro.Core.Enums;
 
 namespace KyuseiPro.Text.Library;
 

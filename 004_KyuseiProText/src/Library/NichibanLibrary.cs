@@ -1,0 +1,17 @@
+/*
+ * Day-plate passages, one per day branch, keyed "d0" (子) to "d11" (亥); the caller builds the key.
+ * The passages of this library are content the first commit does not hold, and no reading text is
+ * written here: the library holds no entries, so Find returns null, which every caller handles by
+ * leaving the deep-dive passage out.
+ */
+namespace KyuseiPro.Text.Library;
+
+public static class NichibanLibrary
+{
+    public static IReadOnlyList<PremiumReadingEntry> Entries => All;
+
+    public static PremiumReadingEntry? Find(string key) =>
+        All.FirstOrDefault(e => e.Key == key);
+
+    private static readonly IReadOnlyList<PremiumReadingEntry> All = [];
+}
