@@ -5,18 +5,14 @@
  * the last cockpit note. An unlinked or ambiguous appointment gets a notice instead of the chart
  * lines. Charts use the given calculation profile, or the follow-up detector's default profile.
  */
+using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
+using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
 using KyuseiPro.Core.Domain;
 using KyuseiPro.Core.Services;
 
 namespace KyuseiPro.Application.Operations;
-
-/// <summary>準備シートに載せる予約（予定時刻と予約名）。</summary>
-public sealed record PrepSheetAppointment(DateTimeOffset ScheduledAt, string CustomerName);
-
-/// <summary>前回の鑑定（日時とテーマ）。</summary>
-public sealed record PrepSheetSession(DateTimeOffset CreatedAt, string Theme);
 
 /// <summary>準備シートの1件。顧客が特定できないときは命式の行が空で Notice に理由が入る。</summary>
 public sealed record PrepSheetEntry(
@@ -60,10 +56,10 @@ public static class PrepSheetContentBuilder
 
     public static PrepSheetEntry Build(
         IKyuseiCalculationEngine engine,
-        PrepSheetAppointment appointment,
+        AppointmentDto appointment,
         CustomerLookup? customer,
         DateOnly date,
-        PrepSheetSession? lastSession,
+        ReadingSessionDto? lastSession,
         CockpitNoteEntry? lastNote,
         CalculationProfile? calcProfile,
         bool isAmbiguous)

@@ -71,6 +71,11 @@ public interface IMonthlyDeepReportPdfExporter
     MonthlyDeepReportPdfResult Export(MonthlyDeepReportPdfRequest request);
 }
 
+public interface IIcsExporter
+{
+    IcsExportResult Export(IcsExportRequest request);
+}
+
 public interface ITextReportExporter
 {
     TextReportExportResult Export(TextReportExportRequest request);

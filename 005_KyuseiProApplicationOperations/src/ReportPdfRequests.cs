@@ -5,6 +5,7 @@
  * some also count pages or items.
  */
 using FortuneKit.Application.Operations;
+using FortuneKit.Application.Practice;
 using KyuseiPro.Core.Domain;
 using KyuseiPro.Core.Services;
 
@@ -169,5 +170,19 @@ public sealed record TextReportExportRequest(
 public sealed record TextReportExportResult(
     string OutputPath,
     long BytesWritten,
+    DateTimeOffset CreatedAt,
+    string Message);
+
+/// <summary>予約を iCalendar に書き出す範囲：FromDate から Days 日間。</summary>
+public sealed record IcsExportRequest(
+    IReadOnlyList<AppointmentDto> Appointments,
+    DateOnly FromDate,
+    int Days,
+    string OutputDirectory);
+
+public sealed record IcsExportResult(
+    string OutputPath,
+    long BytesWritten,
+    int EventCount,
     DateTimeOffset CreatedAt,
     string Message);

@@ -4,6 +4,8 @@
  * cards, the monthly deep report, the premium batch plan, the prep sheet, the JSON stores, the SNS
  * file names and the presentation script.
  */
+using FortuneKit.Application.Customers;
+using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
 using KyuseiPro.Application.Operations;
 using KyuseiPro.Application.Readings;
@@ -126,8 +128,8 @@ public class ApplicationTextTests
         var at = new DateTimeOffset(2026, 7, 2, 14, 0, 0, TimeSpan.FromHours(9));
         var customer = new PrepSheetContentBuilder.CustomerLookup("c1", "サンプル 花子", new DateOnly(1985, 8, 1), null, Gender.Female);
         var note = new CockpitNoteEntry(at.AddDays(-30), "金運", 60, "転職を検討中", "K-1");
-        var entry = PrepSheetContentBuilder.Build(Engine, new PrepSheetAppointment(at, " サンプル 花子 "), customer,
-            new DateOnly(2026, 7, 2), new PrepSheetSession(at.AddDays(-30), "仕事・転職"), note, null, false);
+        var entry = PrepSheetContentBuilder.Build(Engine, new AppointmentDto("a1", " サンプル 花子 ", at, 5000, "総合", "予約", ""), customer,
+            new DateOnly(2026, 7, 2), new ReadingSessionDto("s1", "c1", "KYUSEI_STANDARD", "仕事・転職", "", "女性", "1985/08/01", "", "女", at.AddDays(-30)), note, null, false);
         Assert.Equal(("サンプル 花子", "c1", ""), (entry.CustomerName, entry.CustomerId, entry.Notice));
         Assert.StartsWith("本命星 六白金星（6）", entry.CoreStarsLine);
         Assert.StartsWith("2026年　", entry.ThisYearLine);
@@ -135,7 +137,7 @@ public class ApplicationTextTests
         Assert.Contains("仕事・転職", entry.LastSessionLine);
         Assert.Contains("転職を検討中", entry.LastNoteLine);
 
-        var ambiguous = PrepSheetContentBuilder.Build(Engine, new PrepSheetAppointment(at, "同名"), null, new DateOnly(2026, 7, 2), null, null, null, true);
+        var ambiguous = PrepSheetContentBuilder.Build(Engine, new AppointmentDto("a2", "同名", at, 0, "", "", ""), null, new DateOnly(2026, 7, 2), null, null, null, true);
         Assert.Null(ambiguous.CustomerId);
         Assert.Contains("複数", ambiguous.Notice);
         Assert.Equal("", ambiguous.CoreStarsLine);
