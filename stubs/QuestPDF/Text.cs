@@ -49,26 +49,32 @@ internal sealed class FontFace
     internal readonly FontData Data;
     internal readonly bool SimulateBold, SimulateItalic;
     internal readonly string PdfFamily;
-    internal readonly float Ascent, Height;
-    private readonly XFont _measureFont;
+    private readonly Lazy<(XFont Font, float Ascent, float Height)> _metrics;
     private readonly ConcurrentDictionary<int, float> _advances = new();
 
+    /// <summary>Called under the registry lock, so PDFsharp is not entered here (its resolver takes that lock).</summary>
     internal FontFace(int id, FontData data, bool bold, bool italic)
     {
         (Data, SimulateBold, SimulateItalic, PdfFamily) = (data, bold, italic, "qpdf-face-" + id);
-        Fonts.FacesByFamily[PdfFamily] = this; // the resolver must know the face before PDFsharp asks for it
-        _measureFont = new XFont(PdfFamily, 1000);
-        XFontMetrics m = _measureFont.Metrics;
-        Ascent = (float)m.Ascent / m.UnitsPerEm;
-        Height = Ascent + (float)Math.Abs(m.Descent) / m.UnitsPerEm;
+        _metrics = new(() =>
+        {
+            var font = new XFont(PdfFamily, 1000);
+            XFontMetrics m = font.Metrics;
+            float ascent = (float)m.Ascent / m.UnitsPerEm;
+            return (font, ascent, ascent + (float)Math.Abs(m.Descent) / m.UnitsPerEm);
+        });
     }
+
+    internal float Ascent => _metrics.Value.Ascent;
+    internal float Height => _metrics.Value.Height;
 
     /// <summary>The advance of one character (a code point) in em.</summary>
     internal float Advance(int rune) => _advances.GetOrAdd(rune, r =>
     {
+        _ = _metrics.Value;
         lock (Fonts.MeasureLock)
         {
-            return (float)Fonts.Measure.MeasureString(char.ConvertFromUtf32(r), _measureFont).Width / 1000;
+            return (float)Fonts.Measure.MeasureString(char.ConvertFromUtf32(r), _metrics.Value.Font).Width / 1000;
         }
     });
 
@@ -98,7 +104,7 @@ internal static class Fonts
     private static readonly Dictionary<string, List<FontData>> Families = new(StringComparer.OrdinalIgnoreCase);
     private static readonly List<FontData> AllData = new();
     private static readonly Dictionary<(int, bool, bool), FontFace> Faces = new();
-    internal static readonly Dictionary<string, FontFace> FacesByFamily = new();
+    private static readonly Dictionary<string, FontFace> FacesByFamily = new();
     private static FontData? _fallback;
 
     internal static readonly object MeasureLock = new();
@@ -138,6 +144,7 @@ internal static class Fonts
             {
                 face = new FontFace(Faces.Count, data, bold, italic);
                 Faces[(data.Id, bold, italic)] = face;
+                FacesByFamily[face.PdfFamily] = face;
             }
 
             return face;
