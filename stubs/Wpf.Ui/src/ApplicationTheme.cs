@@ -1,0 +1,12 @@
+/*
+ * Stand-in for the WPF-UI library (not served here). The colour scheme a theme dictionary or an
+ * accent is made for; App.xaml sets it by name ("Light", "Dark").
+ */
+namespace Wpf.Ui.Appearance;
+
+public enum ApplicationTheme
+{
+    Unknown,
+    Dark,
+    Light,
+}
