@@ -3,7 +3,6 @@
  * and lets the user tick it for pair compatibility.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using KyuseiPro.Application.Ports;
 
 namespace KyuseiPro.Presentation.Models;
 

@@ -31,6 +31,65 @@ public sealed class ChartPresenter
         [Direction.SouthEast] = (2, 2),
     };
 
+    /// <summary>
+    /// Fills every display line and row from the chart once; the presenter is rebuilt for each new
+    /// chart, so nothing here changes afterwards.
+    /// </summary>
+    public ChartPresenter(KyuseiChart chart)
+    {
+        Chart = chart;
+        var profile = chart.Profile;
+        HeaderLine = $"{profile.DisplayName} 様　{profile.BirthDate:yyyy/MM/dd}{(profile.BirthTime is { } t ? $" {t:HH:mm}" : "")}生（{GenderLabel(profile.Gender)}）";
+        HonmeiLabel = $"{chart.Honmei.Name}（{chart.Honmei.No}）";
+        GetsumeiLabel = $"{chart.Getsumei.Name}（{chart.Getsumei.No}）";
+        NichimeiLabel = $"{chart.Nichimei.Name}（{chart.Nichimei.No}）";
+        KeishaLabel = chart.KeishaReferencePalace is { } rp
+            ? $"{chart.KeishaName}（参考振替宮: {KyuseiStarTables.PalaceName(rp)}）"
+            : chart.KeishaName;
+        YearKanshiLabel = chart.YearKanshi;
+        DayKanshiLabel = chart.DayKanshi;
+        JiseiLabel = chart.JiseiStarNo is { } js ? $"{KyuseiStarTables.Get(js).Name}（{js}）" : "—（出生時刻なし）";
+        RuleSetLabel = string.IsNullOrEmpty(chart.RuleSetId) ? "—" : chart.RuleSetId;
+        BoundaryBasis = chart.BoundaryBasis;
+        MastersUsed = chart.MastersUsed;
+        EngineVersion = chart.EngineVersion;
+        KichiStarsText = StarList(chart.KichiStars);
+        MaxKichiStarsText = StarList(chart.MaxKichiStars);
+
+        // 本命・月命・日命（と時命）の五行を数える。
+        var stars = new List<int> { chart.Honmei.No, chart.Getsumei.No, chart.Nichimei.No };
+        if (chart.JiseiStarNo is { } hour) stars.Add(hour);
+        GogyoBalanceText = string.Join("・", Enum.GetValues<Gogyo>()
+            .Select(g => $"{GogyoLabel(g)}{stars.Count(s => KyuseiStarTables.Get(s).Element == g)}"));
+
+        FactRows =
+        [
+            new("本命星", HonmeiLabel),
+            new("月命星", GetsumeiLabel),
+            new("日命星", NichimeiLabel),
+            new("時命星", JiseiLabel),
+            new("傾斜", KeishaLabel),
+            new("本命干支", YearKanshiLabel),
+            new("日干支", DayKanshiLabel),
+            new("吉方（本命基準）", KichiStarsText),
+            new("最大吉方", MaxKichiStarsText),
+            new("五行バランス", GogyoBalanceText),
+            new("流派", RuleSetLabel),
+            new("境界判定", BoundaryBasis),
+        ];
+        KeywordRows =
+        [
+            new($"本命 {chart.Honmei.ShortName}", chart.Honmei.Keywords),
+            new($"月命 {chart.Getsumei.ShortName}", chart.Getsumei.Keywords),
+            new($"日命 {chart.Nichimei.ShortName}", chart.Nichimei.Keywords),
+        ];
+        BirthYearPlateCells = BuildPlateCells(chart.BirthYearPlate, null);
+        BirthMonthPlateCells = BuildPlateCells(chart.BirthMonthPlate, null);
+    }
+
+    private static string StarList(IReadOnlyList<int> stars) =>
+        stars.Count == 0 ? "—" : string.Join("・", stars.Select(s => KyuseiStarTables.Get(s).ShortName));
+
     public KyuseiChart Chart { get; }
 
     public string HeaderLine { get; }

@@ -257,7 +257,7 @@ public static class KyuseiSvgBuilder
 
         // A dot is placed on the curve for every row whose doukai palace is the centre.
         for (int ai = 0; ai < lifetimeRows.Count; ai++) // 八方塞がり（中宮回座）の年に●
-            if (lifetimeRows[ai].DoukaiPalace == Palace.Center)
+            if (lifetimeRows[ai].DoukaiPalace == Palace.Chu)
                 sb.Append($"<circle cx='{F(X(ai))}' cy='{F(Y(lifetimeRows[ai].Score))}' r='2.6' fill='{Ink}'/>");
 
         // 横軸目盛（10歳刻みで歳数）

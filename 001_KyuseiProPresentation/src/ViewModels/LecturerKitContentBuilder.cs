@@ -20,9 +20,9 @@ public static class LecturerKitContentBuilder
 {
     public static LecturerKitWorksheet Build(KyuseiChart chart, LecturerKitLevel level)
     {
-        // At the Student level the month star and inclination palace are masked along with the
+        // At the Intermediate level the month star and inclination palace are masked along with the
         // main star, and the full quiz is kept. Other levels mask only the main star.
-        var isStudent = level == LecturerKitLevel.Student;
+        var isStudent = level == LecturerKitLevel.Intermediate;
         var fields = new List<LecturerKitField>
         {
             new("本命星", chart.Honmei.Name, true),
@@ -36,13 +36,13 @@ public static class LecturerKitContentBuilder
                 : string.Join("・", chart.MaxKichiStars.Select(no => KyuseiStarTables.Get(no).Name)), false),
         };
 
-        // For Student this gives 3 masked out of 7 maskable. For other levels it gives 1 of 7,
+        // For Intermediate this gives 3 masked out of 7 maskable. For other levels it gives 1 of 7,
         // since maskableCount is always the full field count.
         var maskedCount = fields.Count(f => f.IsMasked);
         var maskableCount = fields.Count;
         var steps = LearningContentBuilder.BuildSteps(chart);
-        var allQuiz = LearningContentBuilder.BuildQuiz(chart);
-        // For non-Student levels the quiz is cut to its first three questions, or fewer if
+        var allQuiz = LearningContentBuilder.BuildQuiz(chart, 0);
+        // For the Beginner level the quiz is cut to its first three questions, or fewer if
         // BuildQuiz returns fewer.
         var quiz = isStudent ? allQuiz : allQuiz.Take(3).ToList();
         return new LecturerKitWorksheet(fields, steps, quiz, maskedCount, maskableCount);

@@ -48,12 +48,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         AppScreen.PdfReport => "PDF鑑定書作成",
         AppScreen.RuleSetSettings => "流派ルール設定",
         AppScreen.MasterDataManagement => "マスタ管理",
-        AppScreen.Practice => "予約-売上-祐気取りナビ",
+        AppScreen.PracticeWorkspace => "予約-売上-祐気取りナビ",
         AppScreen.ReportStudio => "鑑定書スタジオ",
-        AppScreen.LibraryViewer => "解説文庫",
+        AppScreen.BunkoViewer => "解説文庫",
         AppScreen.LiveCockpit => "ライブ鑑定コックピット",
         AppScreen.MailReadingPack => "メール鑑定パック",
-        AppScreen.PresentationMode => "プレゼンモード",
+        AppScreen.Presentation => "プレゼンモード",
         AppScreen.ThemeLifeMap => "テーマ別ライフマップ",
         AppScreen.ThemeWealth => "金運（テーマ別ライフマップ）",
         AppScreen.ThemeHealth => "健康・体調（テーマ別ライフマップ）",
@@ -126,7 +126,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             LifeCycleRows.Add(new LifeCycleRow(
                 row.Year - _lastChart.SetsuYear, row.Year,
                 KyuseiStarTables.PalaceName(row.DoukaiPalace), row.PhaseName, row.Symbol,
-                row.Score, row.Year == currentYear, row.DoukaiPalace == Palace.Center));
+                row.Score, row.Year == currentYear, row.DoukaiPalace == Palace.Chu));
         }
     }
 
@@ -510,8 +510,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private static string DiffMemo(CalculationProfile p)
     {
         var notes = new List<string>();
-        if (p.YearBoundary == YearBoundaryMode.DateBased) notes.Add("立春=日単位");
-        if (p.MonthBoundary == MonthBoundaryMode.DateBased) notes.Add("節入り=日単位");
+        if (p.YearBoundary == YearBoundaryMode.RisshunDate) notes.Add("立春=日単位");
+        if (p.MonthBoundary == MonthBoundaryMode.SetsuDate) notes.Add("節入り=日単位");
         if (p.KippouSelection == KippouSelectionMode.HonmeiOnly) notes.Add("吉方=本命のみ");
         if (!p.UseGetsumeiSatsu) notes.Add("月命殺なし");
         if (p.UseTeiiTaichu) notes.Add("定位対冲を採用");

@@ -20,7 +20,6 @@ using KyuseiPro.Application.Readings;
 using KyuseiPro.Core.Domain;
 using KyuseiPro.Core.Services;
 using KyuseiPro.Presentation.Models;
-using KyuseiPro.Presentation.Services;
 
 namespace KyuseiPro.Presentation.ViewModels;
 
@@ -264,15 +263,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>
     /// Input is lowercased before matching, so "Lifelong" and "LIFETIME" both map to Lifetime;
-    /// null, empty or unknown keys give Individual.
+    /// null, empty or unknown keys give Standard.
     /// </summary>
     private static ReportExportKind MapPreviewKind(string? kind) => (kind ?? "").ToLowerInvariant() switch
     {
-        "summary" => ReportExportKind.OneToOneSummary,
-        "houi" => ReportExportKind.GiftFengShuiGuide,
+        "summary" => ReportExportKind.Summary,
+        "houi" => ReportExportKind.Houi,
         "compatibility" => ReportExportKind.Compatibility,
         "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
-        _ => ReportExportKind.Individual
+        _ => ReportExportKind.Standard
     };
 
     /// <summary>
@@ -286,7 +285,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             var content = BuildCompatibilityExportContent();
             if (content is null) return null;
-            return new ReportExportRequest(content.Value.subject, "相性鑑定", SelectedRuleSetName, content.Value.sourceText, content.Value.lines, Path.GetTempPath(), exportKind, CurrentProfile(), BuildPdfSvgs(exportKind), IsTrial, DesignThemeId: SelectedDesignThemeId);
+            return new ReportExportRequest(content.Value.Title, "相性鑑定", SelectedRuleSetName, content.Value.Body, content.Value.Lines, Path.GetTempPath(), exportKind, CurrentProfile(), BuildPdfSvgs(exportKind), IsTrial, DesignThemeId: SelectedDesignThemeId);
         }
         if (LastChart is null || string.IsNullOrWhiteSpace(PreviewText)) return null;
         // Lifetime reports append the lifetime and premium deep-dive lines after the standard
@@ -371,19 +370,19 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var monthPlate = _lastChart.BirthMonthPlate;
         var svgs = new List<string>
         {
-            KyuseiSvgBuilder.BuildPlateSvg(yearPlate, mode: SectorMode),
-            KyuseiSvgBuilder.BuildPlateSvg(monthPlate, mode: SectorMode),
+            KyuseiSvgBuilder.BuildPlateSvg(yearPlate, null, mode: SectorMode),
+            KyuseiSvgBuilder.BuildPlateSvg(monthPlate, null, mode: SectorMode),
             KyuseiSvgBuilder.BuildAnnualGraphSvg(AnnualFortunes),
             KyuseiSvgBuilder.BuildMonthlyGraphSvg(_engine.BuildMonthlyFortunes(_lastChart, DateTime.Now.Year)),
         };
         // The gift guide adds a day calendar covering today through three months ahead, plus
         // today's flying plate.
-        if (kind == ReportExportKind.GiftFengShuiGuide)
+        if (kind == ReportExportKind.Houi)
         {
             var calendar = _engine.SearchKichihou(_lastChart, DateOnly.FromDateTime(DateTime.Today), DateOnly.FromDateTime(DateTime.Today).AddMonths(3));
             svgs.Add(KyuseiSvgBuilder.BuildKichihouCalendarSvg(calendar));
             var today = DateTime.Now;
-            var todayPlate = _engine.BuildPlates(today).FirstOrDefault(p => p.Kind == PlateKind.Flying);
+            var todayPlate = _engine.BuildPlates(today, false).FirstOrDefault(p => p.Kind == PlateKind.Day);
             if (todayPlate is not null)
             {
                 // Direction judgements come from the annual entry whose year matches today's setsu

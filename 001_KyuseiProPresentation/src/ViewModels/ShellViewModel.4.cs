@@ -285,8 +285,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         CalculationProfile profile = _userRuleSetStore.Load()
             ?? _ruleSetCatalog.GetAll().FirstOrDefault()?.Profile
             ?? new CalculationProfile(
-                YearBoundaryMode.Setsuiri, MonthBoundaryMode.KyuseiSetsuiri, KippouSelectionMode.PalaceOnlyDefault,
-                true, false, true, true, true, FortuneCurveModel.MaruyamaPeriod);
+                YearBoundaryMode.RisshunExact, MonthBoundaryMode.SetsuExact, KippouSelectionMode.HonmeiAndGetsumei,
+                true, false, true, true, true, FortuneCurveModel.StandardAction);
 
         // Each axis is shown as its display label; SaveUserRuleSet parses these same labels back
         // with RuleSetAxisLabels.Parse, so the two methods must use the same label table.
@@ -387,7 +387,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // 2 with a score above zero are kept; OrderByDescending is stable, so ties keep catalog
         // order, and an entry matching 3 keys outranks one matching 1.
         List<string> hit = MasterCatalog.Faq
-            .Select(e => (e.Answer, Score: e.Keys.Count(k => question.Contains(k, StringComparison.Ordinal))))
+            .Select(e => (e.Answer, Score: e.Keywords.Count(k => question.Contains(k, StringComparison.Ordinal))))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score)
             .Take(2)

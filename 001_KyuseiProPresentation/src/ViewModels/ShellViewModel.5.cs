@@ -130,7 +130,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
             // A year counts as a center-palace year when its doukai palace is Center. All such
             // years in the block are listed together, followed once by the full guidance text.
-            var bahohsagariYears = rows.Where(row => row.DoukaiPalace == Palace.Center).ToList();
+            var bahohsagariYears = rows.Where(row => row.DoukaiPalace == Palace.Chu).ToList();
             if (bahohsagariYears.Count > 0)
             {
                 var years = string.Join("・", bahohsagariYears.Select(row => $"{row.Year}年（{row.Year - chart.SetsuYear}歳）"));

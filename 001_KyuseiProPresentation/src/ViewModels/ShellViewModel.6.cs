@@ -1,32 +1,21 @@
 /*
- * Builds report rows for two guides and holds the observable state behind the main screen. The
+ * Builds report rows for two guides and the PDF design-theme list of the main screen. The
  * palace-visit guide needs a chart: for each Palace value it reads the phase and period from the
  * chart's fortune curve, adds premium text when there is any, and then appends one fixed closing
  * row. The unlucky-direction guide needs no input and emits one row per SatsuKind, with a scope
  * label chosen by a private switch. The PDF theme list adds two extra themes only in the premium
- * edition. The rest are toolkit-generated observable properties with their starting values.
+ * edition.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Reporting;
-using FortuneKit.Application.UseCases;
 using FortuneKit.Presentation.ViewModels;
-using KyuseiPro.Application.Batch;
-using KyuseiPro.Application.Messages;
-using KyuseiPro.Application.Persistence;
-using KyuseiPro.Application.Services;
-using KyuseiPro.Application.UseCases.BatchCalculation;
-using KyuseiPro.Application.UseCases.CalculateChart;
-using KyuseiPro.Application.UseCases.CompatibilityAnalysis;
 using KyuseiPro.Core.Services;
 using KyuseiPro.Core.Domain;
 using KyuseiPro.Presentation.Models;
 using KyuseiPro.Presentation.Navigation;
-using KyuseiPro.Presentation.Specifications;
 using KyuseiPro.Rulesets;
-using KyuseiPro.Rulesets.Vargha;
-using KyuseiPro.Application.Reporting;
 using KyuseiPro.Text;
 using KyuseiPro.Text.Library;
 
@@ -71,15 +60,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     }
 
     /// <summary>
-    /// Five kinds map to the label for all people, GetsuGetsu to the optional label and Sansai to
+    /// Five kinds map to the label for all people, TeiiTaichu to the optional label and Shonisatsu to
     /// the children-only label. Every other kind falls to the discard arm and gets the personal
     /// (honmei and getsumei) label.
     /// </summary>
     private static string SatsuScopeLabel(SatsuKind kind) => kind switch
     {
-        SatsuKind.Ichiban or SatsuKind.YearYearYear or SatsuKind.GekkaTou or SatsuKind.KakuKakuGatsu or SatsuKind.ShichiShou => "万人共通",
-        SatsuKind.GetsuGetsu => "流派オプション（参考採用）",
-        SatsuKind.Sansai => "満12歳以下のお子様のみ",
+        SatsuKind.Goousatsu or SatsuKind.Ankensatsu or SatsuKind.Saiha or SatsuKind.Geppa or SatsuKind.Nippa => "万人共通",
+        SatsuKind.TeiiTaichu => "流派オプション（参考採用）",
+        SatsuKind.Shonisatsu => "満12歳以下のお子様のみ",
         _ => "個人（本命・月命）",
     };
 
@@ -107,112 +96,4 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                new ReportDesignThemeInfo("kikkyo-ai", "桔梗藍（プレミアム限定）"),
                new ReportDesignThemeInfo("kinari-cha", "生成り茶（プレミアム限定）")]
             : DesignThemeOptions;
-
-    /// <summary>
-    /// The [ObservableProperty] attribute on a partial property has the toolkit generate the body,
-    /// which raises change notifications. The screen starts on Welcome.
-    /// </summary>
-    [ObservableProperty]
-    public partial AppScreen SelectedScreen { get; set; } = AppScreen.Welcome;
-
-    [ObservableProperty]
-    public partial CustomerListItem? SelectedCustomer { get; set; }
-
-    /// <summary>相性照合の相手（現在鑑定とは独立）</summary>
-    [ObservableProperty]
-    public partial CustomerListItem? SelectedCompatibilityCustomerB { get; set; }
-
-    /// <summary>
-    /// The selected rule set starts as the Vargha set id from the registry.
-    /// </summary>
-    [ObservableProperty]
-    public partial string SelectedRuleSetId { get; set; } = RuleSetRegistry.VarghaId;
-
-    [ObservableProperty]
-    public partial string IntakeDisplayName { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string IntakeBirthDateText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string IntakeBirthTimeText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string IntakeGenderText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string IntakeThemeText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string PreviewText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string ReadingEditorText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial ChartPresenter Presenter { get; set; } = new();
-
-    [ObservableProperty]
-    public partial NavItem SelectedNavItem { get; set; } = NavItem.Noop;
-
-    [ObservableProperty]
-    public partial string? BirthBoundaryWarning { get; set; }
-
-    /// <summary>
-    /// The starting plate kind and SelectedPlateLabel below are set separately. Changing one
-    /// default does not change the other.
-    /// </summary>
-    [ObservableProperty]
-    public partial string SelectedPlateKind { get; set; } = DisplayConventionCatalog.PlateKindHonme;
-
-    /// <summary>
-    /// The cells start as an empty list rather than null, so bindings can enumerate them before any
-    /// chart is loaded.
-    /// </summary>
-    [ObservableProperty]
-    public partial IReadOnlyList<PlateCell> SelectedPlateCells { get; set; } = [];
-
-    [ObservableProperty]
-    public partial string SelectedPlateLabel { get; set; } = "本命星盤（九星盤）";
-
-    [ObservableProperty]
-    public partial IReadOnlyList<DirectionRow> SelectedDirectionRows { get; set; } = [];
-
-    /// <summary>宮ベース / 宿曜ベースの方位行表示を切り替える。</summary>
-    [ObservableProperty]
-    public partial CompassSectorMode SectorMode { get; set; } = CompassSectorMode.Palace;
-
-    [ObservableProperty]
-    public partial string NewAppointmentName { get; set; } = "";
-
-    /// <summary>
-    /// The date is set once, when the view model is built, from JstClock's ISO string for today. It
-    /// stays text until something reads it.
-    /// </summary>
-    [ObservableProperty]
-    public partial string NewAppointmentDate { get; set; } = KyuseiPro.Application.Services.JstClock.TodayJstIso;
-
-    /// <summary>
-    /// The fee is held as raw text. Nothing here parses or checks it.
-    /// </summary>
-    [ObservableProperty]
-    public partial string NewAppointmentFee { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NewAppointmentTheme { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string RevenueSummaryText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string GroupSummary { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string ReadingHistoryStatus { get; set; } = "";
-
-    /// <summary>
-    /// The batch CSV path starts empty.
-    /// </summary>
-    [ObservableProperty]
-    public partial string BatchCsvPath { get; set; } = "";
 }

@@ -68,7 +68,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     // 相性（c2）
     [ObservableProperty] private CustomerListItem? _selectedCompatibilityCustomerB;
     // 計算ルール（c3）
-    [ObservableProperty] private string _selectedRuleSetId = "standard";
+    [ObservableProperty] private string _selectedRuleSetId = "KYUSEI_STANDARD";
     // 鑑定（c5）
     [ObservableProperty] private string _intakeDisplayName = "";
     /// <summary>
@@ -199,7 +199,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     // ---- ブランド設定オーバーライド ----
     public override string ProductName =>
-        AppEdition.Kind == FortuneEditionKind.Premium ? "九星気学プロプレミアム鑑定ソフト" : "九星気学プロ鑑定ソフト";
+        AppEdition.Kind == FortuneKit.Application.Startup.FortuneEditionKind.Premium ? "九星気学プロプレミアム鑑定ソフト" : "九星気学プロ鑑定ソフト";
 
     protected override string DocumentsFolderName => "KyuseiPro";
 
@@ -361,14 +361,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         // The getter shows option 1 only for TraditionalThirtySixty and option 0 for any other
         // mode. The setter picks the traditional mode only on an exact match with option 1. Any
-        // other text, null included, falls back to Ten. Both need SectorModeOptions to hold at
+        // other text, null included, falls back to EqualFortyFive. Both need SectorModeOptions to hold at
         // least two entries.
         get => SectorMode == CompassSectorMode.TraditionalThirtySixty
             ? SectorModeOptions[1]
             : SectorModeOptions[0];
         set => SectorMode = value == SectorModeOptions[1]
             ? CompassSectorMode.TraditionalThirtySixty
-            : CompassSectorMode.Ten;
+            : CompassSectorMode.EqualFortyFive;
     }
 
     // ---- Kichihou ----

@@ -54,7 +54,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         _appState = appState;
         Theme = theme;
         ThemeLabel = ThemeScoreCalculator.DisplayName(theme);
-        IsMovingTheme = theme == ThemeKind.TransferLuck;
+        IsMovingTheme = theme == ThemeKind.Moving;
         RangeOptions = new[]
         {
             new ThemeLifeMapRangeOption(ThemeLifeMapRangeMode.TenYears, "今後10年"),
@@ -79,8 +79,8 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
     public string ExtraDisclaimer => Theme switch
     {
         ThemeKind.Health => HealthDisclaimerText,
-        ThemeKind.Romance => RelationshipDisclaimerText,
-        ThemeKind.TransferLuck => MovingDisclaimerText,
+        ThemeKind.Relationship => RelationshipDisclaimerText,
+        ThemeKind.Moving => MovingDisclaimerText,
         _ => ""
     };
     public bool HasExtraDisclaimer => !string.IsNullOrEmpty(ExtraDisclaimer);
@@ -257,11 +257,11 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         TypeDescription = Theme switch
         {
             ThemeKind.Personality => KyuseiReadingMaster.Personality(chart.Honmei.No),
-            ThemeKind.Money => KyuseiReadingMaster.Money(chart.Honmei.No),
+            ThemeKind.Wealth => KyuseiReadingMaster.Money(chart.Honmei.No),
             ThemeKind.Health => KyuseiReadingMaster.Health(chart.Honmei.No),
-            ThemeKind.Romance => KyuseiReadingMaster.Romance(chart.Honmei.No),
-            ThemeKind.Work => KyuseiReadingMaster.Work(chart.Honmei.No),
-            ThemeKind.TransferLuck => chart.MaxKichiStars.Count > 0
+            ThemeKind.Relationship => KyuseiReadingMaster.Romance(chart.Honmei.No),
+            ThemeKind.Career => KyuseiReadingMaster.Work(chart.Honmei.No),
+            ThemeKind.Moving => chart.MaxKichiStars.Count > 0
                 ? KyuseiReadingMaster.KippouEffect(chart.MaxKichiStars[0])
                 : "引っ越し（方位取り）は、数ある開運行動の中でも最も効果が大きいとされる実践法です。年盤・月盤の両方で吉方（少なくとも凶殺が付いていない方位）となるタイミングと方角を選ぶことが基本です。現在の住まいから見た移転先の方位が最大吉方であれば理想的ですが、通常の吉方であっても、五黄殺・暗剣殺・歳破・月破などの凶殺が重なっていなければ十分に効果が期待できます。転居は人生の転機と重なりやすいため、余裕を持ったスケジュールで、吉方位カレンダーを参考にしながら計画することをおすすめします。",
             _ => "",
