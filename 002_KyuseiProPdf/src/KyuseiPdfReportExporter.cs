@@ -86,8 +86,8 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
             request.IsTrial,
             FontName,
             KyuseiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            trialWatermarkText: "体験版　SAMPLE",
-            trialBadgeText: "【体験版・SAMPLE】 ");
+            TrialRibbon: "体験版　SAMPLE",
+            TrialTextPrefix: "【体験版・SAMPLE】 ");
 
         // Layout settings are read from the store on every export, so edits to chapter order or
         // the custom chapter apply to the next export without rebuilding this object.
@@ -414,8 +414,8 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
             request.IsTrial,
             FontName,
             KyuseiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            trialWatermarkText: "体験版　SAMPLE",
-            trialBadgeText: "【体験版・SAMPLE】 ");
+            TrialRibbon: "体験版　SAMPLE",
+            TrialTextPrefix: "【体験版・SAMPLE】 ");
 
         // Pages are rasterised at 150 DPI as PNG, so the image size follows the page size QuestPDF
         // lays out.

@@ -297,7 +297,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         return theme switch
         {
             ThemeKind.Health => "体調を整えたい年・生活で気をつけたい傾向の目安です。病名・体の部位・発症時期を示すものではありません。",
-            ThemeKind.Marriage => "関係が動きやすい年の目安です。婚期・出産の時期を断定するものではありません。",
+            ThemeKind.Relationship => "関係が動きやすい年の目安です。婚期・出産の時期を断定するものではありません。",
             ThemeKind.Moving => "住まい・移動の動きが出やすい時期の目安です。方位は、既存の吉方位・最大吉方の判定（本命星基準）をそのまま表示しています。",
             _ => string.Empty,
         };

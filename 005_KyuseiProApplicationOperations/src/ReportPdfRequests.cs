@@ -165,7 +165,7 @@ public sealed record TextReportExportRequest(
     IReadOnlyList<ReadingLineDto> SummaryLines,
     string OutputDirectory,
     TextReportFormat Format,
-    PractitionerProfile? Profile = null);
+    PractitionerProfile? Profile = null) : FortuneKit.Pdf.ITextReportContent;
 
 public sealed record TextReportExportResult(
     string OutputPath,
