@@ -889,9 +889,9 @@ public partial class App : System.Windows.Application
             // failing.
             ThemeLifeMapRangeMode mode = lifeMapRangeText.Trim().ToLowerInvariant() switch
             {
-                "20" or "twenty" or "20y" => ThemeLifeMapRangeMode.Next20Years,
-                "lifetime" or "life" or "一生" => ThemeLifeMapRangeMode.LifetimeFull,
-                _ => ThemeLifeMapRangeMode.Next10Years
+                "20" or "twenty" or "20y" => ThemeLifeMapRangeMode.TwentyYears,
+                "lifetime" or "life" or "一生" => ThemeLifeMapRangeMode.Lifetime,
+                _ => ThemeLifeMapRangeMode.TenYears
             };
 
             // First throws InvalidOperationException when a theme view model has no option with
@@ -989,10 +989,10 @@ public partial class App : System.Windows.Application
             {
                 shell.Presentation.SelectedTheme = presentThemeArg.Trim().ToLowerInvariant() switch
                 {
-                    "year" or "this-year" or "thisyear" => PresentationTheme.ThisYear,
+                    "year" or "this-year" or "thisyear" => PresentationTheme.ThisYearFortune,
                     "luck" or "luck-flow" or "luckflow" => PresentationTheme.LuckFlow,
                     "kippou" or "kippou-calendar" or "kippoucalendar" => PresentationTheme.KippouCalendar,
-                    _ => PresentationTheme.Honmei
+                    _ => PresentationTheme.ChartMap
                 };
             }
 
@@ -1066,9 +1066,9 @@ public partial class App : System.Windows.Application
         // Only the compatibility kind takes the early branch; standard and lifetime add the life
         // cycle graph, the direction kind adds the calendar and day plate, and the summary kind
         // gets only the base images.
-        var isCompatibilityPdf = kind == ReportExportKind.CompatibilityReport;
-        var withLifeCycle = kind == ReportExportKind.StandardReport || kind == ReportExportKind.LifetimeReport;
-        var isHouiPdf = kind == ReportExportKind.HouiReport;
+        var isCompatibilityPdf = kind == ReportExportKind.Compatibility;
+        var withLifeCycle = kind == ReportExportKind.Standard || kind == ReportExportKind.Lifetime;
+        var isHouiPdf = kind == ReportExportKind.Houi;
 
         if (isCompatibilityPdf)
         {
@@ -1089,8 +1089,8 @@ public partial class App : System.Windows.Application
         // month plate, annual graph, then the monthly graph for the current year.
         var svgs = new List<string>
         {
-            KyuseiSvgBuilder.BuildPlateSvg(chart.BirthYearPlate),
-            KyuseiSvgBuilder.BuildPlateSvg(chart.BirthMonthPlate),
+            KyuseiSvgBuilder.BuildPlateSvg(chart.BirthYearPlate, null),
+            KyuseiSvgBuilder.BuildPlateSvg(chart.BirthMonthPlate, null),
             KyuseiSvgBuilder.BuildAnnualGraphSvg(annual),
             KyuseiSvgBuilder.BuildMonthlyGraphSvg(engine.BuildMonthlyFortunes(chart, year))
         };
@@ -1112,7 +1112,7 @@ public partial class App : System.Windows.Application
             svgs.Add(KyuseiSvgBuilder.BuildKichihouCalendarSvg(kichi));
 
             var now = DateTime.Now;
-            var plate = engine.BuildPlates(now)
+            var plate = engine.BuildPlates(now, false)
                 .FirstOrDefault(p => p.Kind == PlateKind.Day);
             if (plate is not null)
             {
@@ -1139,11 +1139,11 @@ public partial class App : System.Windows.Application
         // text gives the standard report.
         var kind = (kindText ?? "").Trim().ToLowerInvariant() switch
         {
-            "summary" or "digest" or "要約" or "要約版" => ReportExportKind.SummaryReport,
-            "houi" or "方位" or "方位鑑定書" => ReportExportKind.HouiReport,
-            "compatibility" or "相性" => ReportExportKind.CompatibilityReport,
-            "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.LifetimeReport,
-            _ => ReportExportKind.StandardReport
+            "summary" or "digest" or "要約" or "要約版" => ReportExportKind.Summary,
+            "houi" or "方位" or "方位鑑定書" => ReportExportKind.Houi,
+            "compatibility" or "相性" => ReportExportKind.Compatibility,
+            "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
+            _ => ReportExportKind.Standard
         };
 
         var shell = provider.GetRequiredService<ShellViewModel>();
@@ -1168,7 +1168,7 @@ public partial class App : System.Windows.Application
         // replaced below by the compatibility text.
         var readingText = readingTextGenerator.Generate(chart, "総合");
 
-        if (kind == ReportExportKind.CompatibilityReport)
+        if (kind == ReportExportKind.Compatibility)
         {
             // Compatibility uses the shell's one-to-one pair; a false return or a missing result
             // aborts the export with an exception.
@@ -1184,11 +1184,11 @@ public partial class App : System.Windows.Application
         // already set.
         var svgs = BuildPdfSvgs(shell, engine, kind);
         IReadOnlyList<ReadingLineDto> lines;
-        if (kind == ReportExportKind.CompatibilityReport && shell.LastCompatibility is { } compatPair)
+        if (kind == ReportExportKind.Compatibility && shell.LastCompatibility is { } compatPair)
         {
             lines = ShellViewModel.BuildCompatibilityReportLines(compatPair);
         }
-        else if (kind == ReportExportKind.LifetimeReport)
+        else if (kind == ReportExportKind.Lifetime)
         {
             // The lifetime report concatenates three line sets in order: the regular report lines,
             // the lifetime lines, then the premium deep-dive lines.
@@ -1204,7 +1204,7 @@ public partial class App : System.Windows.Application
 
         // For compatibility the report's customer name joins both profiles' display names with a
         // middle dot; every other kind uses the fixed sample name.
-        var customerNameForReport = kind == ReportExportKind.CompatibilityReport && shell.LastCompatibility is { } a
+        var customerNameForReport = kind == ReportExportKind.Compatibility && shell.LastCompatibility is { } a
             ? a.A.Profile.DisplayName + "・" + a.B.Profile.DisplayName
             : "サンプル 花子";
 
@@ -1214,25 +1214,25 @@ public partial class App : System.Windows.Application
         var result = exporter.ExportAsync(
             new ReportExportRequest(
                 CustomerName: customerNameForReport,
-                ReadingTheme: "総合",
+                Theme: "総合",
                 RuleSetName: shell.SelectedRuleSetName,
                 ReadingText: readingText,
-                Lines: lines,
+                SummaryLines: lines,
                 OutputDirectory: directory,
                 Kind: kind,
                 Profile: profile,
-                Svgs: svgs,
+                ChartSvgs: svgs,
                 IsTrial: isTrial,
-                BoundaryBasis: chart.BoundaryBasis,
+                BirthOldCalendar: chart.BoundaryBasis,
                 DesignThemeId: designThemeId),
             CancellationToken.None).GetAwaiter().GetResult();
 
         var resultFile = kind switch
         {
-            ReportExportKind.SummaryReport => "sample-summary-pdf-result.json",
-            ReportExportKind.HouiReport => "sample-houi-pdf-result.json",
-            ReportExportKind.CompatibilityReport => "sample-compatibility-pdf-result.json",
-            ReportExportKind.LifetimeReport => "sample-lifetime-pdf-result.json",
+            ReportExportKind.Summary => "sample-summary-pdf-result.json",
+            ReportExportKind.Houi => "sample-houi-pdf-result.json",
+            ReportExportKind.Compatibility => "sample-compatibility-pdf-result.json",
+            ReportExportKind.Lifetime => "sample-lifetime-pdf-result.json",
             _ => "sample-standard-pdf-result.json"
         };
         File.WriteAllText(Path.Combine(directory, resultFile), JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
@@ -1862,9 +1862,9 @@ public partial class App : System.Windows.Application
         // value or anything else gives the daily guidance.
         var template = (templateText ?? "1").Trim() switch
         {
-            "2" => SnsCardTemplateKind.MonthlyTheme,
-            "3" => SnsCardTemplateKind.CustomerBrand,
-            _ => SnsCardTemplateKind.DailyGuidance
+            "2" => SnsCardTemplateKind.MonthlyKippou,
+            "3" => SnsCardTemplateKind.YearlyStarThemes,
+            _ => SnsCardTemplateKind.DailyNichiban
         };
 
         // Only portrait and its aliases select the portrait size; everything else is square.
@@ -1878,7 +1878,7 @@ public partial class App : System.Windows.Application
         var color = (colorText ?? "white").Trim().ToLowerInvariant() switch
         {
             "navy" or "紺" or "紺地" => SnsCardColorThemeKind.Navy,
-            "kinari" or "生成り" => SnsCardColorThemeKind.OffWhite,
+            "kinari" or "生成り" => SnsCardColorThemeKind.Kinari,
             _ => SnsCardColorThemeKind.White
         };
 
@@ -2511,7 +2511,7 @@ public partial class App : System.Windows.Application
         // The year plate is taken from a noon timestamp and checked on its centre star and three
         // direction fields; a null direction is printed as null so it fails against the expected
         // name.
-        var plate = engine.BuildPlates(new DateTime(2026, 7, 1, 12, 0, 0)).First(p => p.Kind == PlateKind.Year);
+        var plate = engine.BuildPlates(new DateTime(2026, 7, 1, 12, 0, 0), false).First(p => p.Kind == PlateKind.Year);
         Check("2026年盤 中宮", "1", plate.CenterStarNo.ToString());
         Check("2026年盤 五黄殺", "South", plate.GoousatsuDirection?.ToString() ?? "null");
         Check("2026年盤 暗剣殺", "North", plate.AnkensatsuDirection?.ToString() ?? "null");

@@ -114,7 +114,7 @@ public sealed class KyuseiBoard : Control
     }
 
     /// <summary>現在のセクター分割モード。Shell 未接続時は既定値。</summary>
-    private CompassSectorMode CurrentSectorMode => _shell?.SectorMode ?? CompassSectorMode.TwelveDirection;
+    private CompassSectorMode CurrentSectorMode => _shell?.SectorMode ?? CompassSectorMode.EqualFortyFive;
 
     protected override int VisualChildrenCount => 1;
 
@@ -176,7 +176,7 @@ public sealed class KyuseiBoard : Control
         var byDir = cells.Where(c => !c.IsCenter).ToDictionary(c => c.DirectionKey, c => c);
         var center = cells.FirstOrDefault(c => c.IsCenter);
 
-        // セクター分割モードに応じて各宮を描く（既定は 12 方位）。
+        // セクター分割モードに応じて各宮を描く（既定は各方位45°）。
         foreach (var dir in CompassGeometry.SectorOrder)
         {
             // Directions that have no cell are skipped, so their sector stays unpainted.

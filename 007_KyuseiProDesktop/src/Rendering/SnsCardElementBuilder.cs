@@ -40,7 +40,7 @@ public static class SnsCardElementBuilder
         // background and the footer.
         FrameworkElement inner = template switch
         {
-            SnsCardTemplateKind.TodayNichiban => BuildTodayNichiban(SnsContentBuilder.BuildTodayNichiban(date), fg, muted, width, height, pad),
+            SnsCardTemplateKind.DailyNichiban => BuildTodayNichiban(SnsContentBuilder.BuildTodayNichiban(date), fg, muted, width, height, pad),
             SnsCardTemplateKind.MonthlyKippou => BuildMonthlyKippou(SnsContentBuilder.BuildMonthlyKippou(engine, chart, date), fg, muted, width, height, pad),
             SnsCardTemplateKind.YearlyStarThemes => BuildYearlyStarThemes(SnsContentBuilder.BuildYearlyStarThemes(engine, date.Year), fg, muted, width, height, pad),
             _ => new StackPanel(),
@@ -78,7 +78,7 @@ public static class SnsCardElementBuilder
         return theme switch
         {
             SnsCardColorThemeKind.Navy => (Brush(Application.Operations.KyuseiBranding.DefaultProfile.AccentColorHex), Brushes.White, Brush(185, 194, 208)),
-            SnsCardColorThemeKind.WarmBeige => (Brush(243, 235, 221), Brush(31, 36, 48), Brush(124, 115, 99)),
+            SnsCardColorThemeKind.Kinari => (Brush(243, 235, 221), Brush(31, 36, 48), Brush(124, 115, 99)),
             _ => (Brushes.White, Brush(31, 36, 48), Brush(107, 114, 128)),
         };
     }

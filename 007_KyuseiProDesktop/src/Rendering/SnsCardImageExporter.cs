@@ -35,12 +35,12 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
         return new SnsCardExportResult(path, width, height, info.Length);
     }
 
-    public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => new[] { Export(request) };
+    public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => Enumerable.Range(0, 7).Select(day => Export(request with { Date = request.Date.AddDays(day) })).ToList();
 
     /// <summary>
-    /// Story cards are 1080 by 1920, and every other size is 1080 by 1080.
+    /// Portrait cards are 1080 by 1920, and every other size is 1080 by 1080.
     /// </summary>
-    private static (int Width, int Height) SizeOf(SnsCardSizeKind size) => size == SnsCardSizeKind.Story ? (1080, 1920) : (1080, 1080);
+    private static (int Width, int Height) SizeOf(SnsCardSizeKind size) => size == SnsCardSizeKind.Portrait ? (1080, 1920) : (1080, 1080);
 
     private static void RenderElementToPng(FrameworkElement element, string outputPath, int width, int height)
     {
