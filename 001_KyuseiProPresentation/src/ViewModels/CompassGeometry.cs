@@ -25,6 +25,10 @@ public static class CompassGeometry
     public const double CenterRatio = SectorInnerRatio;
     /// <summary>二十四山テキストの描画半径比（外縁 1.0 と 0.82 の間）。</summary>
     public const double MountainLabelRatio = 0.91;
+    /// <summary>デスクトップの方位盤（外縁半径 238）での扇形の外側の半径（= 238 × 扇形外側の比）。</summary>
+    public const double InnerR = 238 * SectorOuterRatio;
+    /// <summary>デスクトップの方位盤（外縁半径 238）での中宮の円の半径（= 238 × 中宮の比）。</summary>
+    public const double CenterCircleR = 238 * CenterRatio;
 
     /// <summary>方位ごとの角度（度）を 0°=北・時計回りで返す。</summary>
     public static double AzimuthOf(Direction direction) => direction switch
