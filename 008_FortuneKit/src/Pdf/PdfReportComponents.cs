@@ -191,7 +191,7 @@ public static class PdfReportComponents
             ConfigurePage(page, ctx);
             page.Content().Column(column =>
             {
-                AddHeading(column, ctx, summaryHeading, summary.Item1 is { Length: > 0 } h && h != summaryHeading ? h : null);
+                AddHeading(column, ctx, summary.Item1 ?? summaryHeading);
                 if (summary.Item2 is { Length: > 0 } body)
                 {
                     column.Item().Background(p.Washi).Border(1).BorderColor(p.Line).Padding(14).Column(box =>

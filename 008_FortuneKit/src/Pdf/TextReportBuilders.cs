@@ -57,7 +57,7 @@ public static class RtfReportBuilder
         var sb = new StringBuilder();
         // \ansicpg932 with \fcharset128 is what Word expects of a Japanese document; every non-ASCII
         // character is written as \uN? anyway, so the code page only matters to old readers.
-        sb.Append(@"{\rtf1\ansi\ansicpg932\deff0{\fonttbl{\f0\fnil\fcharset128 ").Append(Escape("ＭＳ 明朝")).Append(";}}");
+        sb.Append(@"{\rtf1\ansi\ansicpg932\deff0{\fonttbl{\f0\fnil\fcharset128 MS Mincho;}}");
         sb.Append(@"\viewkind4\uc1\pard\sa120\f0\fs22 ").Append("\r\n");
         foreach (var (kind, text) in TextReportLayout.Blocks(request))
         {
