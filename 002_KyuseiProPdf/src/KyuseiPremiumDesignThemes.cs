@@ -49,7 +49,7 @@ public static class KyuseiPremiumDesignThemes
     public static IReadOnlyList<ReportDesignTheme> PremiumOnly { get; } = [KikkyoAi, KinariCha];
 
     /// <summary>IDから解決する。プレミアム限定テーマに該当しない場合は既定の解決へ戻る。</summary>
-    public static ReportDesignTheme Resolve(string id)
+    public static ReportDesignTheme Resolve(string? id)
     {
         // Matching ignores case, so "KIKKYO-AI" also returns KikkyoAi; the first match in list
         // order wins.
