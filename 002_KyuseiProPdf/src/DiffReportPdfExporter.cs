@@ -145,8 +145,8 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
             {
                 c.ConstantColumn(82);
                 c.ConstantColumn(48);
+                c.RelativeColumn(1.5f);
                 c.RelativeColumn(1f);
-                c.RelativeColumn(1.6f);
             });
             table.Header(header =>
             {

@@ -2,8 +2,8 @@
  * The shell as the desktop builds it, for the presentation tests: the non-WPF registrations of
  * App.ConfigureServices copied into one ServiceCollection, every store, the database and the licence
  * token in a temp folder, no local model. The WPF dialog services are replaced by this host (Confirm
- * and PickFolder answer what the test set). KyuseiPro.Pdf (002) is not in the build yet, so the PDF
- * exporters and the report previewer are a recording fake that writes a one-line file.
+ * and PickFolder answer what the test set). The PDF exporters and the report previewer are the real
+ * ones of KyuseiPro.Pdf, registered as the App registers them.
  */
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
@@ -21,14 +21,14 @@ using KyuseiPro.Application.Operations;
 using KyuseiPro.Application.Readings;
 using KyuseiPro.Application.RuleSets;
 using KyuseiPro.Core.Services;
+using KyuseiPro.Pdf;
 using KyuseiPro.Presentation.ViewModels;
 using KyuseiPro.Rulesets;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace KyuseiPro.Tests;
 
-public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPicker,
-    IReadingReportExporter, IReadingReportPreviewer, IMailReadingPdfExporter, ILifeMapPdfExporter, IThemeDetailPdfExporter
+public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPicker
 {
     private const string ShippedPem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEZS0ESarpzaUQv5PHQO+XGeTJR86P\ndgizjQ8HmKbYgJj5+hAdC2DeuS/mcLdtBrEfcJLiwjlSGI7SILLzw2oF0A==\n-----END PUBLIC KEY-----\n";
     private readonly ServiceProvider _provider;
@@ -48,10 +48,10 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
         services.AddSingleton<IReportLayoutStore>(_ => new JsonReportLayoutStore(Path("report-layout.json")));
         services.AddSingleton<ICockpitNoteStore>(_ => new JsonCockpitNoteStore(Path("cockpit-notes.json")));
         services.AddSingleton<IMailTemplateStore>(_ => new JsonMailTemplateStore(Path("mail-templates.json")));
-        services.AddSingleton<IMailReadingPdfExporter>(this);
-        services.AddSingleton<ILifeMapPdfExporter>(this);
-        services.AddSingleton<IThemeDetailPdfExporter>(this);
-        services.AddSingleton<IReadingReportExporter>(this);
+        services.AddSingleton<IMailReadingPdfExporter, MailReadingPdfExporter>();
+        services.AddSingleton<ILifeMapPdfExporter, LifeMapPdfExporter>();
+        services.AddSingleton<IThemeDetailPdfExporter, ThemeDetailPdfExporter>();
+        services.AddSingleton<IReadingReportExporter, KyuseiPdfReportExporter>();
         services.AddSingleton<IReadingReportPreviewer>(sp => (IReadingReportPreviewer)sp.GetRequiredService<IReadingReportExporter>());
         services.AddSingleton<IConfirmationDialog>(this);
         services.AddTransient<DeleteCustomerUseCase>();
@@ -90,7 +90,6 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
     public string Dir { get; }
     public bool ConfirmAnswer { get; set; } = true;
     public string? PickedFolder { get; set; }
-    public List<object> Requests { get; } = [];
 
     public string Path(string name) => System.IO.Path.Combine(Dir, name);
 
@@ -101,7 +100,7 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
     /// <summary>A second shell over the same stores, as the next start of the program builds it.</summary>
     public ShellViewModel NewShell() => ActivatorUtilities.CreateInstance<ShellViewModel>(_provider);
 
-    /// <summary>Not IDisposable: the container disposes what its factories return, and the previewer factory returns this host.</summary>
+    /// <summary>Disposes the container and deletes the temp folder.</summary>
     public void Cleanup()
     {
         _provider.Dispose();
@@ -111,31 +110,4 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
     public bool Confirm(string title, string message) => ConfirmAnswer;
 
     public string? PickFolder(string title, string initialFolder) => PickedFolder;
-
-    private string Write(object request, string outputDirectory, string name)
-    {
-        Requests.Add(request);
-        Directory.CreateDirectory(outputDirectory);
-        var path = System.IO.Path.Combine(outputDirectory, name);
-        File.WriteAllText(path, request.GetType().Name);
-        return path;
-    }
-
-    public Task<ReportExportResultDto> ExportAsync(ReportExportRequest request, CancellationToken cancellationToken = default) =>
-        Task.FromResult(new ReportExportResultDto(Write(request, request.OutputDirectory, "report.pdf"), 1, DateTimeOffset.Now, $"{request.Kind}を作成しました。"));
-
-    public Task<IReadOnlyList<byte[]>> RenderPagesAsync(ReportExportRequest request, CancellationToken cancellationToken = default)
-    {
-        Requests.Add(request);
-        return Task.FromResult<IReadOnlyList<byte[]>>([[1], [2]]);
-    }
-
-    public MailReadingPdfResult Export(MailReadingPdfRequest request) =>
-        new(Write(request, request.OutputDirectory, "mail.pdf"), 1, 1, request.BodyText.Length, DateTimeOffset.Now, "メール鑑定PDFを作成しました。");
-
-    public LifeMapPdfResult Export(LifeMapPdfRequest request) =>
-        new(Write(request, request.OutputDirectory, "lifemap.pdf"), 1, 1, DateTimeOffset.Now, "ライフマップPDFを作成しました。");
-
-    public ThemeDetailPdfResult Export(ThemeDetailPdfRequest request) =>
-        new(Write(request, request.OutputDirectory, "theme.pdf"), 1, 1, DateTimeOffset.Now, "テーマPDFを作成しました。");
 }

@@ -28,6 +28,15 @@ public sealed class PresentationTests : IDisposable
         return shell;
     }
 
+    /// <summary>The PDF named on the second line of a status message, in the picked folder, and its text without whitespace.</summary>
+    private (string Path, string Text) WrittenPdf(string statusMessage)
+    {
+        var path = statusMessage.Split('\n')[^1];
+        Assert.Equal(_host.Path("pdf"), System.IO.Path.GetDirectoryName(path));
+        using var doc = UglyToad.PdfPig.PdfDocument.Open(path);
+        return (path, System.Text.RegularExpressions.Regex.Replace(string.Concat(doc.GetPages().Select(p => p.Text)), @"\s", ""));
+    }
+
     [Fact]
     public void G5_G6_G7_IntakeRecomputesChartPlatesDirectionsAndFortunes()
     {
@@ -202,17 +211,17 @@ public sealed class PresentationTests : IDisposable
     {
         var shell = Activated();
         await shell.RefreshPreviewCommand.ExecuteAsync("houi");
-        Assert.Equal(2, shell.PreviewPages.Count);
-        var preview = Assert.IsType<ReportExportRequest>(_host.Requests[^1]);
-        Assert.Equal((ReportExportKind.Houi, 6, false), (preview.Kind, preview.ChartSvgs!.Count, preview.IsTrial));
+        Assert.True(shell.PreviewPages.Count >= 4, shell.PreviewStatus);
+        Assert.StartsWith($"全{shell.PreviewPages.Count}ページ", shell.PreviewStatus);
 
         _host.PickedFolder = _host.Path("pdf");
         shell.AskPdfLocationEachTime = true;
         await shell.ExportPdfReportCommand.ExecuteAsync("lifetime");
-        var export = Assert.IsType<ReportExportRequest>(_host.Requests[^1]);
-        Assert.Equal((ReportExportKind.Lifetime, _host.Path("pdf")), (export.Kind, export.OutputDirectory));
-        Assert.Contains(export.SummaryLines, l => l.Group == "年齢期年表");
-        Assert.Equal("Lifetimeを作成しました。", shell.StatusMessage);
+        var (export, text) = WrittenPdf(shell.PdfStatusMessage);
+        Assert.EndsWith("_一生鑑定書.pdf", export);
+        Assert.Contains("年齢期ブロック", text);
+        Assert.DoesNotContain("体験版", text);
+        Assert.Equal("一生鑑定書（PDF）を作成しました。", shell.StatusMessage);
         await shell.ExportPdfReportCommand.ExecuteAsync("compatibility");
         Assert.Equal("相性鑑定書は「相性鑑定」画面で相性を計算してから作成できます。", shell.PdfStatusMessage);
 
@@ -298,9 +307,9 @@ public sealed class PresentationTests : IDisposable
         Assert.Equal("PDF作成をキャンセルしました（保存先が選択されていません）。", map.PdfStatusMessage);
         _host.PickedFolder = _host.Path("pdf");
         map.ExportPdfCommand.Execute(null);
-        Assert.Equal(10, Assert.IsType<LifeMapPdfRequest>(_host.Requests[^1]).Years.Count);
+        Assert.Contains($"{DateTime.Now.Year}〜{DateTime.Now.Year + 9}年山田花子様", WrittenPdf(map.PdfStatusMessage).Text);
         shell.ThemeWealth.ExportPdfCommand.Execute(null);
-        Assert.Equal(ThemeKind.Wealth, Assert.IsType<ThemeDetailPdfRequest>(_host.Requests[^1]).Theme);
+        Assert.EndsWith("_金運.pdf", WrittenPdf(shell.ThemeWealth.PdfStatusMessage).Path);
     }
 
     [Fact]
@@ -353,8 +362,11 @@ public sealed class PresentationTests : IDisposable
         Assert.Equal(pack.Closing, _host.Get<IMailTemplateStore>().Load().Closing);
         _host.PickedFolder = _host.Path("pdf");
         pack.ExportPdfCommand.Execute(null);
-        var request = Assert.IsType<MailReadingPdfRequest>(_host.Requests[^1]);
-        Assert.Equal(("仕事・転職", pack.DraftText, "またのご相談をお待ちしております。", false), (request.CategoryLabel, request.BodyText, request.Closing, request.IsTrial));
+        var (_, mail) = WrittenPdf(pack.PdfStatusMessage);
+        Assert.Contains("仕事・転職山田花子様", mail);
+        Assert.Contains("またのご相談をお待ちしております。", mail);
+        Assert.Contains(System.Text.RegularExpressions.Regex.Replace(pack.DraftText.Split('\n')[1], @"\s", "")[..12], mail);
+        Assert.DoesNotContain("体験版", mail);
 
         shell.SelectedRuleSetId = "KYUSEI_HONMEI_ONLY";
         Assert.Equal("", pack.DraftText);
