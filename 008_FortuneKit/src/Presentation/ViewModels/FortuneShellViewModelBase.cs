@@ -179,7 +179,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), DocumentsFolderName, "Exports")
         : PdfSaveFolder;
 
-    public IReadOnlyList<ReportDesignThemeInfo> DesignThemeOptions { get; } = [new ReportDesignThemeInfo("classic", "クラシック")];
+    public IReadOnlyList<ReportDesignThemeInfo> DesignThemeOptions { get; } = [.. FortuneKit.Pdf.ReportDesignThemes.All.Select(t => new ReportDesignThemeInfo(t.Id, t.DisplayName))];
 
     /// <summary>The profile reports carry: the fields on screen, blanks filled from the default profile.</summary>
     protected PractitionerProfile CurrentProfile() => new(
