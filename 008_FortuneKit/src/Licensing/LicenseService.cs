@@ -26,7 +26,7 @@ public sealed record LicenseTokenPayload(
     [property: JsonPropertyName("reason")] string Reason,
     [property: JsonPropertyName("iat")] DateTimeOffset IssuedAt);
 
-public sealed record LicenseVerification(bool IsValid, string Detail, LicenseTokenPayload? Payload = null);
+public sealed record LicenseVerification(bool IsValid, string Detail);
 
 public sealed class LicenseService : ILicenseService
 {
@@ -107,7 +107,7 @@ public sealed class LicenseService : ILicenseService
         {
             return new(false, "このPC用のトークンではありません（要求コードが一致しません）。");
         }
-        return new(true, $"製品版ライセンス（{payload.Reason}、{payload.IssuedAt:yyyy-MM-dd} 発行）", payload);
+        return new(true, $"製品版ライセンス（{payload.Reason}、{payload.IssuedAt:yyyy-MM-dd} 発行）");
     }
 
     internal static string ToBase32(byte[] bytes, int length)
