@@ -25,9 +25,6 @@ namespace FortuneKit.Presentation.ViewModels;
 
 public abstract partial class FortuneShellViewModelBase : ObservableObject
 {
-    /// <summary>The product id of the request code; the same pair as --license-request and LicenseOptions.</summary>
-    private const string LicenseProductId = "PRO-LICENSE";
-
     private readonly ActivateLicenseUseCase _activateLicense;
     private readonly CreateManualActivationRequestUseCase _createActivationRequest;
     private readonly GetStartupRouteUseCase _getStartupRoute;
@@ -226,8 +223,9 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     [RelayCommand]
     private void CreateActivationRequest()
     {
-        ActivationRequestCode = _createActivationRequest
-            .Execute(LicenseProductId, Environment.MachineName + "|" + Environment.UserName).RequestCode;
+        // The pair the licence manager binds tokens to (LicenseOptions defaults), as --license-request uses.
+        var own = new LicenseOptions();
+        ActivationRequestCode = _createActivationRequest.Execute(own.ProductId, own.Serial).RequestCode;
         ActivationStatus = "要求コードを販売者へお送りください。発行されたライセンスキーを貼り付けて認証します。";
     }
 
