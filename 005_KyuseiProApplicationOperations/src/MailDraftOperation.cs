@@ -52,6 +52,9 @@ public static class MailDraftBuilder
         (new("moving", "引越・移動", "引越・移動"), ["moving", "move", "引越", "引っ越", "移動", "転居"]),
     ];
 
+    /// <summary>メール鑑定のカテゴリ（総合鑑定が先頭）。</summary>
+    public static IReadOnlyList<MailDraftCategory> AllCategories { get; } = Categories.Select(c => c.Category).ToList();
+
     /// <summary>空・不明の文字列は総合鑑定。id・見出し語のどれかを含めばそのカテゴリ（先に並ぶものが優先）。</summary>
     public static MailDraftCategory ResolveCategoryFromLoose(string? text)
     {

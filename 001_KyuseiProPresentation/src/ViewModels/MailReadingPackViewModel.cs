@@ -20,8 +20,6 @@ namespace KyuseiPro.Presentation.ViewModels;
 
 public sealed partial class MailReadingPackViewModel : ObservableObject
 {
-    private static readonly string[] CategoryIds = ["general", "love", "work", "money", "health", "relation", "moving"];
-
     private readonly ExecuteReadingUseCase _executeReading;
     private readonly IMailTemplateStore _templateStore;
     private readonly IMailReadingPdfExporter _pdfExporter;
@@ -55,7 +53,7 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         _profile = profile;
         _isTrial = isTrial;
         _designThemeId = designThemeId;
-        CategoryOptions = CategoryIds.Select(MailDraftBuilder.ResolveCategoryFromLoose).ToList();
+        CategoryOptions = MailDraftBuilder.AllCategories;
         _selectedCategory = CategoryOptions[0];
         var book = templateStore.Load();
         _greeting = book.Greeting;
