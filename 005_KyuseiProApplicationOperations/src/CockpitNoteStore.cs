@@ -2,7 +2,8 @@
  * Keeps the live-cockpit notes of every customer in one indented JSON file, as a map from customer
  * id to that customer's entries in the order they were saved. Load never throws: a missing,
  * unreadable or malformed file reads as no notes. Append, Update and Delete read the file, change
- * one customer's list and write the whole file back, letting I/O errors reach the caller.
+ * one customer's list and write the whole file back, letting read and write errors reach the
+ * caller (a file they cannot read is left as it is).
  */
 using System.Text.Json;
 
@@ -29,8 +30,18 @@ public sealed class JsonCockpitNoteStore(string path) : ICockpitNoteStore
 {
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
-    public IReadOnlyList<CockpitNoteEntry> Load(string customerId) =>
-        ReadAll().TryGetValue(customerId, out var entries) ? entries : [];
+    public IReadOnlyList<CockpitNoteEntry> Load(string customerId)
+    {
+        try
+        {
+            return ReadAll().TryGetValue(customerId, out var entries) ? entries : [];
+        }
+        catch
+        {
+            // 壊れたファイルはメモ無しとして扱う。
+            return [];
+        }
+    }
 
     public void Append(string customerId, CockpitNoteEntry entry) =>
         Change(customerId, entries => entries.Add(entry));
@@ -67,21 +78,10 @@ public sealed class JsonCockpitNoteStore(string path) : ICockpitNoteStore
         File.WriteAllText(path, JsonSerializer.Serialize(all, Options));
     }
 
-    private Dictionary<string, List<CockpitNoteEntry>> ReadAll()
-    {
-        try
-        {
-            if (!File.Exists(path))
-            {
-                return [];
-            }
-
-            return JsonSerializer.Deserialize<Dictionary<string, List<CockpitNoteEntry>>>(File.ReadAllText(path), Options) ?? [];
-        }
-        catch
-        {
-            // 壊れたファイルはメモ無しとして扱う。
-            return [];
-        }
-    }
+    // Throws on an unreadable or malformed file, so a change never writes back over notes it
+    // could not read.
+    private Dictionary<string, List<CockpitNoteEntry>> ReadAll() =>
+        File.Exists(path)
+            ? JsonSerializer.Deserialize<Dictionary<string, List<CockpitNoteEntry>>>(File.ReadAllText(path), Options) ?? []
+            : [];
 }

@@ -173,6 +173,9 @@ public class ApplicationTextTests
             File.WriteAllText(Path.Combine(dir, "notes", "cockpit.json"), "[");
             Assert.Contains("{customerName}", mail.Load().Greeting);
             Assert.Empty(notes.Load("c1"));
+            // ...but a change refuses to write over notes it could not read.
+            Assert.ThrowsAny<System.Text.Json.JsonException>(() => notes.Append("c1", first));
+            Assert.Equal("[", File.ReadAllText(Path.Combine(dir, "notes", "cockpit.json")));
         }
         finally
         {
