@@ -705,8 +705,7 @@ public partial class App : System.Windows.Application
             (FortuneKit.Application.Operations.IReadingReportPreviewer)sp.GetRequiredService<FortuneKit.Application.Operations.IReadingReportExporter>());
         services.AddSingleton<FortuneKit.Presentation.Services.IConfirmationDialog,
             FortuneKit.Wpf.Services.WpfConfirmationDialog>();
-        // Customer deletion is transient like the other use cases and needs the confirmation
-        // dialog registered above.
+        // Customer deletion is transient like the other use cases; the shell asks before it runs.
         services.AddTransient<DeleteCustomerUseCase>();
 
         // 組込み軽量AI（整文・チャット）。モデルが使えないときはオフライン整文/定型回答へ戻る。
@@ -862,13 +861,21 @@ public partial class App : System.Windows.Application
     // 指定画面の画面状態を既存導線で作ってから、実際の MainWindow を描画して PNG 保存する。
     private static void RenderUi(System.IServiceProvider provider, string path, string screen, string? birth, string? time, string? nameArg, string? gender, string? ruleSetId, bool isTrial, string? lifeMapRangeText = null, string? selectedYearText = null)
     {
-        // Steps run in a fixed order: trial state, then intake and rule set, then RecomputeChart,
+        // Steps run in a fixed order: trial or activated state, then intake and rule set, then RecomputeChart,
         // and only after that the range, compatibility, search and tab steps, so each of those
         // runs once the chart exists.
         var shell = provider.GetRequiredService<ShellViewModel>();
         if (isTrial)
         {
             shell.ApplyTrialStateForRender();
+        }
+
+        // 試用版指定が無い場合だけ認証済み状態にする。
+        if (!isTrial)
+        {
+            // Without --trial the shell is marked activated here; with it, the state left by
+            // ApplyTrialStateForRender stays.
+            shell.IsActivated = true;
         }
 
         ApplyIntake(shell, birth, time, nameArg, gender);
@@ -927,14 +934,6 @@ public partial class App : System.Windows.Application
             screen.Equals("themes", StringComparison.OrdinalIgnoreCase) ||
             screen.StartsWith("theme-", StringComparison.OrdinalIgnoreCase);
 
-        // 試用版指定が無い場合だけ認証済み状態にする。
-        if (!isTrial)
-        {
-            // Without --trial the shell is marked activated here; with it, the state left by
-            // ApplyTrialStateForRender stays.
-            shell.IsActivated = true;
-        }
-
         // グループ相性画面は初期状態で未選択のため 3 名選択して計算する
         if (group)
         {
@@ -984,7 +983,7 @@ public partial class App : System.Windows.Application
             var presentThemeArg = TryGetArgValue(Environment.GetCommandLineArgs(), "--present-theme");
             // The presentation options are read from the process arguments directly, since only
             // the parsed values are passed into this method. An unknown theme name falls back to
-            // the Honmei theme.
+            // the chart-map theme.
             if (presentThemeArg is not null)
             {
                 shell.Presentation.SelectedTheme = presentThemeArg.Trim().ToLowerInvariant() switch
@@ -1858,8 +1857,8 @@ public partial class App : System.Windows.Application
             ? dt
             : DateOnly.FromDateTime(DateTime.Now);
 
-        // Template numbers map as 2 to the monthly theme and 3 to the customer brand; 1, a missing
-        // value or anything else gives the daily guidance.
+        // Template numbers map as 2 to the monthly lucky directions and 3 to the yearly star themes;
+        // 1, a missing value or anything else gives the daily guidance.
         var template = (templateText ?? "1").Trim() switch
         {
             "2" => SnsCardTemplateKind.MonthlyKippou,

@@ -12,7 +12,6 @@ using FortuneKit.Data.Practice;
 using FortuneKit.Data.Sqlite;
 using FortuneKit.Diagnostics;
 using FortuneKit.Domain;
-using FortuneKit.Presentation.Services;
 using FortuneKit.Security;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -22,14 +21,12 @@ public sealed class FortuneKitServicesTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "fk-services-" + Guid.NewGuid().ToString("N"));
     private readonly string _appName = "KyuseiPro.Tests-" + Guid.NewGuid().ToString("N");
-    private readonly ScriptedDialog _dialog = new();
     private readonly FixedClock _clock = new(new DateTimeOffset(new DateTime(2026, 3, 15, 12, 0, 0, DateTimeKind.Local)));
     private readonly ServiceProvider _provider;
 
     public FortuneKitServicesTests()
     {
         var services = new ServiceCollection();
-        services.AddSingleton<IConfirmationDialog>(_dialog);
         services.AddSingleton<TimeProvider>(_clock);
         services.AddSingleton<IAppStateStore>(_ => new JsonAppStateStore(Path.Combine(_folder, "app-state.json")));
         services.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe(_appName));
@@ -114,12 +111,7 @@ public sealed class FortuneKitServicesTests : IDisposable
         Assert.Equal("仕事運", Search("族 父").Single().LastReadingTheme);
         await Assert.ThrowsAsync<KeyNotFoundException>(() => createSession.ExecuteAsync(new CreateReadingSessionRequest("no-such-id", "KYUSEI_STANDARD", "総合", "", "", "", "", "")));
 
-        _dialog.Answer = false;
-        await Assert.ThrowsAsync<OperationCanceledException>(() => Get<DeleteCustomerUseCase>().ExecuteAsync(father.CustomerId));
-        Assert.Single(Search("族 父"));
-        _dialog.Answer = true;
         Assert.True(await Get<DeleteCustomerUseCase>().ExecuteAsync(father.CustomerId));
-        Assert.Equal(2, _dialog.Asked);
         Assert.Empty(Search("族 父"));
         Assert.Empty(await Get<ListReadingSessionsUseCase>().ExecuteAsync(father.CustomerId, 50));
         Assert.Equal(6, Search("").Count);
@@ -215,18 +207,6 @@ public sealed class FortuneKitServicesTests : IDisposable
         Assert.True(weak.HasErrors);
         var strong = new DiagnosticsService(new FixedProbe(new EnvironmentSnapshot("os", "X64", "rt", 8, 16L << 30, "/data", true, 50L << 30, "ja-JP", true))).Run();
         Assert.Equal((DiagnosticsService.LocalAiMode, false), (strong.RecommendedAiMode, strong.HasErrors));
-    }
-
-    private sealed class ScriptedDialog : IConfirmationDialog
-    {
-        public bool Answer { get; set; }
-        public int Asked { get; private set; }
-
-        public bool Confirm(string title, string message)
-        {
-            Asked++;
-            return Answer;
-        }
     }
 
     private sealed class FixedClock(DateTimeOffset now) : TimeProvider

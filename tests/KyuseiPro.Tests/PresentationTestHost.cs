@@ -89,6 +89,7 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
 
     public string Dir { get; }
     public bool ConfirmAnswer { get; set; } = true;
+    public int Confirmations { get; private set; }
     public string? PickedFolder { get; set; }
 
     public string Path(string name) => System.IO.Path.Combine(Dir, name);
@@ -107,7 +108,11 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
         Directory.Delete(Dir, true);
     }
 
-    public bool Confirm(string title, string message) => ConfirmAnswer;
+    public bool Confirm(string title, string message)
+    {
+        Confirmations++;
+        return ConfirmAnswer;
+    }
 
     public string? PickFolder(string title, string initialFolder) => PickedFolder;
 }

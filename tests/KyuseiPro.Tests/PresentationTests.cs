@@ -114,13 +114,16 @@ public sealed class PresentationTests : IDisposable
         shell.SelectedRuleSetId = "KYUSEI_DATE_BOUNDARY";
         Assert.Equal(("日単位切替", "KYUSEI_DATE_BOUNDARY"), (shell.SelectedRuleSetName, shell.LastChart!.RuleSetId));
 
-        // 削除は確認ダイアログで取り消せる。
+        // 削除は確認ダイアログ（一度だけ）で取り消せ、グループ相性のメンバーからも外れる。
         _host.ConfirmAnswer = false;
         shell.DeleteSelectedCustomerCommand.Execute(null);
         Assert.Contains(customer, shell.Customers);
         _host.ConfirmAnswer = true;
+        var asked = _host.Confirmations;
         shell.DeleteSelectedCustomerCommand.Execute(null);
+        Assert.Equal(asked + 1, _host.Confirmations);
         Assert.DoesNotContain(customer, shell.Customers);
+        Assert.DoesNotContain(shell.GroupMembers, m => m.Customer == customer);
         Assert.Equal("顧客「鈴木 一郎」を削除しました。", shell.StatusMessage);
     }
 
@@ -378,7 +381,6 @@ public sealed class PresentationTests : IDisposable
         var shell = _host.Shell;
         Assert.Equal((true, false, true), (shell.IsTrial, shell.IsActivated, shell.IsTrialBannerVisible));
         Assert.Equal(AppScreen.Welcome, shell.SelectedScreen);
-        shell.ApplyTrialStateForRender();
         Assert.Equal(("佐藤 太郎", "佐藤 太郎"), (shell.IntakeDisplayName, shell.LastChart!.Profile.DisplayName));
 
         (System.Windows.Input.ICommand Command, string Feature)[] gated =

@@ -312,6 +312,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // The item leaves the list only after the deletion succeeded. The selection then moves to
         // the first remaining customer, or null when the list is empty.
         Customers.Remove(target);
+        var member = GroupMembers.FirstOrDefault(m => m.Customer == target);
+        if (member is not null)
+            GroupMembers.Remove(member);
         SelectedCustomer = Customers.FirstOrDefault();
         StatusMessage = $"顧客「{target.DisplayName}」を削除しました。";
     }

@@ -4,7 +4,7 @@
  * screens, the collections and the option lists the screens bind to, and then wires the handlers:
  * activation changes (OnShellPropertyChanged), a theme detail request from the life map
  * (OpenThemeDetail), and the first loads of the practice data, the user rule set and the
- * customers. Child view models that export PDFs read the practitioner profile, the trial flag and
+ * customers, then, in the trial, the sample reading. Child view models that export PDFs read the practitioner profile, the trial flag and
  * the design theme from the shell when they export.
  */
 using System.Collections.ObjectModel;
@@ -172,6 +172,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         LoadPractice();
         LoadCustomers();
         RefreshCustomerAlerts();
+        // 体験版はバナーの案内どおりサンプル鑑定を表示する
+        if (IsTrial)
+        {
+            EnforceTrialSample();
+            RecomputeChart();
+        }
     }
 
     /// <summary>ナビゲーション項目の表示名（ガイド文の画面名に合わせる）。</summary>

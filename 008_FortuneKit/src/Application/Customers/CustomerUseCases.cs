@@ -1,9 +1,8 @@
 /*
  * Customer use cases the shell and the headless exports resolve from the container. Each one is a
- * thin rule over ICustomerRepository: names are trimmed and required, and deletion goes ahead only
- * after the confirmation dialog says yes.
+ * thin rule over ICustomerRepository: names are trimmed and required, and deletion goes ahead at
+ * once, the caller having asked.
  */
-using FortuneKit.Presentation.Services;
 
 namespace FortuneKit.Application.Customers;
 
@@ -32,18 +31,10 @@ public sealed class UpdateCustomerUseCase(ICustomerRepository repository)
         ?? throw new KeyNotFoundException($"顧客 {customerId} が見つかりません。");
 }
 
-public sealed class DeleteCustomerUseCase(ICustomerRepository repository, IConfirmationDialog confirmationDialog)
+public sealed class DeleteCustomerUseCase(ICustomerRepository repository)
 {
-    /// <summary>
-    /// Asks first; a "no" throws OperationCanceledException so the caller keeps the customer on
-    /// screen. Returns false when the id is unknown.
-    /// </summary>
-    public Task<bool> ExecuteAsync(string customerId)
-    {
-        if (!confirmationDialog.Confirm("顧客データの削除", "顧客データと鑑定履歴をデータベースから削除します。よろしいですか？"))
-            throw new OperationCanceledException("顧客の削除を取り消しました。");
-        return repository.DeleteAsync(customerId);
-    }
+    /// <summary>Deletes without asking: the caller has confirmed. Returns false when the id is unknown.</summary>
+    public Task<bool> ExecuteAsync(string customerId) => repository.DeleteAsync(customerId);
 }
 
 internal static class CustomerRequestRules
