@@ -2,9 +2,10 @@
  * The shell window's code-behind. It takes the ShellViewModel as its data context and follows its
  * SelectedScreen: the live cockpit view exists only while its screen is shown (so the view's
  * Loaded/Unloaded timer starts and stops with the screen), the rule-set view opens the tab that
- * belongs to the screen, the chart details screen opens the details tab, and the presentation
- * screen's clock is ticked once a second while that screen is shown. The headless --render-ui mode
- * picks tabs through the Request*Tab methods and saves the laid-out window with RenderToPng.
+ * belongs to the screen, the chart details screen opens the details tab and the chart screen the
+ * plate tab, and the presentation screen's clock is ticked once a second while that screen is
+ * shown. The headless --render-ui mode picks tabs through the Request*Tab methods and saves the
+ * laid-out window with RenderToPng.
  */
 using System.ComponentModel;
 using System.IO;
@@ -111,10 +112,11 @@ public partial class MainWindow : Window
 
     private void ShowScreen(AppScreen screen)
     {
-        // A fresh cockpit view per visit; removing it unloads it, which stops its timer.
+        // A fresh cockpit view per visit; removing it unloads it, which stops its timer. Its own
+        // data context outlives the removal, so its Unloaded handler still reaches the cockpit.
         if (screen == AppScreen.LiveCockpit)
         {
-            LiveCockpitHost.Content ??= new LiveCockpitView();
+            LiveCockpitHost.Content ??= new LiveCockpitView { DataContext = _shell };
         }
         else
         {
@@ -129,6 +131,10 @@ public partial class MainWindow : Window
         if (screen == AppScreen.ChartDetails)
         {
             ChartTabs.SelectedIndex = 1;
+        }
+        else if (screen == AppScreen.ChartWorkbench)
+        {
+            ChartTabs.SelectedIndex = 0;
         }
 
         if (screen == AppScreen.Presentation)

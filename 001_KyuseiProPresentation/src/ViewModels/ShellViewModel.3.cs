@@ -375,8 +375,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             KyuseiSvgBuilder.BuildAnnualGraphSvg(AnnualFortunes),
             KyuseiSvgBuilder.BuildMonthlyGraphSvg(_engine.BuildMonthlyFortunes(_lastChart, DateTime.Now.Year)),
         };
-        // The gift guide adds a day calendar covering today through three months ahead, plus
-        // today's flying plate.
+        // The direction (houi) report adds a day calendar covering today through three months
+        // ahead, plus today's day plate.
         if (kind == ReportExportKind.Houi)
         {
             var calendar = _engine.SearchKichihou(_lastChart, DateOnly.FromDateTime(DateTime.Today), DateOnly.FromDateTime(DateTime.Today).AddMonths(3));

@@ -376,7 +376,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         try
         {
             await _restoreBackup.ExecuteAsync(path);
-            StatusMessage = "バックアップから復元しました: " + path;
+            StatusMessage = "バックアップから復元しました（復元したデータはプログラムの再起動後に表示されます）: " + path;
         }
         catch (Exception ex)
         {
