@@ -1,5 +1,5 @@
 /*
- * Stand-in for QuestPDF (the package is not served here), written from its callers in
+ * Stand-in for QuestPDF (not available as a package), written from its callers in
  * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The fluent API: Document.Create stores the
  * composing handler and every Generate* call runs it afresh, lays the element tree out into pages
  * (Layout.cs) and hands the pages to PDFsharp (GeneratePdf) or SkiaSharp (GenerateImages).

@@ -1,5 +1,5 @@
 /*
- * Stand-in for QuestPDF (the package is not served here), written from its callers in
+ * Stand-in for QuestPDF (not available as a package), written from its callers in
  * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. Colour and page-size helpers: colours are
  * "#RRGGBB" strings everywhere, page sizes are in points (1/72 inch).
  */
@@ -8,7 +8,6 @@ namespace QuestPDF.Helpers;
 public static class Colors
 {
     public const string White = "#FFFFFF";
-    public const string Black = "#000000";
 }
 
 /// <summary>A page size in points.</summary>

@@ -1,5 +1,5 @@
 /*
- * Stand-in for QuestPDF (the package is not served here), written from its callers in
+ * Stand-in for QuestPDF (not available as a package), written from its callers in
  * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The infrastructure types: the container
  * interfaces the fluent calls hang on, the inherited text style, the raster settings of
  * GenerateImages, and FontManager, which registers font files under a family name.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for QuestPDF (the package is not served here), written from its callers in
+ * Stand-in for QuestPDF (not available as a package), written from its callers in
  * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The two painters of one layout: PDFsharp
  * writes the PDF (subset-embedded fonts, searchable text; SVG pictures become PNG images at three
  * pixels per point), SkiaSharp rasterises each page to a PNG for GenerateImages (SVG pictures drawn
@@ -21,15 +21,10 @@ internal interface IPainter
 
 internal static class Colour
 {
-    /// <summary>"#RGB", "#RRGGBB" or "#AARRGGBB".</summary>
+    /// <summary>"#RRGGBB" or "#AARRGGBB".</summary>
     internal static (byte A, byte R, byte G, byte B) Parse(string color)
     {
         string hex = color.TrimStart('#');
-        if (hex.Length == 3)
-        {
-            hex = string.Concat(hex.Select(c => $"{c}{c}"));
-        }
-
         uint v = uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
         return hex.Length == 8 ? ((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v) : ((byte)255, (byte)(v >> 16), (byte)(v >> 8), (byte)v);
     }

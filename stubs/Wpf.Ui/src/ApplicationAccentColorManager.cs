@@ -1,9 +1,7 @@
 /*
- * Stand-in for the WPF-UI library (not served here). Puts an accent colour into the running
- * application's resources: SystemAccentColor, three shades of it (lighter ones for a dark theme,
- * darker ones for a light theme, so text on them stays readable) and the matching brushes,
- * AccentFillColorDefaultBrush among them. A colour taken from the system glass (DWM) carries
- * transparency and is made opaque first.
+ * Stand-in for the WPF-UI library, which is not available as a package. Puts a shade of an
+ * accent colour (lighter for a dark theme, darker for a light theme, so text on it stays readable)
+ * into the running application's resources as AccentFillColorDefaultBrush.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -20,24 +18,8 @@ public static class ApplicationAccentColorManager
             return;
         }
 
-        if (systemGlassColor)
-        {
-            systemAccent = Color.FromRgb(systemAccent.R, systemAccent.G, systemAccent.B);
-        }
-
         var toward = applicationTheme == ApplicationTheme.Dark ? Colors.White : Colors.Black;
-        var primary = Blend(systemAccent, toward, 0.15);
-        var secondary = Blend(systemAccent, toward, 0.30);
-        var tertiary = Blend(systemAccent, toward, 0.45);
-
-        resources["SystemAccentColor"] = systemAccent;
-        resources["SystemAccentColorPrimary"] = primary;
-        resources["SystemAccentColorSecondary"] = secondary;
-        resources["SystemAccentColorTertiary"] = tertiary;
-        resources["SystemAccentBrush"] = Frozen(systemAccent);
-        resources["AccentFillColorDefaultBrush"] = Frozen(primary);
-        resources["AccentFillColorSecondaryBrush"] = Frozen(secondary);
-        resources["AccentFillColorTertiaryBrush"] = Frozen(tertiary);
+        resources["AccentFillColorDefaultBrush"] = Frozen(Blend(systemAccent, toward, 0.15));
     }
 
     private static Color Blend(Color from, Color to, double amount) => Color.FromRgb(

@@ -1,12 +1,11 @@
 /*
- * Stand-in for the WPF-UI library (not served here). The colour scheme a theme dictionary or an
- * accent is made for; App.xaml sets it by name ("Light", "Dark").
+ * Stand-in for the WPF-UI library, which is not available as a package. The colour scheme a theme
+ * dictionary or an accent is made for; App.xaml sets it by name ("Light", "Dark").
  */
 namespace Wpf.Ui.Appearance;
 
 public enum ApplicationTheme
 {
-    Unknown,
     Dark,
     Light,
 }

@@ -1,11 +1,11 @@
 /*
- * Stand-in for the WPF-UI library (not served here). Default looks for the common input controls:
- * implicit styles whose colours refer dynamically to the keys a ThemesDictionary fills and to the
- * accent brush ApplicationAccentColorManager.Apply puts into the application's resources.
+ * Stand-in for the WPF-UI library, which is not available as a package. Default looks for the
+ * common input controls: implicit styles whose colours refer dynamically to the keys a
+ * ThemesDictionary fills and to the accent brush ApplicationAccentColorManager.Apply puts into the
+ * application's resources.
  */
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 
 namespace Wpf.Ui.Markup;
 
@@ -14,7 +14,6 @@ public class ControlsDictionary : ResourceDictionary
     public ControlsDictionary()
     {
         Add(typeof(Button), ControlStyle(typeof(Button), "ControlFillColorDefaultBrush"));
-        Add(typeof(ToggleButton), ControlStyle(typeof(ToggleButton), "ControlFillColorDefaultBrush"));
         Add(typeof(TextBox), ControlStyle(typeof(TextBox), "ControlFillColorDefaultBrush"));
         Add(typeof(ComboBox), ControlStyle(typeof(ComboBox), "ControlFillColorDefaultBrush"));
         Add(typeof(ListBox), ControlStyle(typeof(ListBox), "CardBackgroundFillColorDefaultBrush"));

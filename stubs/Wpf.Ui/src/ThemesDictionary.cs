@@ -1,8 +1,8 @@
 /*
- * Stand-in for the WPF-UI library (not served here). The theme's base colours: setting Theme fills
- * the dictionary with the background, text, control and stroke colours of the light or the dark
- * scheme, each as a Color ("...Color") and a frozen SolidColorBrush ("...Brush"). Merged twice in
- * App.xaml, the later dictionary's keys win.
+ * Stand-in for the WPF-UI library, which is not available as a package. The theme's base
+ * colours: setting Theme fills the dictionary with the background, text, control and stroke
+ * colours of the light or the dark scheme, each as a frozen SolidColorBrush ("...Brush"). Merged
+ * twice in App.xaml, the later dictionary's keys win.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -12,7 +12,7 @@ namespace Wpf.Ui.Markup;
 
 public class ThemesDictionary : ResourceDictionary
 {
-    private ApplicationTheme _theme = ApplicationTheme.Unknown;
+    private ApplicationTheme _theme;
 
     public ThemesDictionary()
     {
@@ -31,19 +31,15 @@ public class ThemesDictionary : ResourceDictionary
             Put("CardBackgroundFillColorDefault", dark ? "#2B2B2B" : "#FFFFFF");
             Put("TextFillColorPrimary", dark ? "#FFFFFF" : "#1B1B1B");
             Put("TextFillColorSecondary", dark ? "#C5C5C5" : "#5F5F5F");
-            Put("TextFillColorDisabled", dark ? "#787878" : "#A0A0A0");
             Put("ControlFillColorDefault", dark ? "#2D2D2D" : "#FBFBFB");
-            Put("ControlFillColorSecondary", dark ? "#323232" : "#F6F6F6");
             Put("ControlStrokeColorDefault", dark ? "#3A3A3A" : "#E5E5E5");
         }
     }
 
     private void Put(string name, string hex)
     {
-        var color = (Color)ColorConverter.ConvertFromString(hex);
-        var brush = new SolidColorBrush(color);
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         brush.Freeze();
-        this[name + "Color"] = color;
         this[name + "Brush"] = brush;
     }
 }
