@@ -1,8 +1,8 @@
 /*
  * Compatibility passages for an ordered pair of main stars (A first), keyed "c{honmeiA}-{honmeiB}".
- * The passages of this library are content the first commit does not hold, and no reading text is
- * written here: the library holds no entries, so Find returns null, which every caller handles by
- * leaving the deep-dive passage out.
+ * The passages are not part of this program's sources, and no reading text is written here: the
+ * library holds no entries, so Find returns null, which every caller handles by leaving the
+ * deep-dive passage out.
  */
 namespace KyuseiPro.Text.Library;
 

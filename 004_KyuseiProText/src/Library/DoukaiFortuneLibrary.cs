@@ -1,9 +1,9 @@
 /*
  * 本命星×同会年運 passages, one per main star 1–9 and palace it visits, keyed
  * "dk{honmeiNo}-{palace}" with the Palace member name.
- * The passages of this library are content the first commit does not hold, and no reading text is
- * written here: the library holds no entries, so Find returns null, which every caller handles by
- * leaving the deep-dive passage out.
+ * The passages are not part of this program's sources, and no reading text is written here: the
+ * library holds no entries, so Find returns null, which every caller handles by leaving the
+ * deep-dive passage out.
  */
 using KyuseiPro.Core.Domain;
 

@@ -1,9 +1,9 @@
 /*
  * Passages on taking a lucky direction of a star for a purpose (renai, shigoto, kinun, kenko,
  * ningenkankei), keyed "kh{starNo}-{purposeKey}".
- * The passages of this library are content the first commit does not hold, and no reading text is
- * written here: the library holds no entries, so Find returns null, which every caller handles by
- * leaving the deep-dive passage out.
+ * The passages are not part of this program's sources, and no reading text is written here: the
+ * library holds no entries, so Find returns null, which every caller handles by leaving the
+ * deep-dive passage out.
  */
 namespace KyuseiPro.Text.Library;
 

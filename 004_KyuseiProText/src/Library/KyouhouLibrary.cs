@@ -1,9 +1,9 @@
 /*
  * Passages on the unlucky directions, one per satsu kind and aspect key (imi = meaning), keyed
  * "ky-{kind}-{aspectKey}" with the SatsuKind member name.
- * The passages of this library are content the first commit does not hold, and no reading text is
- * written here: the library holds no entries, so Find returns null, which every caller handles by
- * leaving the deep-dive passage out.
+ * The passages are not part of this program's sources, and no reading text is written here: the
+ * library holds no entries, so Find returns null, which every caller handles by leaving the
+ * deep-dive passage out.
  */
 using KyuseiPro.Core.Domain;
 

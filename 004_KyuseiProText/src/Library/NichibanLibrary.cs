@@ -1,8 +1,8 @@
 /*
  * Day-plate passages, one per day branch, keyed "d0" (子) to "d11" (亥); the caller builds the key.
- * The passages of this library are content the first commit does not hold, and no reading text is
- * written here: the library holds no entries, so Find returns null, which every caller handles by
- * leaving the deep-dive passage out.
+ * The passages are not part of this program's sources, and no reading text is written here: the
+ * library holds no entries, so Find returns null, which every caller handles by leaving the
+ * deep-dive passage out.
  */
 namespace KyuseiPro.Text.Library;
 

@@ -1,8 +1,8 @@
 /*
  * 祐気取り and moving passages, looked up by their key (e.g. "yd1").
- * The passages of this library are content the first commit does not hold, and no reading text is
- * written here: the library holds no entries, so Find returns null, which every caller handles by
- * leaving the deep-dive passage out.
+ * The passages are not part of this program's sources, and no reading text is written here: the
+ * library holds no entries, so Find returns null, which every caller handles by leaving the
+ * deep-dive passage out.
  */
 namespace KyuseiPro.Text.Library;
 
