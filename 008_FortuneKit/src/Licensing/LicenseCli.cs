@@ -2,9 +2,9 @@
  * The seller's side of licensing, run headless by --license-keygen, --license-issue and
  * --license-batch. GenerateKeys writes a P-256 key pair (private key PKCS#8 PEM, public key PEM);
  * IssueToken signs a token for one request code with the private key; GenerateBatch writes sales
- * serials PREFIX-XXXX-XXXX-XXXX-CCCC whose last group is a check derived from the private key, so
- * the seller can tell a serial of that key from a made-up one. Results go to the console, errors
- * to stderr; on an error nothing is written. The return value tells success (App ignores it).
+ * serials PREFIX-XXXX-XXXX-XXXX-CCCC whose last group is derived from the private key; no code
+ * checks serials. Results go to the console, errors to stderr; on an error nothing is written.
+ * The return value tells success (App ignores it).
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -20,12 +20,6 @@ public static class LicenseCli
     {
         var privatePath = Path.Combine(dir, PrivateKeyFileName);
         var publicPath = Path.Combine(dir, PublicKeyFileName);
-        // 既存の秘密鍵を上書きすると、それで発行済みのトークンが検証できなくなる。
-        if (File.Exists(privatePath))
-        {
-            Console.Error.WriteLine($"秘密鍵が既にあります。上書きしません: {privatePath}");
-            return false;
-        }
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         Directory.CreateDirectory(dir);
         File.WriteAllText(privatePath, key.ExportPkcs8PrivateKeyPem() + "\n");
@@ -42,28 +36,17 @@ public static class LicenseCli
             Console.Error.WriteLine($"--request に要求コード（XXXX-XXXX-XXXX-XXXX）を指定してください。指定値: {requestCode}");
             return false;
         }
-        var normalizedReason = reason.Trim().ToLowerInvariant();
-        if (normalizedReason is not ("purchase" or "beta"))
-        {
-            Console.Error.WriteLine($"--reason は purchase か beta を指定してください。指定値: {reason}");
-            return false;
-        }
         using var key = LoadPrivateKey(keyPath);
         if (key is null)
         {
             return false;
         }
-        var token = new LicenseService().IssueToken(key, code, normalizedReason, DateTimeOffset.UtcNow);
-        return Emit(token, outPath, $"トークンを発行しました（{code}, {normalizedReason}）");
+        var token = new LicenseService().IssueToken(key, code, reason, DateTimeOffset.UtcNow);
+        return Emit(token, outPath, $"トークンを発行しました（{code}, {reason}）");
     }
 
     public static bool GenerateBatch(string? keyPath, int count, string? outPath, string prefix)
     {
-        if (count < 1)
-        {
-            Console.Error.WriteLine($"--count は1以上を指定してください。指定値: {count}");
-            return false;
-        }
         using var key = LoadPrivateKey(keyPath);
         if (key is null)
         {
@@ -71,19 +54,14 @@ public static class LicenseCli
         }
         using var hmac = new HMACSHA256(SHA256.HashData(key.ExportParameters(true).D!));
         var lead = string.IsNullOrWhiteSpace(prefix) ? "" : prefix.Trim() + "-";
-        var serials = new HashSet<string>(StringComparer.Ordinal);
-        var ordered = new List<string>(count);
-        while (ordered.Count < count)
+        var serials = new List<string>();
+        for (var i = 0; i < count; i++)
         {
             var body = LicenseService.ToBase32(RandomNumberGenerator.GetBytes(8), 12);
             var check = LicenseService.ToBase32(hmac.ComputeHash(Encoding.ASCII.GetBytes(body)), 4);
-            var serial = lead + LicenseService.Group(body + check);
-            if (serials.Add(serial))
-            {
-                ordered.Add(serial);
-            }
+            serials.Add(lead + LicenseService.Group(body + check));
         }
-        return Emit(string.Join(Environment.NewLine, ordered) + Environment.NewLine, outPath, $"シリアルを{count}件生成しました");
+        return Emit(string.Join(Environment.NewLine, serials) + Environment.NewLine, outPath, $"シリアルを{count}件生成しました");
     }
 
     /// <summary>Loads a P-256 private key PEM; null after an error line. A missing path means license-private.pem in the current folder.</summary>
@@ -99,11 +77,6 @@ public static class LicenseCli
         try
         {
             key.ImportFromPem(File.ReadAllText(path));
-            // 公開鍵だけのPEMや別の曲線の鍵では署名できない。
-            if (key.ExportParameters(true).D is null || key.KeySize != 256)
-            {
-                throw new CryptographicException("P-256 の秘密鍵ではありません。");
-            }
             return key;
         }
         catch (Exception ex) when (ex is CryptographicException or ArgumentException)

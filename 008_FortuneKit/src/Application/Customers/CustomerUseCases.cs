@@ -1,6 +1,6 @@
 /*
  * Customer use cases the shell and the headless exports resolve from the container. Each one is a
- * thin rule over ICustomerRepository: names are trimmed and required, and deletion goes ahead only
+ * thin rule over ICustomerRepository; deletion goes ahead only
  * after the confirmation dialog says yes.
  */
 using FortuneKit.Presentation.Services;
@@ -21,14 +21,14 @@ public sealed class SearchCustomersUseCase(ICustomerRepository repository)
 public sealed class CreateCustomerUseCase(ICustomerRepository repository)
 {
     public Task<CustomerDetailDto> ExecuteAsync(CreateCustomerRequest request) =>
-        repository.CreateAsync(CustomerRequestRules.Normalize(request));
+        repository.CreateAsync(request);
 }
 
 public sealed class UpdateCustomerUseCase(ICustomerRepository repository)
 {
     /// <summary>Replaces every field of the customer; throws KeyNotFoundException for an unknown id.</summary>
     public async Task<CustomerDetailDto> ExecuteAsync(string customerId, CreateCustomerRequest request) =>
-        await repository.UpdateAsync(customerId, CustomerRequestRules.Normalize(request)).ConfigureAwait(false)
+        await repository.UpdateAsync(customerId, request).ConfigureAwait(false)
         ?? throw new KeyNotFoundException($"顧客 {customerId} が見つかりません。");
 }
 
@@ -43,22 +43,5 @@ public sealed class DeleteCustomerUseCase(ICustomerRepository repository, IConfi
         if (!confirmationDialog.Confirm("顧客データの削除", "顧客データと鑑定履歴をデータベースから削除します。よろしいですか？"))
             throw new OperationCanceledException("顧客の削除を取り消しました。");
         return repository.DeleteAsync(customerId);
-    }
-}
-
-internal static class CustomerRequestRules
-{
-    public static CreateCustomerRequest Normalize(CreateCustomerRequest request)
-    {
-        var name = (request.DisplayName ?? "").Trim();
-        if (name.Length == 0)
-            throw new ArgumentException("お名前を入力してください。", nameof(request));
-        return request with
-        {
-            DisplayName = name,
-            Kana = (request.Kana ?? "").Trim(),
-            Phone = (request.Phone ?? "").Trim(),
-            Memo = request.Memo ?? ""
-        };
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Storage of customers and their reading sessions. A customer's sessions belong to it: deleting the
- * customer deletes them too, and a session cannot be stored for an unknown customer.
+ * customer deletes them too.
  */
 namespace FortuneKit.Application.Customers;
 
@@ -20,7 +20,6 @@ public interface ICustomerRepository
     /// <summary>Returns false when no customer has this id.</summary>
     Task<bool> DeleteAsync(string customerId);
 
-    /// <summary>Throws KeyNotFoundException when the customer does not exist.</summary>
     Task<ReadingSessionDto> AddReadingSessionAsync(CreateReadingSessionRequest request);
 
     /// <summary>Newest session first.</summary>

@@ -1,6 +1,5 @@
 /*
- * Polishes a reading text through the configured local-text polisher. A blank text is handed back
- * unchanged without calling the polisher.
+ * Polishes a reading text through the configured local-text polisher.
  */
 namespace FortuneKit.Application.Operations;
 
@@ -15,11 +14,6 @@ public sealed class PolishReadingTextUseCase
 
     public Task<LocalTextPolishResult> ExecuteAsync(string text, CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(text))
-        {
-            return Task.FromResult(new LocalTextPolishResult(text ?? "", "整える文章がありません。", false, Array.Empty<string>()));
-        }
-
         return _polisher.PolishAsync(text, cancellationToken);
     }
 }

@@ -12,21 +12,7 @@ public sealed class InitializePracticeStoreUseCase(IPracticeRepository repositor
 
 public sealed class CreateAppointmentUseCase(IPracticeRepository repository)
 {
-    public Task<AppointmentDto> ExecuteAsync(CreateAppointmentRequest request)
-    {
-        var name = (request.CustomerName ?? "").Trim();
-        if (name.Length == 0)
-            throw new ArgumentException("予約のお名前を入力してください。", nameof(request));
-        if (request.Fee < 0)
-            throw new ArgumentOutOfRangeException(nameof(request), "鑑定料金は 0 円以上で入力してください。");
-        return repository.AddAsync(request with
-        {
-            CustomerName = name,
-            Theme = request.Theme ?? "",
-            Status = request.Status ?? "",
-            Memo = request.Memo ?? ""
-        });
-    }
+    public Task<AppointmentDto> ExecuteAsync(CreateAppointmentRequest request) => repository.AddAsync(request);
 }
 
 public sealed class ListAppointmentsUseCase(IPracticeRepository repository)

@@ -51,9 +51,6 @@ public sealed class SqliteCustomerRepository(ISqliteConnectionFactory connection
 
     public async Task<IReadOnlyList<CustomerSummaryDto>> SearchAsync(CustomerSearchQuery query)
     {
-        if (query.Take <= 0)
-            return [];
-
         await using var connection = await connectionFactory.OpenAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
@@ -156,11 +153,9 @@ public sealed class SqliteCustomerRepository(ISqliteConnectionFactory connection
 
         await using var connection = await connectionFactory.OpenAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
-        // The row is only inserted when its customer exists, so no orphaned history can be stored.
         command.CommandText = $"""
             INSERT INTO reading_sessions ({SessionColumns})
-            SELECT $id, $customerId, $ruleSetId, $theme, $note, $genderName, $dateText, $timeText, $genderInput, $createdAt
-            WHERE EXISTS (SELECT 1 FROM customers WHERE customer_id = $customerId)
+            VALUES ($id, $customerId, $ruleSetId, $theme, $note, $genderName, $dateText, $timeText, $genderInput, $createdAt)
             """;
         command.Parameters.AddWithValue("$id", session.SessionId);
         command.Parameters.AddWithValue("$customerId", session.CustomerId);
@@ -172,16 +167,12 @@ public sealed class SqliteCustomerRepository(ISqliteConnectionFactory connection
         command.Parameters.AddWithValue("$timeText", session.IntakeTimeText);
         command.Parameters.AddWithValue("$genderInput", session.IntakeGenderInput);
         command.Parameters.AddWithValue("$createdAt", FormatStamp(session.CreatedAt));
-        if (await command.ExecuteNonQueryAsync().ConfigureAwait(false) == 0)
-            throw new KeyNotFoundException($"顧客 {request.CustomerId} が見つからないため、鑑定履歴を保存できません。");
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         return session;
     }
 
     public async Task<IReadOnlyList<ReadingSessionDto>> ListReadingSessionsAsync(string customerId, int take)
     {
-        if (take <= 0)
-            return [];
-
         await using var connection = await connectionFactory.OpenAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = $"""

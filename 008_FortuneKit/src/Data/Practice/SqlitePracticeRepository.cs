@@ -62,9 +62,6 @@ public sealed class SqlitePracticeRepository(ISqliteConnectionFactory connection
 
     public async Task<IReadOnlyList<AppointmentDto>> ListAsync(int take)
     {
-        if (take <= 0)
-            return [];
-
         await using var connection = await connectionFactory.OpenAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
