@@ -100,15 +100,11 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void NoStoredToken_StartsAsTrial_OrLockedWhenTrialIsOff()
+    public void NoStoredToken_StartsAsTrial()
     {
         var trial = new GetLicenseStatusUseCase(Manager()).Execute();
         Assert.True(trial.IsTrial);
         Assert.False(trial.IsActivated || trial.IsLocked);
-
-        var locked = new GetLicenseStatusUseCase(Manager(options: new LicenseOptions { AllowTrial = false })).Execute();
-        Assert.True(locked.IsLocked);
-        Assert.False(locked.IsActivated || locked.IsTrial);
     }
 
     [Fact]

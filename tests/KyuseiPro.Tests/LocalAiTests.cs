@@ -88,7 +88,6 @@ public class LocalAiTests
             .ExecuteAsync(Social("本命星: サンプル花子の一白水星"));
         Assert.True(post.UsedLocalModel);
         Assert.DoesNotContain("花子", post.Text);
-        Assert.Contains("#星読み記", post.Text);
 
         host.Stop();
         Assert.False(host.IsRunning);

@@ -153,7 +153,7 @@ public sealed class PdfExporterTests : IDisposable
     {
         var chart = Chart("佐藤花子", 1985, 8, 1);
 
-        var koyomi = new KyuseiKoyomiPdfExporter(Engine).Export(new KyuseiKoyomiPdfRequest(2026, _dir, Profile, DesignThemeId: "sumi"));
+        var koyomi = new KyuseiKoyomiPdfExporter(Engine).Export(new KyuseiKoyomiPdfRequest(2026, _dir, Profile));
         var (pages, text) = Read(koyomi.OutputPath);
         Assert.Equal(pages, koyomi.PageCount);
         Assert.True(pages >= 14, $"{pages} pages");

@@ -79,6 +79,5 @@ public sealed class LicenseManager : ILicenseManager
         return new LicenseStatusDto(LicenseState.Activated, result.Detail);
     }
 
-    private LicenseStatusDto Unlicensed(string detail) =>
-        new(_options.AllowTrial ? LicenseState.Trial : LicenseState.Locked, detail);
+    private LicenseStatusDto Unlicensed(string detail) => new(LicenseState.Trial, detail);
 }

@@ -1,7 +1,6 @@
 /*
- * Drafts the SNS post with the local model from the topic summary; the seed hashtags the model
- * left out are added on a last line. Without a usable model or server the offline composer writes
- * the post.
+ * Drafts the SNS post with the local model from the topic summary and the seed hashtags. Without
+ * a usable model or server the offline composer writes the post.
  */
 using FortuneKit.Application.Operations;
 
@@ -32,8 +31,6 @@ public sealed class LlamaServerSocialPostGenerator : ISocialPostGenerator
             return new SocialPostDraft(_composer.Compose(request), false);
         }
 
-        var missing = tags.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Where(t => !reply.Contains(t, StringComparison.Ordinal)).ToList();
-        return new SocialPostDraft(missing.Count > 0 ? reply + "\n" + string.Join(" ", missing) : reply, true);
+        return new SocialPostDraft(reply, true);
     }
 }

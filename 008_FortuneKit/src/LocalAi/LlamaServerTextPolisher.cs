@@ -1,10 +1,8 @@
 /*
  * Polishes a reading text with the local model through LlamaServerHost, under the editor
- * instruction given at construction. Without a usable model or server, or when the model's text
- * lost one of the 【…】 section headings the instruction tells it to keep, the offline polisher
- * is used instead and the reason is put in the notes.
+ * instruction given at construction. Without a usable model or server the offline polisher is
+ * used instead and the reason is put in the notes.
  */
-using System.Text.RegularExpressions;
 using FortuneKit.Application.Operations;
 
 namespace FortuneKit.LocalAi;
@@ -30,13 +28,6 @@ public sealed class LlamaServerTextPolisher : ILocalTextPolisher
         if (reply is null)
         {
             return _offline.Polish(text, _host.LastError ?? "ローカルAIを利用できませんでした。");
-        }
-
-        var missing = Regex.Matches(text, "【[^】\n]+】").Select(m => m.Value)
-            .Where(h => !reply.Contains(h, StringComparison.Ordinal)).ToList();
-        if (missing.Count > 0)
-        {
-            return _offline.Polish(text, "AIの出力で見出しが失われたため採用しませんでした: " + string.Join("", missing));
         }
 
         var notes = new List<string> { "モデル: " + Path.GetFileName(_host.ModelPath) };

@@ -2,8 +2,8 @@
  * The report designs: a seven-colour palette (navy for headings, gold for rules, enji for accents,
  * a line colour, a washi tint for boxes, ink for body text and a grey sub-ink), and a design theme
  * that names a palette, a short description and the page colour. ReportDesignThemes holds the
- * standard designs every edition offers and resolves an id to one of them, falling back to the
- * default design for a null, blank or unknown id.
+ * standard design every edition offers (classic) and resolves an id to it, also for a null, blank
+ * or unknown id.
  */
 namespace FortuneKit.Pdf;
 
@@ -33,22 +33,8 @@ public static class ReportDesignThemes
         "紺の見出しと金の罫線、和紙色の囲み",
         "#FFFFFF");
 
-    public static ReportDesignTheme Sumi { get; } = new(
-        "sumi",
-        "墨（モノクロ印刷向け）",
-        new PdfPalette("#1A1A1A", "#7A7A7A", "#444444", "#CFCFCF", "#F2F2F2", "#111111", "#555555"),
-        "白黒印刷でも読みやすい墨一色",
-        "#FFFFFF");
-
-    public static ReportDesignTheme Sakura { get; } = new(
-        "sakura",
-        "桜",
-        new PdfPalette("#5A2E3F", "#C08A7A", "#B0485E", "#E8D3D8", "#FBF1F3", "#2B1E22", "#6B5A5F"),
-        "淡い桜色を基調にした柔らかな装い",
-        "#FFFCFC");
-
     /// <summary>The standard designs in picker order; the first is the default.</summary>
-    public static IReadOnlyList<ReportDesignTheme> All { get; } = [Classic, Sumi, Sakura];
+    public static IReadOnlyList<ReportDesignTheme> All { get; } = [Classic];
 
     /// <summary>Matches the id ignoring case; anything else gives the default design.</summary>
     public static ReportDesignTheme Resolve(string? id) =>

@@ -1,8 +1,7 @@
 /*
  * Drafts an SNS post from the current reading. Without a topic summary (no reading yet) nothing is
- * generated. The forbidden terms are removed from the summary before it reaches the generator and
- * again from whatever text comes back, so a name never reaches the draft even when the model
- * writes one. A full name is also removed part by part (surname and given name separately).
+ * generated. The forbidden terms are removed from the summary before it reaches the generator. A
+ * full name is also removed part by part (surname and given name separately).
  */
 namespace FortuneKit.Application.Operations;
 
@@ -23,19 +22,18 @@ public sealed class GenerateSocialPostUseCase
         }
 
         var terms = ExpandTerms(request.ForbiddenTerms);
-        var summary = RemoveTerms(request.TopicSummary, terms, out bool fromSummary);
+        var summary = RemoveTerms(request.TopicSummary, terms, out bool removed);
         var draft = await _generator.GenerateAsync(request with { TopicSummary = summary }, cancellationToken);
-        var text = RemoveTerms(draft.Text, terms, out bool removed);
 
         var status = draft.UsedLocalModel
             ? "ローカルAIで投稿文の下書きを作成しました。"
             : "ローカルAIが使えないため、定型文で投稿文の下書きを作成しました。";
-        if (removed || fromSummary)
+        if (removed)
         {
             status += "（氏名を取り除きました）";
         }
 
-        return new SocialPostResult(text, status, draft.UsedLocalModel);
+        return new SocialPostResult(draft.Text, status, draft.UsedLocalModel);
     }
 
     // Each term, the term without its spaces, and its space-separated parts of two or more

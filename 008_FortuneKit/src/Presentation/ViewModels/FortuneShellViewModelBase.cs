@@ -36,8 +36,6 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     private readonly CreateBackupUseCase _createBackup;
     private readonly RestoreBackupUseCase _restoreBackup;
 
-    /// <summary>False when the licence stack itself keeps an unlicensed PC locked (no trial).</summary>
-    private readonly bool _licenceAllowsTrial;
     private PractitionerProfile _profile;
     private ObservableCollection<AssistantChatMessage>? _chatMessages;
 
@@ -102,7 +100,6 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         // The fields are written directly, so no change handler runs before the derived class is built.
         var status = getLicenseStatus.Execute();
         _isActivated = status.IsActivated;
-        _licenceAllowsTrial = !status.IsLocked;
         _activationStatus = status.Detail;
 
         _profile = _profileStore.Load();
@@ -155,8 +152,8 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     protected virtual IReadOnlyList<string>? SocialPostForbiddenTerms => null;
 
     // ---- ライセンス状態 ----
-    /// <summary>Trial needs both the licence stack and the product to allow it; otherwise an unactivated shell is locked.</summary>
-    public bool IsTrial => !IsActivated && AllowTrialUsage && _licenceAllowsTrial;
+    /// <summary>Trial needs the product to allow it; otherwise an unactivated shell is locked.</summary>
+    public bool IsTrial => !IsActivated && AllowTrialUsage;
 
     public bool IsLocked => !IsActivated && !IsTrial;
 
