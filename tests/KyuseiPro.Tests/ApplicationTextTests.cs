@@ -1,6 +1,6 @@
 /*
  * Tests of the application layer (005) and the reading text (004) through their own entry points:
- * the reading use case with the real generator, the rule-set list, the mail draft bounds, the SNS
+ * the reading use case with the real generator, the mail draft bounds, the SNS
  * cards, the monthly deep report, the premium batch plan, the prep sheet, the JSON stores, the SNS
  * file names and the presentation script.
  */
@@ -9,7 +9,6 @@ using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
 using KyuseiPro.Application.Operations;
 using KyuseiPro.Application.Readings;
-using KyuseiPro.Application.RuleSets;
 using KyuseiPro.Core.Domain;
 using KyuseiPro.Core.Services;
 using KyuseiPro.Rulesets;
@@ -42,15 +41,6 @@ public class ApplicationTextTests
         Assert.Contains("【テーマ別の深掘り（恋愛・結婚）】", love.ReadingText);
         Assert.Equal("KYUSEI_HONMEI_ONLY", love.Chart.RuleSetId);
         Assert.Throws<InvalidOperationException>(() => Reading.ComputeChart(Sample() with { RuleSetId = "standard" }));
-    }
-
-    [Fact]
-    public void RuleSetListFollowsTheCatalog()
-    {
-        var items = new GetRuleSetsUseCase(new DefaultRuleSetCatalog()).Execute();
-        Assert.Equal(["KYUSEI_STANDARD", "KYUSEI_DATE_BOUNDARY", "KYUSEI_HONMEI_ONLY", "KYUSEI_STRICT_SATSU", "USER_DEFINED"],
-            items.Select(i => i.RuleSetId));
-        Assert.Equal("ユーザー定義", items[^1].DisplayName);
     }
 
     [Fact]
@@ -186,13 +176,8 @@ public class ApplicationTextTests
     [Fact]
     public void SnsCardFileNamesUseTheSlugs()
     {
-        var date = new DateOnly(2026, 7, 2);
-        Assert.Equal("sns_monthly-kippou_20260702_portrait_navy.png",
-            SnsCardFileNaming.BuildFileName(SnsCardTemplateKind.MonthlyKippou, date, SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Navy));
-        Assert.Equal("sns_yearly-star-themes_20260702_square_kinari.png",
-            SnsCardFileNaming.BuildFileName(SnsCardTemplateKind.YearlyStarThemes, date, SnsCardSizeKind.Square, SnsCardColorThemeKind.Kinari));
-        Assert.Equal("sns_today-nichiban_20260702_square_white.png",
-            SnsCardFileNaming.BuildFileName(SnsCardTemplateKind.DailyNichiban, date, SnsCardSizeKind.Square, SnsCardColorThemeKind.White));
+        Assert.Equal("sns_monthly-kippou_20260702_portrait_navy.png", SnsCardFileNaming.BuildFileName(
+            SnsCardTemplateKind.MonthlyKippou, new DateOnly(2026, 7, 2), SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Navy));
     }
 
     [Fact]

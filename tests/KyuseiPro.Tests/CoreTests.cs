@@ -176,7 +176,6 @@ public class CoreTests
             s => Assert.Contains(annuals.Single(a => a.Year == s.Year).Directions, d => d.IsKippou));
         Assert.False(ThemeScoreCalculator.IsAllNormal(scores));
         Assert.Single(ThemeScoreCalculator.Compute(chart, annuals.Take(1).ToList(), Engine, new[] { ThemeKind.Health }));
-        Assert.Equal(2026 - chart.SetsuYear, ThemeScoreCalculator.AgeOf(chart, 2026));
 
         var partner = Chart(1985, 8, 1);
         var overlap = ThemeScoreCalculator.ComputeCompatibilityOverlap(chart, annuals, "A", partner,

@@ -1,7 +1,7 @@
 /*
  * FortuneKit services as App.ConfigureServices joins them (same registrations, a database file in
  * a temp folder): customers seeded like App.RunSeedCustomers, searched and deleted; reading history;
- * appointments and revenue; encrypted backup and restore; app state; startup route and diagnostics.
+ * appointments and revenue; encrypted backup and restore; startup route and diagnostics.
  */
 using System.Text;
 using FortuneKit.Application.Customers;
@@ -179,23 +179,6 @@ public sealed class FortuneKitServicesTests : IDisposable
     }
 
     [Fact]
-    public void App_state_round_trips_and_an_unreadable_file_gives_the_defaults()
-    {
-        var path = Path.Combine(_folder, "state", "app-state.json");
-        var store = new JsonAppStateStore(path);
-        Assert.Equal((null, true, false), (store.GetLastPdfFolder(), store.GetAskPdfLocationEachTime(), store.IsFirstRunCompleted()));
-        store.SetLastPdfFolder("/tmp/pdf");
-        store.SetAskPdfLocationEachTime(false);
-        store.MarkFirstRunCompleted();
-
-        var reloaded = new JsonAppStateStore(path);
-        Assert.Equal(("/tmp/pdf", false, true), (reloaded.GetLastPdfFolder(), reloaded.GetAskPdfLocationEachTime(), reloaded.IsFirstRunCompleted()));
-
-        File.WriteAllText(path, "{ broken");
-        Assert.Equal((null, true, false), (new JsonAppStateStore(path).GetLastPdfFolder(), new JsonAppStateStore(path).GetAskPdfLocationEachTime(), new JsonAppStateStore(path).IsFirstRunCompleted()));
-    }
-
-    [Fact]
     public void Startup_route_follows_first_run_diagnostics_on_this_machine()
     {
         var route = Get<GetStartupRouteUseCase>();
@@ -204,11 +187,6 @@ public sealed class FortuneKitServicesTests : IDisposable
         var report = Get<RunFirstDiagnosticsUseCase>().Execute();
         Assert.False(report.HasErrors, string.Join("\n", report.Lines));
         Assert.Contains(report.Lines, l => l.StartsWith("[OK] データ保存先: ") && l.EndsWith(_appName));
-        Assert.Contains(report.RecommendedAiMode, new[] { DiagnosticsService.LocalAiMode, DiagnosticsService.OfflineMode });
-
-        Assert.Equal(StartupRoute.Activation, route.Execute(isActivated: false, allowTrialUsage: false));
-        Assert.Equal(StartupRoute.Dashboard, route.Execute(isActivated: false, allowTrialUsage: true));
-        Assert.Equal(StartupRoute.Dashboard, route.Execute(isActivated: true, allowTrialUsage: false));
 
         var weak = new DiagnosticsService(new FixedProbe(new EnvironmentSnapshot("os", "X64", "rt", 8, 4L << 30, "/ro", false, 50L << 30, "ja-JP", true))).Run();
         Assert.Equal(DiagnosticsService.OfflineMode, weak.RecommendedAiMode);

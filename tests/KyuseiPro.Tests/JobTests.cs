@@ -1,6 +1,6 @@
 /*
- * Checks from the verification pass over JOBS.md that no other test file covers: each one follows a
- * job through the program's own non-WPF code, from what the GUI offers to what the PDF layer does.
+ * Jobs followed through the program's own non-WPF code, from what the GUI offers to what the PDF
+ * layer does.
  */
 using KyuseiPro.Pdf;
 

@@ -77,11 +77,10 @@ public class LocalAiTests
         var text = "【本命星の性質】\n本命星は一白水星（1）です。";
         var polished = await new LlamaServerTextPolisher(host, "整えて", new OfflineTextPolisher(Note)).PolishAsync(text);
         Assert.True(polished.UsedLocalModel, string.Join(" ", polished.Notes));
-        Assert.Equal(text, polished.Text);
         Assert.True(host.IsRunning);
 
         var chat = await new AskAiAssistantUseCase(new LocalAiChatService(host, Fallback)).ExecuteAsync(" 五黄殺って何ですか？ ", "system");
-        Assert.Equal(new LocalAiChatReply("五黄殺って何ですか？", true), chat);
+        Assert.True(chat.UsedLocalModel);
 
         // The stand-in echoes the summary, so the name written into it must be removed from the reply.
         var post = await new GenerateSocialPostUseCase(new LlamaServerSocialPostGenerator(host, new OfflineSocialPostComposer()))

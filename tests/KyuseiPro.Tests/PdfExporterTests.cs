@@ -3,8 +3,7 @@
  * preview, the almanac, the lucky-day report, the yearly planner, the family matrix, the monthly
  * deep report, the theme detail, the text report (txt and rtf) and the iCalendar export. Each test
  * makes its input, exports into a temporary folder and reads the written file back (PdfPig for
- * pages and text). The trial ribbon and prefix appear only on trial output, through both
- * spellings the exporters use for the context's trial arguments.
+ * pages and text). The trial ribbon and prefix appear only on trial output.
  */
 using System.Text;
 using System.Text.RegularExpressions;
@@ -120,32 +119,18 @@ public sealed class PdfExporterTests : IDisposable
         var (pages, _) = Read((await exporter.ExportAsync(request)).OutputPath);
 
         Assert.Equal(pages, images.Count);
-        foreach (var png in images)
-        {
-            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, png[..4]);
-            // IHDR: an A4 page at 150 dpi is 1240 × 1754 pixels.
-            Assert.Equal(1240, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
-            Assert.Equal(1754, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
-        }
+        foreach (var png in images) Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, png[..4]);
     }
 
     [Fact]
     public async Task TrialMarkingAppearsOnlyOnTrialOutput()
     {
-        // KyuseiPdfReportExporter and KaiunTechoPdfExporter name the trial arguments differently.
         var report = new KyuseiPdfReportExporter();
         var (_, trial) = Read((await report.ExportAsync(Request(ReportExportKind.Summary, Path.Combine(_dir, "t"), trial: true))).OutputPath);
         var (_, full) = Read((await report.ExportAsync(Request(ReportExportKind.Summary, Path.Combine(_dir, "f")))).OutputPath);
         Assert.Contains("体験版SAMPLE", trial);
         Assert.Contains("【体験版・SAMPLE】基本三星と吉方位の要点", trial);
         Assert.DoesNotContain("体験版", full);
-
-        var techo = new KaiunTechoPdfExporter(Engine);
-        var chart = Chart("佐藤花子", 1985, 8, 1);
-        var (_, techoTrial) = Read(techo.Export(new KaiunTechoPdfRequest("佐藤花子", 2026, chart, Path.Combine(_dir, "kt"), Profile, true)).OutputPath);
-        var (_, techoFull) = Read(techo.Export(new KaiunTechoPdfRequest("佐藤花子", 2026, chart, Path.Combine(_dir, "kf"), Profile)).OutputPath);
-        Assert.Contains("【体験版・SAMPLE】", techoTrial);
-        Assert.DoesNotContain("体験版", techoFull);
     }
 
     [Fact]

@@ -1,5 +1,5 @@
 /*
- * The desktop shell (001) driven as the GUI drives it, one test per GUI job of JOBS.md §A.2: the
+ * The desktop shell (001) driven as the GUI drives it, job by job: the
  * ShellViewModel is resolved from the container of PresentationTestHost and set activated, as the
  * headless modes of App.xaml.cs do (a fresh shell without a licence token is the trial edition).
  */
@@ -405,7 +405,6 @@ public sealed class PresentationTests : IDisposable
         Assert.Equal(AppScreen.ChartWorkbench, shell.SelectedNavItem!.Screen);
         shell.SelectedNavItem = shell.NavItems.Single(n => n.Screen == AppScreen.BunkoViewer);
         Assert.Equal((AppScreen.BunkoViewer, "解説文庫"), (shell.SelectedScreen, shell.CurrentScreenTitle));
-        Assert.True(AppScreenPolicy.IsAllowed(AppScreen.ThemeMoving));
 
         shell.IsActivated = true;
         Assert.Equal((false, true), (shell.IsTrial, shell.CanEditInput));

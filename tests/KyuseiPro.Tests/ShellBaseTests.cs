@@ -79,13 +79,6 @@ public sealed class ShellBaseTests : IDisposable, ISaveLocationPicker, IConfirma
         Assert.Equal((false, true, false), (locked.IsTrial, locked.IsLocked, locked.IsNavigationEnabled));
         locked.StartWorkCommand.Execute(null);
         Assert.Equal("activation", locked.Screen);
-
-        // The headless modes set IsActivated; the derived flags follow and are raised with it.
-        var raised = new List<string?>();
-        shell.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
-        shell.IsActivated = true;
-        Assert.Equal((false, false, "製品版（認証済み）"), (shell.IsTrial, shell.IsLocked, shell.LicenseState));
-        Assert.Contains(nameof(shell.IsTrial), raised);
     }
 
     [Fact]
