@@ -42,6 +42,9 @@ public class CoreTests
         Assert.Equal(2026, Chart(2026, 2, 4, new TimeOnly(5, 2)).SetsuYear);
         Assert.Equal("乙未", Chart(2007, 1, 1).DayKanshi);
         Assert.Equal("丁丑", Chart(2026, 7, 2).DayKanshi);
+        // The leap switch of 2008-12-20 (youton from star 7) follows an ordinary inton period of 210 days.
+        Assert.True(KyuseiCalendar.GetDayInfo(new DateOnly(2008, 12, 20)).IsIntercalary);
+        Assert.False(KyuseiCalendar.GetDayInfo(new DateOnly(2008, 6, 1)).IsIntercalary);
 
         var plate = Engine.BuildPlates(new DateTime(2026, 7, 1, 12, 0, 0), false).First(p => p.Kind == PlateKind.Year);
         Assert.Equal(1, plate.CenterStarNo);

@@ -324,8 +324,8 @@ public static class KyuseiCalendar
         var list = new List<TonSwitch>(entries.Count);
         for (var i = 0; i < entries.Count; i++)
         {
-            // Length is the distance to the next switch. The last switch gets 0, so it never
-            // reports a leap, although later days still count from it.
+            // Length is the distance to the next switch. The last switch gets 0, although later
+            // days still count from it.
             var length = i + 1 < entries.Count
                 ? entries[i + 1].Day.DayNumber - entries[i].Day.DayNumber
                 : 0;
@@ -460,8 +460,8 @@ public static class KyuseiCalendar
         }
 
         var kan = KanshiIndex(day);
-        // The last two flags mark the switch day itself and a span of exactly 210 days, which only
-        // a leap switch produces.
+        // The last two flags mark the switch day itself and a leap switch, the only one that starts
+        // at star 7 or 3.
         return new KyuseiDayInfo(
             day,
             JulianDayNumber(day),
@@ -471,7 +471,7 @@ public static class KyuseiCalendar
             sw.IsYouton,
             sw.IsYouton ? "陽遁" : "陰遁",
             day == sw.Day,
-            sw.LengthDays == 210);
+            sw.StartStar is 3 or 7);
     }
 
     // ---------------------- 干支 ----------------------
