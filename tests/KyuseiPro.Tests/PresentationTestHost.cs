@@ -98,8 +98,8 @@ public sealed class PresentationTestHost : IConfirmationDialog, ISaveLocationPic
 
     public T Get<T>() where T : notnull => _provider.GetRequiredService<T>();
 
-    /// <summary>A second shell over the same stores, as the next start of the program builds it.</summary>
-    public ShellViewModel NewShell() => ActivatorUtilities.CreateInstance<ShellViewModel>(_provider);
+    /// <summary>A second shell over the same stores, as the next start of the program builds it; the given services replace the registered ones.</summary>
+    public ShellViewModel NewShell(params object[] replacing) => ActivatorUtilities.CreateInstance<ShellViewModel>(_provider, replacing);
 
     /// <summary>Disposes the container and deletes the temp folder.</summary>
     public void Cleanup()

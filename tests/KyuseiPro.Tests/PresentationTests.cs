@@ -210,6 +210,27 @@ public sealed class PresentationTests : IDisposable
     }
 
     [Fact]
+    public async Task G11_PolishReplacesTheEditorTextAndAFailureIsShownAsStatus()
+    {
+        var shell = Activated();
+        await shell.PolishReadingTextCommand.ExecuteAsync(null);
+        Assert.Equal(FortuneKit.LocalAi.OfflineTextPolisher.ModeText, shell.StatusMessage);
+        Assert.Contains("本鑑定は九星気学上の傾向整理としてお読みください。", shell.ReadingEditorText);
+
+        var failing = _host.NewShell(new PolishReadingTextUseCase(new FailingPolisher()));
+        failing.IsActivated = true;
+        failing.IntakeBirthDateText = "1990/06/15";
+        await failing.PolishReadingTextCommand.ExecuteAsync(null);
+        Assert.Contains("ローカルAIに接続できません", failing.StatusMessage);
+    }
+
+    private sealed class FailingPolisher : ILocalTextPolisher
+    {
+        public Task<LocalTextPolishResult> PolishAsync(string text, CancellationToken cancellationToken = default) =>
+            throw new HttpRequestException("ローカルAIに接続できません");
+    }
+
+    [Fact]
     public async Task G12_G13_PdfPreviewExportAndReportStudioLayout()
     {
         var shell = Activated();

@@ -381,6 +381,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             RebuildRuleSetComparison(request);
             // A reading session is stored only when a customer is selected; the intake fields
             // passed as empty strings are saved blank.
+            var status = "鑑定を実行しました。";
             if (SelectedCustomer is not null)
             {
                 // v1.9: 鑑定履歴に入力情報（流派/テーマ/補足）も保存する。
@@ -396,10 +397,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                         IntakeTimeText: "",
                         IntakeGenderInput: ""));
                 }
-                catch { }
+                catch (Exception saveError)
+                {
+                    status = "鑑定を実行しましたが、鑑定履歴の保存に失敗しました: " + saveError.Message;
+                }
             }
 
-            StatusMessage = "鑑定を実行しました。";
+            StatusMessage = status;
             // The screen switches to the chart workbench only when the whole reading succeeded.
             SelectedScreen = AppScreen.ChartWorkbench;
         }

@@ -253,6 +253,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Reset in finally so an exception cannot leave the preview locked.
             IsPreviewBusy = false;
         }
+
+        // A theme chosen while this render ran found the preview busy, so it is rendered now.
+        if (request.DesignThemeId != SelectedDesignThemeId) await RefreshPreviewAsync();
     }
 
     protected override void OnDesignThemeChanged()
@@ -409,9 +412,16 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             return;
         }
 
-        var result = await _polishText.ExecuteAsync(text);
-        ReadingEditorText = result.Text;
-        StatusMessage = result.Mode;
+        try
+        {
+            var result = await _polishText.ExecuteAsync(text);
+            ReadingEditorText = result.Text;
+            StatusMessage = result.Mode;
+        }
+        catch (Exception exception)
+        {
+            StatusMessage = "AI文章仕上げでエラーが発生しました: " + exception.Message;
+        }
     }
 
     [RelayCommand]

@@ -369,9 +369,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     string.IsNullOrWhiteSpace(dto.LastReadingTheme) ? "未実行" : dto.LastReadingTheme));
             }
         }
-        catch
+        catch (Exception exception)
         {
-            // ストア未初期化・空リポジトリは無視
+            StatusMessage = "顧客一覧を読み込めませんでした: " + exception.Message;
         }
 
         // Samples are added only when the list ended up empty and the process was started with at

@@ -167,6 +167,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         if (SelectedYear == 0)
         {
             SelectedYearNote = null;
+            OnPropertyChanged(nameof(HasSelectedYearNote));
             return;
         }
         // The lookup goes only through the current Bars, so a year outside the shown range gets a
