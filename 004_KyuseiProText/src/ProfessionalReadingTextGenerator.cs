@@ -38,17 +38,17 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
 
         var sb = new StringBuilder();
         // A blank or whitespace-only display name falls back to a generic form of address. This
-        // fallback is passed to the overview, theme and closing sections.
+        // fallback is passed to every section that addresses the reader.
         var name = string.IsNullOrWhiteSpace(chart.Profile.DisplayName) ? "ご相談者" : chart.Profile.DisplayName;
         var themeLabel = ResolveTheme(theme);
 
         AppendOverview(sb, chart, name, themeLabel);
         AppendHonmei(sb, chart, themeLabel);
         AppendGetsumei(sb, chart);
-        AppendKeisha(sb, chart);
+        AppendKeisha(sb, chart, name);
         AppendGogyoBalance(sb, chart);
         AppendDoukai(sb, chart);
-        AppendKippou(sb, chart, themeLabel);
+        AppendKippou(sb, chart, themeLabel, name);
         AppendKyouhoui(sb, chart);
         AppendNichibanGuide(sb, chart);
         AppendThemeDeepDive(sb, chart, themeLabel, name);
@@ -169,10 +169,10 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         AppendBlank(sb);
     }
 
-    private static void AppendKeisha(StringBuilder sb, KyuseiChart chart)
+    private static void AppendKeisha(StringBuilder sb, KyuseiChart chart, string name)
     {
         sb.AppendLine("【傾斜宮（内面・潜在性格）】");
-        sb.AppendLine($"傾斜宮は、生まれ月の月盤において本命星が回座する宮で判定します。{chart.Profile.DisplayName}様の傾斜宮は{chart.KeishaName}です。");
+        sb.AppendLine($"傾斜宮は、生まれ月の月盤において本命星が回座する宮で判定します。{name}様の傾斜宮は{chart.KeishaName}です。");
         sb.AppendLine(KyuseiReadingMaster.KeishaDescription(chart.KeishaPalace));
 
         // The reference-palace sentence is written only for a center-palace inclination, and only
@@ -266,7 +266,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         AppendBlank(sb);
     }
 
-    private static void AppendKippou(StringBuilder sb, KyuseiChart chart, string themeLabel)
+    private static void AppendKippou(StringBuilder sb, KyuseiChart chart, string themeLabel, string name)
     {
         sb.AppendLine("【吉方位】");
         // MaxKichiStars and KichiStars hold star numbers, and their names are joined with ・ in
@@ -275,7 +275,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         if (chart.MaxKichiStars.Count > 0)
         {
             var starNames = string.Join("・", chart.MaxKichiStars.Select(no => KyuseiStarTables.Get(no).Name));
-            sb.AppendLine($"{chart.Profile.DisplayName}様の最大吉方は{starNames}です。最大吉方は、本命星の吉星と月命星の吉星に共通する、最も強い開運方位です。");
+            sb.AppendLine($"{name}様の最大吉方は{starNames}です。最大吉方は、本命星の吉星と月命星の吉星に共通する、最も強い開運方位です。");
             foreach (var starNo in chart.MaxKichiStars)
             {
                 sb.AppendLine($"・{KyuseiStarTables.Get(starNo).Name}方位：{KyuseiReadingMaster.KippouEffect(starNo)}");
@@ -421,19 +421,19 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         {
             case "恋愛・結婚":
                 sb.AppendLine(KyuseiReadingMaster.Romance(honmeiNo));
-                // Only this branch inserts the fallback-aware name directly. The other branches
-                // rely on DescribeKippouForTheme, which addresses the profile's display name.
-                sb.AppendLine($"恋愛・結婚運を後押ししたいときは、七赤金星や四緑木星など「悦び」「縁」を象徴する星の方位を意識すると、良いご縁に恵まれやすくなります。{name}様の場合、{DescribeKippouForTheme(chart)}");
+                // Only this branch inserts the name directly. The other branches rely on
+                // DescribeKippouForTheme, which addresses the same name.
+                sb.AppendLine($"恋愛・結婚運を後押ししたいときは、七赤金星や四緑木星など「悦び」「縁」を象徴する星の方位を意識すると、良いご縁に恵まれやすくなります。{name}様の場合、{DescribeKippouForTheme(chart, name)}");
                 break;
 
             case "仕事・転職":
                 sb.AppendLine(KyuseiReadingMaster.Work(honmeiNo));
-                sb.AppendLine($"仕事運・転職運を後押ししたいときは、六白金星や八白土星など「権威」「蓄財」を象徴する星の方位を意識すると、キャリアの基盤が安定しやすくなります。{DescribeKippouForTheme(chart)}");
+                sb.AppendLine($"仕事運・転職運を後押ししたいときは、六白金星や八白土星など「権威」「蓄財」を象徴する星の方位を意識すると、キャリアの基盤が安定しやすくなります。{DescribeKippouForTheme(chart, name)}");
                 break;
 
             case "金運":
                 sb.AppendLine(KyuseiReadingMaster.Money(honmeiNo));
-                sb.AppendLine($"金運を後押ししたいときは、七赤金星や六白金星など金運の星の方位を意識した祐気取りが向いています。{DescribeKippouForTheme(chart)}");
+                sb.AppendLine($"金運を後押ししたいときは、七赤金星や六白金星など金運の星の方位を意識した祐気取りが向いています。{DescribeKippouForTheme(chart, name)}");
                 break;
 
             case "健康":
@@ -450,7 +450,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
 
             case "引越・移動":
                 sb.AppendLine("引越・移動は、九星気学の中でも最も効果が大きいとされる開運行動です。年盤・月盤の両方で吉方となる方位・時期を選ぶことが基本方針になります。");
-                sb.AppendLine($"{DescribeKippouForTheme(chart)}吉方位カレンダーで具体的な吉日・吉方位を確認しながら、余裕のあるスケジュールで計画することをおすすめします。");
+                sb.AppendLine($"{DescribeKippouForTheme(chart, name)}吉方位カレンダーで具体的な吉日・吉方位を確認しながら、余裕のあるスケジュールで計画することをおすすめします。");
 
                 // The move theme is the only one that adds the Yukidori passage, and it always
                 // uses the fixed key yd1.
@@ -468,7 +468,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
 
             default:
                 sb.AppendLine($"{name}様の本命星（{chart.Honmei.ShortName}）と月命星（{chart.Getsumei.ShortName}）、傾斜宮（{chart.KeishaName}）を総合すると、{KyuseiReadingMaster.ActionGuideline(honmeiNo)}");
-                sb.AppendLine(DescribeKippouForTheme(chart));
+                sb.AppendLine(DescribeKippouForTheme(chart, name));
                 break;
         }
 
@@ -588,18 +588,18 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     /// finally a generic calendar suggestion when both lists are empty. Several theme branches
     /// embed its result.
     /// </summary>
-    private static string DescribeKippouForTheme(KyuseiChart chart)
+    private static string DescribeKippouForTheme(KyuseiChart chart, string name)
     {
         if (chart.MaxKichiStars.Count > 0)
         {
             var starNames = string.Join("・", chart.MaxKichiStars.Select(no => KyuseiStarTables.Get(no).Name));
-            return $"{chart.Profile.DisplayName}様の最大吉方（{starNames}）の方位を選んで祐気取りや引っ越しを計画すると、より効果を高めやすくなります。";
+            return $"{name}様の最大吉方（{starNames}）の方位を選んで祐気取りや引っ越しを計画すると、より効果を高めやすくなります。";
         }
 
         if (chart.KichiStars.Count > 0)
         {
             var starNames = string.Join("・", chart.KichiStars.Select(no => KyuseiStarTables.Get(no).Name));
-            return $"{chart.Profile.DisplayName}様の吉方（{starNames}）の方位を選んで計画すると、良い後押しを得やすくなります。";
+            return $"{name}様の吉方（{starNames}）の方位を選んで計画すると、良い後押しを得やすくなります。";
         }
 
         return "吉方位カレンダーで直近の吉方位を確認しながら計画することをおすすめします。";
