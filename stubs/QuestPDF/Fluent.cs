@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (not available as a package), written from its callers in
- * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The fluent API: Document.Create stores the
+ * KyuseiPro.Pdf and the FortuneKit.Pdf page helpers. The fluent API: Document.Create stores the
  * composing handler and every Generate* call runs it afresh, lays the element tree out into pages
  * (Layout.cs) and hands the pages to PDFsharp (GeneratePdf) or SkiaSharp (GenerateImages).
  */

@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (not available as a package), written from its callers in
- * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. Colour and page-size helpers: colours are
+ * KyuseiPro.Pdf and the FortuneKit.Pdf page helpers. Colour and page-size helpers: colours are
  * "#RRGGBB" strings everywhere, page sizes are in points (1/72 inch).
  */
 namespace QuestPDF.Helpers;

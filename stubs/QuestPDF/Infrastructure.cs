@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (not available as a package), written from its callers in
- * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The infrastructure types: the container
+ * KyuseiPro.Pdf and the FortuneKit.Pdf page helpers. The infrastructure types: the container
  * interfaces the fluent calls hang on, the inherited text style, the raster settings of
  * GenerateImages, and FontManager, which registers font files under a family name.
  */

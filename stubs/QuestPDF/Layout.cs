@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (not available as a package), written from its callers in
- * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The layout engine, in points with y going
+ * KyuseiPro.Pdf and the FortuneKit.Pdf page helpers. The layout engine, in points with y going
  * down. Each element lays itself out in the space left on the current page and returns what fits
  * (a fragment with its natural size and a draw call that gets the box its parent assigns) plus what
  * is left for the next page. Columns split between items, tables between rows (repeating the

@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (not available as a package), written from its callers in
- * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. The two painters of one layout: PDFsharp
+ * KyuseiPro.Pdf and the FortuneKit.Pdf page helpers. The two painters of one layout: PDFsharp
  * writes the PDF (subset-embedded fonts, searchable text; SVG pictures become PNG images at three
  * pixels per point), SkiaSharp rasterises each page to a PNG for GenerateImages (SVG pictures drawn
  * directly). Svg.Skia has already turned the SVG markup into a picture during layout.

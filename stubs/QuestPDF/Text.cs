@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (not available as a package), written from its callers in
- * 002_KyuseiProPdf and the FortuneKit.Pdf page helpers. Fonts and line wrapping. Families are
+ * KyuseiPro.Pdf and the FortuneKit.Pdf page helpers. Fonts and line wrapping. Families are
  * registered from TrueType data (FontManager); a family without a usable file is drawn with IPAex
  * Mincho, else IPA Mincho (Debian's fonts-ipaexfont-mincho / fonts-ipafont-mincho; PDFsharp cannot
  * read .ttc collections). Weights without their own file are simulated bold, italic is always

@@ -1,5 +1,5 @@
 /*
- * Every exporter of 002_KyuseiProPdf writes a real file: the five reading reports and their PNG
+ * Every exporter of KyuseiPro.Pdf writes a real file: the five reading reports and their PNG
  * preview, the almanac, the lucky-day report, the yearly planner, the family matrix, the monthly
  * deep report, the theme detail, the text report (txt and rtf) and the iCalendar export. Each test
  * makes its input, exports into a temporary folder and reads the written file back (PdfPig for
