@@ -1,5 +1,5 @@
 /*
- * Tests of the application layer (005) and the reading text (004) through their own entry points:
+ * Tests of the application layer (KyuseiPro.Application) and the reading text (KyuseiPro.Text) through their own entry points:
  * the reading use case with the real generator, the mail draft bounds, the SNS
  * cards, the monthly deep report, the premium batch plan, the prep sheet, the JSON stores, the SNS
  * file names and the presentation script.

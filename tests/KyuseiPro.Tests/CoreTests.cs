@@ -1,5 +1,5 @@
 /*
- * Tests of the calculation core (006) and the rule-set catalog (003): the golden values of the
+ * Tests of the calculation core (KyuseiPro.Core) and the rule-set catalog (KyuseiPro.Rulesets): the golden values of the
  * desktop self-test, the searches, compatibility, timelines, follow-ups, theme scores and the
  * user-defined rule set.
  */

@@ -1,5 +1,5 @@
 /*
- * The seven PDF exporters App.ConfigureServices registers besides the original ones of 002: the
+ * The seven PDF exporters App.ConfigureServices registers besides the original ones of KyuseiPro.Pdf: the
  * change report, the rule-set comparison, the mail reading, the lecturer kit, the follow-up letter,
  * the prep sheet and the theme life map. Each test makes its input, exports into a temporary folder
  * and reads the written PDF back with PdfPig: the file and its pages are there, and the customer's

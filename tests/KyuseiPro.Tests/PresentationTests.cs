@@ -1,5 +1,5 @@
 /*
- * The desktop shell (001) driven as the GUI drives it, job by job: the
+ * The desktop shell (KyuseiPro.Presentation) driven as the GUI drives it, job by job: the
  * ShellViewModel is resolved from the container of PresentationTestHost and set activated, as the
  * headless modes of App.xaml.cs do (a fresh shell without a licence token is the trial edition).
  */
