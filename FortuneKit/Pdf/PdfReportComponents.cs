@@ -143,7 +143,7 @@ public static class PdfReportComponents
     public static void AddReadingNarrativePages(IDocumentContainer container, PdfReportContext ctx, string readingText, string title, string subtitle, IReadOnlyList<string>? headingKeywords)
     {
         var sections = SplitReadingTextOrdered(readingText)
-            .Where(s => headingKeywords is null || headingKeywords.Any(k => s.Item1.Contains(k, StringComparison.Ordinal)))
+            .Where(s => headingKeywords is null || headingKeywords.Any(k => s.Heading.Contains(k, StringComparison.Ordinal)))
             .ToList();
         if (sections.Count == 0)
         {
@@ -184,15 +184,15 @@ public static class PdfReportComponents
         var p = ctx.Palette;
         var profile = ctx.Profile;
         var summary = SplitReadingTextOrdered(readingText)
-            .FirstOrDefault(s => s.Item1.StartsWith(summaryHeading, StringComparison.Ordinal));
+            .FirstOrDefault(s => s.Heading.StartsWith(summaryHeading, StringComparison.Ordinal));
 
         container.Page(page =>
         {
             ConfigurePage(page, ctx);
             page.Content().Column(column =>
             {
-                AddHeading(column, ctx, summary.Item1 ?? summaryHeading);
-                if (summary.Item2 is { Length: > 0 } body)
+                AddHeading(column, ctx, summary.Heading ?? summaryHeading);
+                if (summary.Body is { Length: > 0 } body)
                 {
                     column.Item().Background(p.Washi).Border(1).BorderColor(p.Line).Padding(14).Column(box =>
                     {
@@ -267,7 +267,7 @@ public static class PdfReportComponents
     /// brackets and bodies trimmed. Text before the first heading comes first with an empty heading
     /// when it is not blank.
     /// </summary>
-    public static IEnumerable<(string, string)> SplitReadingTextOrdered(string readingText)
+    public static IEnumerable<(string Heading, string Body)> SplitReadingTextOrdered(string readingText)
     {
         if (string.IsNullOrEmpty(readingText))
         {
