@@ -248,7 +248,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             // A center palace adds the 八方塞がり paragraph on top of that palace's own theme sentence.
             if (palace == Palace.Chu)
             {
-                sb.AppendLine("本命星が年盤（または月盤）の中宮に回座する年・月は「八方塞がり」と呼ばれ、どの方位を取っても凶方位となる特別な期間です。エネルギー自体は一年（一月）の中でも最も強まりますが、外へ向けて動くよりも、内面の充実・健康管理・これまでの総点検に力を注ぐのが本来の過ごし方です。新規の契約・引っ越し・大きな投資などは可能であれば時期をずらし、静観の姿勢で力を蓄えることで、次の「発展」の時期を力強く迎えられます。");
+                sb.AppendLine(KyuseiReadingMaster.HappoFusagariNote);
             }
 
             if (PremiumReadingLibrary.Enabled)
@@ -293,11 +293,11 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         }
 
         // The three practice paragraphs are written unconditionally, whatever the chart holds.
-        sb.AppendLine("祐気取りとは、吉方位へ実際に出かけて良い気を心身に取り込む開運行動です。効果を得るための目安として、自宅からおおむね50km以上離れ、現地に4時間以上滞在すること、可能であれば1泊以上することが理想とされています。日帰りでも一定の効果は期待できますが、距離と滞在時間を確保できるほど作用は大きくなるとされています。吉方位カレンダーで年盤・月盤・日盤の吉方が重なる日を選ぶと、より効果的な祐気取りになります。");
+        sb.AppendLine(KyuseiReadingMaster.YuukitoriExplanation);
 
-        sb.AppendLine("お水取りとは、吉方位にある湧水や名水を汲み、9日間ほど朝晩に少しずついただく開運法です。年盤・月盤・日盤（可能であれば時盤も）の吉方が重なるタイミングで水を汲むのが本式とされています。遠方まで出向くのが難しい場合は、吉方位にある神社の御神水や、市販の名水を代用する簡易的な方法も広く行われています。継続していただくことで、じわじわとした運気の底上げが期待できます。");
+        sb.AppendLine(KyuseiReadingMaster.OmizutoriExplanation);
 
-        sb.AppendLine("引っ越し（方位取り）は、数ある開運行動の中でも最も効果が大きいとされる実践法です。年盤・月盤の両方で吉方（少なくとも凶殺が付いていない方位）となるタイミングと方角を選ぶことが基本です。現在の住まいから見た移転先の方位が最大吉方であれば理想的ですが、通常の吉方であっても、五黄殺・暗剣殺・歳破・月破などの凶殺が重なっていなければ十分に効果が期待できます。転居は人生の転機と重なりやすいため、余裕を持ったスケジュールで、吉方位カレンダーを参考にしながら計画することをおすすめします。");
+        sb.AppendLine(KyuseiReadingMaster.HikkoshiExplanation);
 
         if (PremiumReadingLibrary.Enabled)
         {
