@@ -33,7 +33,7 @@ public static class SnsContentBuilder
     {
         // Rows from three years are merged so rows near a year boundary are candidates, and
         // sorting by SetsuStart makes FirstOrDefault below pick the earliest.
-        var times = engine.BuildMonthlyFortunes(referenceChart, monthAnchor.Year - 1)
+        var monthly = engine.BuildMonthlyFortunes(referenceChart, monthAnchor.Year - 1)
             .Concat(engine.BuildMonthlyFortunes(referenceChart, monthAnchor.Year))
             .Concat(engine.BuildMonthlyFortunes(referenceChart, monthAnchor.Year + 1))
             .OrderBy(m => m.SetsuStart)
@@ -43,8 +43,8 @@ public static class SnsContentBuilder
         // Last day of the month, e.g. 29 for February 2024.
         var monthEnd = new DateOnly(monthAnchor.Year, monthAnchor.Month, DateTime.DaysInMonth(monthAnchor.Year, monthAnchor.Month));
         // The final First throws if no row starts on or before the month start.
-        var row = times.FirstOrDefault(x => x.SetsuStart >= monthStart && x.SetsuStart <= monthEnd)
-                ?? times.Where(x => x.SetsuStart <= monthStart).OrderByDescending(x => x.SetsuStart).First();
+        var row = monthly.FirstOrDefault(x => x.SetsuStart >= monthStart && x.SetsuStart <= monthEnd)
+                ?? monthly.Where(x => x.SetsuStart <= monthStart).OrderByDescending(x => x.SetsuStart).First();
         // Only directions flagged IsKippou are kept, as display names, so the list may be empty.
         var kippou = row.Directions.Where(d => d.IsKippou).Select(d => KyuseiStarTables.DirectionName(d.Direction)).ToList();
         return new SnsMonthlyKippouCard(monthStart, referenceChart.Honmei.Name, referenceChart.Getsumei.Name, kippou);
