@@ -10,7 +10,7 @@ using KyuseiPro.Text.Library;
 
 namespace KyuseiPro.Text;
 
-/// <summary>月別深掘り・傾斜一文を組み立てる（常設化サービス用。FortuneKit には依存しない）。</summary>
+/// <summary>月別深掘り・傾斜一文を組み立てる（FortuneKit には依存しない）。</summary>
 public static class MonthlyDeepReportContentBuilder
 {
     public sealed record BuildResult(
