@@ -12,5 +12,5 @@ public static class ReadingTextSections
 {
     public static IEnumerable<(string Heading, string Body)> Split(string readingText) =>
         PdfReportComponents.SplitReadingTextOrdered(readingText)
-            .Select(s => (s.Item1.Length > 0 ? $"【{s.Item1}】" : "", s.Item2));
+            .Select(s => (s.Heading.Length > 0 ? $"【{s.Heading}】" : "", s.Body));
 }
