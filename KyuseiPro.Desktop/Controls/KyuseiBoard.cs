@@ -23,7 +23,7 @@ using WpfPolygon = System.Windows.Shapes.Polygon;
 
 namespace KyuseiPro.Desktop.Controls;
 
-/// <summary>K-3: 九星盤（宮盤と方位線）を WPF Canvas に描く。
+/// <summary>九星盤（宮盤と方位線）を WPF Canvas に描く。
 /// 520×520 の論理座標で描き、表示サイズに合わせて拡大縮小する。</summary>
 public sealed class KyuseiBoard : Control
 {

@@ -22,7 +22,7 @@ using WpfRectangle = System.Windows.Shapes.Rectangle;
 
 namespace KyuseiPro.Desktop.Controls;
 
-/// <summary>K-5: 一生運グラフ（年齢ごとのスコア／100・60・20の値域線／中殺年の点／今年の点線）を
+/// <summary>一生運グラフ（年齢ごとのスコア／100・60・20の値域線／中殺年の点／今年の点線）を
 /// WPF Canvas に描く。</summary>
 public sealed class LifeCycleChart : Control
 {
