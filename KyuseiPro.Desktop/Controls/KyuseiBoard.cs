@@ -236,7 +236,7 @@ public sealed class KyuseiBoard : Control
         {
             var (l3x, l3y) = CompassGeometry.PointAtRadiusRatio(Cx, Cy, OuterR, 0.75, azimuth);
             // Long texts are cut to 12 characters plus an ellipsis and wrap within 96 units.
-            AddCenteredText(Truncate(satsu, 12), l3x, l3y, Pad, ChartColors.Muted, FontWeights.Normal, maxWidth: 96);
+            AddCenteredText(Truncate(satsu, 12), l3x, l3y, 10, ChartColors.Muted, FontWeights.Normal, maxWidth: 96);
         }
     }
 
