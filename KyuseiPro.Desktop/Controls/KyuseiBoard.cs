@@ -261,7 +261,7 @@ public sealed class KyuseiBoard : Control
             // Each of the 24 labels is placed on the outer ring by its degree; main ones are drawn
             // bold in ink and the rest in the muted colour.
             var (x, y) = CompassGeometry.MountainLabelPoint(Cx, Cy, OuterR, deg);
-            AddCenteredText(label, x, y, isMain ? 13 : 13, isMain ? ChartColors.Ink : ChartColors.Muted, isMain ? FontWeights.Bold : FontWeights.Normal);
+            AddCenteredText(label, x, y, 13, isMain ? ChartColors.Ink : ChartColors.Muted, isMain ? FontWeights.Bold : FontWeights.Normal);
         }
     }
 
