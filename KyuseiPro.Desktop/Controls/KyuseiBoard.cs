@@ -200,12 +200,12 @@ public sealed class KyuseiBoard : Control
         bool shadeRing = cell.IsGoousatsu || cell.IsAnkensatsu || cell.IsHa || cell.SatsuText.Length > 0;
         Brush fill = shadeRing ? ChartColors.Shade : (cell.IsKippou || cell.IsMaxKippou) ? ChartColors.AccentSoft : Brushes.White;
 
-        var shell = BuildFilledPolygon(
+        var sector = BuildFilledPolygon(
             CompassGeometry.SectorOutline(Cx, Cy, CompassGeometry.CenterCircleR, CompassGeometry.InnerR, startDeg, endDeg, 8),
             fill,
             ChartColors.Grid,
             1);
-        _canvas.Children.Add(shell);
+        _canvas.Children.Add(sector);
 
         if (cell.IsMaxKippou)
         {
@@ -219,12 +219,12 @@ public sealed class KyuseiBoard : Control
         // Marker priority is ◎ for the best direction, then ○, then × for shaded cells; with no
         // marker the label is just the direction name.
         string marker = cell.IsMaxKippou ? "◎" : cell.IsKippou ? "○" : shadeRing ? "×" : "";
-        string label1 = marker.Length > 0 ? $"{KyuseiStarTables.DirectionName(direction)} {marker}" : KyuseiStarTables.DirectionName(direction);
+        string directionLabel = marker.Length > 0 ? $"{KyuseiStarTables.DirectionName(direction)} {marker}" : KyuseiStarTables.DirectionName(direction);
 
         // The three labels sit on the sector's azimuth at 0.40, 0.58 and 0.75 of OuterR, about 95,
         // 138 and 179 units from the centre.
         var (l1x, l1y) = CompassGeometry.PointAtRadiusRatio(Cx, Cy, OuterR, 0.40, azimuth);
-        AddCenteredText(label1, l1x, l1y, 11.5, ChartColors.Muted, FontWeights.Normal);
+        AddCenteredText(directionLabel, l1x, l1y, 11.5, ChartColors.Muted, FontWeights.Normal);
 
         var (l2x, l2y) = CompassGeometry.PointAtRadiusRatio(Cx, Cy, OuterR, 0.58, azimuth);
         AddCenteredText($"{cell.StarLabel} {cell.StarNo}", l2x, l2y, 18, ChartColors.Ink, FontWeights.SemiBold);

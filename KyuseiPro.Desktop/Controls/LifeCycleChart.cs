@@ -139,10 +139,10 @@ public sealed class LifeCycleChart : Control
             _canvas.Children.Add(tb);
         }
         // 今年の位置に点線マーカー
-        var dipper = rows.FirstOrDefault(r => r.IsCurrent);
-        if (dipper is not null)
+        var currentRow = rows.FirstOrDefault(r => r.IsCurrent);
+        if (currentRow is not null)
         {
-            var x = X(dipper.Age);
+            var x = X(currentRow.Age);
             var marker = new Line { X1 = x, Y1 = padT, X2 = x, Y2 = h - padB, Stroke = ChartColors.Current, StrokeThickness = 1.2, StrokeDashArray = new DoubleCollection { 4, 3 } };
             _canvas.Children.Add(marker);
         }
