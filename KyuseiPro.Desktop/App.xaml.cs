@@ -1203,8 +1203,8 @@ public partial class App : System.Windows.Application
 
         // For compatibility the report's customer name joins both profiles' display names with a
         // middle dot; every other kind uses the fixed sample name.
-        var customerNameForReport = kind == ReportExportKind.Compatibility && shell.LastCompatibility is { } a
-            ? a.A.Profile.DisplayName + "・" + a.B.Profile.DisplayName
+        var customerNameForReport = kind == ReportExportKind.Compatibility && shell.LastCompatibility is { } pair
+            ? pair.A.Profile.DisplayName + "・" + pair.B.Profile.DisplayName
             : "サンプル 花子";
 
         // ExportAsync is waited on synchronously, and the whole result object is serialized into a
@@ -1515,8 +1515,8 @@ public partial class App : System.Windows.Application
         var birthYear = DateTime.Now.Year;
         // birthYear holds the current year here, so the list is that year and the years after it:
         // with 10 years starting in year Y it holds Y through Y+9.
-        var years_ = Enumerable.Range(birthYear, years).ToList();
-        var result = exporter.Export(new LifeMapPdfRequest(chart.Profile.DisplayName, chart, years_, directory, profile, false, designThemeId));
+        var reportYears = Enumerable.Range(thisYear, years).ToList();
+        var result = exporter.Export(new LifeMapPdfRequest(chart.Profile.DisplayName, chart, reportYears, directory, profile, false, designThemeId));
         File.WriteAllText(Path.Combine(directory, "lifemap-pdf-result.json"),
             JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
         if (!string.IsNullOrEmpty(result.OutputPath))
@@ -1566,9 +1566,9 @@ public partial class App : System.Windows.Application
         var birthYear = DateTime.Now.Year;
         // The pages cover the current year and the following years, the same span rule as the
         // life-map export.
-        var years_ = Enumerable.Range(birthYear, years).ToList();
+        var reportYears = Enumerable.Range(thisYear, years).ToList();
         var result = exporter.Export(new ThemeDetailPdfRequest(
-            chart.Profile.DisplayName, chart, themeKind.Value, years_, directory, profile, false, designThemeId));
+            chart.Profile.DisplayName, chart, themeKind.Value, reportYears, directory, profile, false, designThemeId));
         File.WriteAllText(Path.Combine(directory, "theme-detail-pdf-result.json"),
             JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
         if (!string.IsNullOrEmpty(result.OutputPath))
@@ -1611,8 +1611,8 @@ public partial class App : System.Windows.Application
         var reading = provider.GetRequiredService<ExecuteReadingUseCase>();
         // The chart above is used only for its profile; the reading is run again through Execute
         // with the category's reading theme to get the text the draft is cut from.
-        var reading2 = reading.Execute(new ReadingRequest(chart.Profile.DisplayName, chart.Profile.BirthDate, chart.Profile.BirthTime, chart.Profile.Gender, "KYUSEI_STANDARD", category.ReadingTheme));
-        var draft = MailDraftBuilder.Build(reading2.ReadingText, category.Id, chars);
+        var categoryReading = reading.Execute(new ReadingRequest(chart.Profile.DisplayName, chart.Profile.BirthDate, chart.Profile.BirthTime, chart.Profile.Gender, "KYUSEI_STANDARD", category.ReadingTheme));
+        var draft = MailDraftBuilder.Build(categoryReading.ReadingText, category.Id, chars);
         var mailbook = provider.GetRequiredService<IMailTemplateStore>().Load();
         var name = chart.Profile.DisplayName;
         // Fill substitutes the customer name and category label into the mail-book templates; the
