@@ -1353,18 +1353,18 @@ public partial class App : System.Windows.Application
         var compareFrom = hasFrom ? f : today;
         // With --from given, changes from that date to today are collected; without it this list
         // is empty and compareFrom equals today.
-        var forward = hasFrom
+        var sinceFrom = hasFrom
             ? KyuseiChangeTimelineBuilder.Build(engine, chart, compareFrom, today)
             : Array.Empty<ChangeEvent>();
-        // The variable named from holds the forward timeline from today to six months ahead and is
+        // upcoming holds the forward timeline from today to six months ahead and is
         // passed as the second timeline of the request.
-        var from = KyuseiChangeTimelineBuilder.Build(engine, chart, today, today.AddMonths(6));
+        var upcoming = KyuseiChangeTimelineBuilder.Build(engine, chart, today, today.AddMonths(6));
         var snapshot = KyuseiCockpitSnapshotBuilder.Build(engine, chart, today);
         // The cockpit line gives the year with its doukai palace name, phase and symbol, and
         // appends the month's palace and phase only when a month snapshot exists.
         var cockpit = $"{snapshot.ThisYear.Year}年　同会 {KyuseiStarTables.PalaceName(snapshot.ThisYear.DoukaiPalace)}（{snapshot.ThisYear.PhaseName}{snapshot.ThisYear.Symbol}）" +
                       (snapshot.ThisMonth is null ? "" : $"・月運 {KyuseiStarTables.PalaceName(snapshot.ThisMonth.DoukaiPalace)}（{snapshot.ThisMonth.PhaseName}）");
-        var result = exporter.Export(new DiffReportPdfRequest(chart.Profile.DisplayName, compareFrom, today, hasFrom, forward, from, cockpit, directory, profile));
+        var result = exporter.Export(new DiffReportPdfRequest(chart.Profile.DisplayName, compareFrom, today, hasFrom, sinceFrom, upcoming, cockpit, directory, profile));
         File.WriteAllText(Path.Combine(directory, "diff-pdf-result.json"),
             JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
         if (!string.IsNullOrEmpty(result.OutputPath))
@@ -1512,8 +1512,8 @@ public partial class App : System.Windows.Application
         var exporter = provider.GetRequiredService<ILifeMapPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         // 今年を起点とする
-        var birthYear = DateTime.Now.Year;
-        // birthYear holds the current year here, so the list is that year and the years after it:
+        var thisYear = DateTime.Now.Year;
+        // thisYear holds the current year here, so the list is that year and the years after it:
         // with 10 years starting in year Y it holds Y through Y+9.
         var reportYears = Enumerable.Range(thisYear, years).ToList();
         var result = exporter.Export(new LifeMapPdfRequest(chart.Profile.DisplayName, chart, reportYears, directory, profile, false, designThemeId));
@@ -1563,7 +1563,7 @@ public partial class App : System.Windows.Application
 
         var exporter = provider.GetRequiredService<IThemeDetailPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
-        var birthYear = DateTime.Now.Year;
+        var thisYear = DateTime.Now.Year;
         // The pages cover the current year and the following years, the same span rule as the
         // life-map export.
         var reportYears = Enumerable.Range(thisYear, years).ToList();
@@ -1689,7 +1689,7 @@ public partial class App : System.Windows.Application
         Directory.CreateDirectory(directory);
 
         // --months は 1..3 にクランプする。
-        var monthsArg = int.TryParse(monthsText, out var m) ? Math.Clamp(m, 1, 3) : 1;
+        var months = int.TryParse(monthsText, out var m) ? Math.Clamp(m, 1, 3) : 1;
         var today = DateOnly.FromDateTime(DateTime.Now);
 
         // The customer store is initialised, then up to 500 customers are loaded and their birth
@@ -1698,14 +1698,14 @@ public partial class App : System.Windows.Application
         var customers = provider.GetRequiredService<SearchCustomersUseCase>()
             .ExecuteAsync(new CustomerSearchQuery("", 500, 0)).GetAwaiter().GetResult();
         var engine = provider.GetRequiredService<IKyuseiCalculationEngine>();
-        var events = KyuseiFollowUpDetector.DetectAll(engine, customers.Select(c => (c.CustomerId, c.DisplayName, c.BirthDate, c.BirthTime, c.Gender)), today, monthsArg);
+        var events = KyuseiFollowUpDetector.DetectAll(engine, customers.Select(c => (c.CustomerId, c.DisplayName, c.BirthDate, c.BirthTime, c.Gender)), today, months);
 
         // ① ダッシュボード (登録顧客全員の転機を集計する)。
         File.WriteAllText(Path.Combine(directory, "followup-dashboard-result.json"),
             JsonSerializer.Serialize(new
             {
                 Today = today.ToString("yyyy-MM-dd"),
-                Months = monthsArg,
+                Months = months,
                 CustomerCount = customers.Count,
                 EventCount = events.Count,
                 ByKind = events.GroupBy(ev => ev.Kind).ToDictionary(g => g.Key, g => g.Count()),
@@ -1977,9 +1977,9 @@ public partial class App : System.Windows.Application
         var directory = Path.GetFullPath(outputDirectory);
         Directory.CreateDirectory(directory);
 
-        // The variable named today holds --from when it parses under the invariant culture,
+        // fromDate holds --from when it parses under the invariant culture,
         // otherwise today's date.
-        var today = DateOnly.TryParse((fromText ?? "").Replace('/', '-'), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
+        var fromDate = DateOnly.TryParse((fromText ?? "").Replace('/', '-'), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d
             : DateOnly.FromDateTime(DateTime.Now);
         // The day count defaults to 30, and values below 1 are raised to 1: --days 0 gives 1.
@@ -1991,9 +1991,9 @@ public partial class App : System.Windows.Application
         var appointments = provider.GetRequiredService<ListAppointmentsUseCase>()
             .ExecuteAsync(5000).GetAwaiter().GetResult();
 
-        var result = provider.GetRequiredService<IIcsExporter>().Export(new IcsExportRequest(appointments, today, days, directory));
+        var result = provider.GetRequiredService<IIcsExporter>().Export(new IcsExportRequest(appointments, fromDate, days, directory));
         File.WriteAllText(Path.Combine(directory, "ics-export-result.json"),
-            JsonSerializer.Serialize(new { FromDate = today.ToString("yyyy-MM-dd"), Days = days, result.EventCount, result.OutputPath, result.Message }, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
+            JsonSerializer.Serialize(new { FromDate = fromDate.ToString("yyyy-MM-dd"), Days = days, result.EventCount, result.OutputPath, result.Message }, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
         if (!string.IsNullOrEmpty(result.OutputPath))
         {
             return true;
