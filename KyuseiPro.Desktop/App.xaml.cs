@@ -2181,7 +2181,7 @@ public partial class App : System.Windows.Application
         string sample;
         // The short-sample flag is read from the process arguments because only the result path is
         // passed in.
-        if (System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Equals("--ai-test-short", StringComparison.OrdinalIgnoreCase)))
+        if (Environment.GetCommandLineArgs().Any(a => a.Equals("--ai-test-short", StringComparison.OrdinalIgnoreCase)))
         {
             sample = "【本命星の性質】\n本命星は一白水星（1）で、柔らかな適応力と粘り強さが持ち味です。\n傾斜は乾宮傾斜で、内面には責任感と統率力を秘めています。";
         }
