@@ -22,7 +22,7 @@ using WpfRectangle = System.Windows.Shapes.Rectangle;
 
 namespace KyuseiPro.Desktop.Controls;
 
-/// <summary>K-5: 一生運グラフ（年齢ごとのスコア／100・60・20の値域線／中殺年の点／今年の点線）を
+/// <summary>一生運グラフ（年齢ごとのスコア／100・60・20の値域線／中殺年の点／今年の点線）を
 /// WPF Canvas に描く。</summary>
 public sealed class LifeCycleChart : Control
 {
@@ -139,10 +139,10 @@ public sealed class LifeCycleChart : Control
             _canvas.Children.Add(tb);
         }
         // 今年の位置に点線マーカー
-        var dipper = rows.FirstOrDefault(r => r.IsCurrent);
-        if (dipper is not null)
+        var currentRow = rows.FirstOrDefault(r => r.IsCurrent);
+        if (currentRow is not null)
         {
-            var x = X(dipper.Age);
+            var x = X(currentRow.Age);
             var marker = new Line { X1 = x, Y1 = padT, X2 = x, Y2 = h - padB, Stroke = ChartColors.Current, StrokeThickness = 1.2, StrokeDashArray = new DoubleCollection { 4, 3 } };
             _canvas.Children.Add(marker);
         }
