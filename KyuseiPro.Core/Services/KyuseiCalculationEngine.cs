@@ -41,7 +41,7 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
         // always uses the exact modes.
         int setsuYear = KyuseiCalendar.SetsuYear(birthMoment, calc.YearBoundary);
         var (monthIndex, monthNo, termMonthStart, termMonthName) = KyuseiCalendar.SetsuMonth(birthMoment, calc.MonthBoundary);
-        var daytonInfo = KyuseiCalendar.GetDayInfo(profile.BirthDate);
+        var dayInfo = KyuseiCalendar.GetDayInfo(profile.BirthDate);
         int yearStarNo = KyuseiCalendar.YearStarNo(setsuYear);
         int monthStarNo = KyuseiCalendar.MonthStarNo(monthIndex);
         // The keisha palace is derived from the year and month stars; the central case gets its
@@ -50,7 +50,7 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
         string keishaLabel = keishaPalace == Palace.Chu
             ? "中宮傾斜"
             : KyuseiStarTables.PalaceName(keishaPalace) + "傾斜";
-        Palace? chuguuReferen = keishaPalace == Palace.Chu
+        Palace? keishaReferencePalace = keishaPalace == Palace.Chu
             ? KyuseiStarTables.ChuguuReferencePalace(yearStarNo, profile.Gender)
             : null;
         int? hourStarNo = profile.BirthTime is { } bt ? KyuseiCalendar.HourStarNo(profile.BirthDate, bt) : null;
@@ -61,8 +61,8 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
         // The month plate is labelled by the calendar year and month in which the current solar
         // term began, not by the birth month.
         var monthPlate = BuildMonthPlate(termMonthStart.Year, termMonthStart.Month, monthStarNo);
-        var shouhekichishin = KyuseiCalendar.RisshunOf(setsuYear);
-        string boundaryInfo = $"立春 {shouhekichishin:yyyy-MM-dd'T'HH:mmzzz} / 節入り {termMonthName} {termMonthStart:yyyy-MM-dd'T'HH:mmzzz} / 年境界={calc.YearBoundary} 月境界={calc.MonthBoundary}";
+        var risshun = KyuseiCalendar.RisshunOf(setsuYear);
+        string boundaryInfo = $"立春 {risshun:yyyy-MM-dd'T'HH:mmzzz} / 節入り {termMonthName} {termMonthStart:yyyy-MM-dd'T'HH:mmzzz} / 年境界={calc.YearBoundary} 月境界={calc.MonthBoundary}";
 
         string engineInfo = "Data/solar_terms_jst.csv (embedded, 1900-2101, JST分単位) / 日家九星=C#導出（主流閏遁方式・master/days_jst.csv と全行一致検証） / KyuseiStarTables (C#) v1";
 
@@ -74,12 +74,12 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
             SetsuMonthNo: monthNo,
             Honmei: KyuseiStarTables.Get(yearStarNo),
             Getsumei: KyuseiStarTables.Get(monthStarNo),
-            Nichimei: KyuseiStarTables.Get(daytonInfo.DayStarNo),
+            Nichimei: KyuseiStarTables.Get(dayInfo.DayStarNo),
             YearKanshi: KyuseiCalendar.YearKanshiName(setsuYear),
-            DayKanshi: daytonInfo.KanshiName,
+            DayKanshi: dayInfo.KanshiName,
             KeishaPalace: keishaPalace,
             KeishaName: keishaLabel,
-            KeishaReferencePalace: chuguuReferen,
+            KeishaReferencePalace: keishaReferencePalace,
             JiseiStarNo: hourStarNo,
             KichiStars: kichiStars,
             MaxKichiStars: maxKichiStars,
@@ -128,9 +128,9 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
     {
         int star = KyuseiCalendar.YearStarNo(setsuYear);
         // The year's "ha" direction (歳破) is opposite the direction of the year's branch.
-        var sai = KyuseiStarTables.Opposite(KyuseiStarTables.DirectionOfBranch(KyuseiCalendar.YearBranchIndex(setsuYear)));
+        var saiha = KyuseiStarTables.Opposite(KyuseiStarTables.DirectionOfBranch(KyuseiCalendar.YearBranchIndex(setsuYear)));
         string label = $"年盤 {setsuYear}年（{KyuseiStarTables.Get(star).ShortName}中宮）";
-        return BuildPlate(PlateKind.Year, label, star, sai, "歳破");
+        return BuildPlate(PlateKind.Year, label, star, saiha, "歳破");
     }
 
     internal static KyuseiPlate BuildMonthPlate(int termYear, int termMonthNo, int centerStarNo)
