@@ -325,8 +325,8 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
         {
             var plate = BuildYearPlate(y);
             var palace = DoukaiPalaceOf(plate, chart.Honmei.No);
-            var (phase, phaseScore, pairHigh) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
-            list.Add(new AnnualFortuneRow(y, plate.CenterStarNo, palace, phase, KyuseiStarTables.PhaseScore(phaseScore), pairHigh, plate, JudgeDirections(plate, chart)));
+            var (phase, level, symbol) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
+            list.Add(new AnnualFortuneRow(y, plate.CenterStarNo, palace, phase, KyuseiStarTables.PhaseScore(level), symbol, plate, JudgeDirections(plate, chart)));
         }
         return list;
     }
@@ -343,12 +343,12 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
             int star = KyuseiCalendar.MonthStarNo(monthIndex);
             var plate = BuildMonthPlate(term.StartJst.Year, term.StartJst.Month, star);
             var palace = DoukaiPalaceOf(plate, chart.Honmei.No);
-            var (phase, phaseScore, pairHigh) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
+            var (phase, level, symbol) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
             var startDate = DateOnly.FromDateTime(term.StartJst.Date);
             // Shonisatsu takes its branch from the requested year but measures age on the term's
             // start date.
             var shonisatsuStar = ShonisatsuStarFor(chart, year, startDate);
-            list.Add(new MonthlyFortuneRow(year, term.StartJst.Month, startDate, star, palace, phase, KyuseiStarTables.PhaseScore(phaseScore), pairHigh, plate, JudgeDirections(plate, chart, shonisatsuStar)));
+            list.Add(new MonthlyFortuneRow(year, term.StartJst.Month, startDate, star, palace, phase, KyuseiStarTables.PhaseScore(level), symbol, plate, JudgeDirections(plate, chart, shonisatsuStar)));
         }
         return list;
     }
@@ -366,8 +366,8 @@ public sealed partial class KyuseiCalculationEngine : IKyuseiCalculationEngine
             var info = KyuseiCalendar.GetDayInfo(date);
             var plate = BuildDayPlate(date);
             var palace = DoukaiPalaceOf(plate, chart.Honmei.No);
-            var (_, phaseScore, pairHigh) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
-            list.Add(new DailyFortuneRow(date, info.DayStarNo, info.KanshiName, info.TonType, palace, KyuseiStarTables.PhaseScore(phaseScore), pairHigh, JudgeDirections(plate, chart)));
+            var (_, level, symbol) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
+            list.Add(new DailyFortuneRow(date, info.DayStarNo, info.KanshiName, info.TonType, palace, KyuseiStarTables.PhaseScore(level), symbol, JudgeDirections(plate, chart)));
         }
         return list;
     }

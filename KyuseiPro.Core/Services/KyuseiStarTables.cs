@@ -129,7 +129,7 @@ public static class KyuseiStarTables
     /// 艮宮=転換、離宮=明暗）と運気レベル1〜5・記号（× ▲ △ ○ ◎）。行動運モデルは巽宮が頂点で中宮は静観
     /// （△）、中宮頂点モデルは中宮を頂点（◎）とする。
     /// </summary>
-    public static (string PhaseName, int PhaseScore, string Symbol) DoukaiPhase(Palace palace, FortuneCurveModel curve)
+    public static (string PhaseName, int Level, string Symbol) DoukaiPhase(Palace palace, FortuneCurveModel curve)
     {
         string name = palace switch
         {
@@ -160,7 +160,7 @@ public static class KyuseiStarTables
     private static readonly string[] LevelSymbols = ["×", "▲", "△", "○", "◎"];
 
     /// <summary>運気レベル1〜5を0〜100の行スコアにする（レベル n → n×20）。</summary>
-    public static int PhaseScore(int phaseScore) => Math.Clamp(phaseScore, 0, 5) * 20;
+    public static int PhaseScore(int level) => Math.Clamp(level, 0, 5) * 20;
 
     public static string SatsuName(SatsuKind kind) => SatsuNames[(int)kind];
 
