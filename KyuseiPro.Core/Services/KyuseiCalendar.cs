@@ -273,10 +273,9 @@ public static class KyuseiCalendar
         {
             // Each year yields its summer candidate first (inton, star 9) and then its winter one
             // (youton, star 1), which keeps the entries in date order.
-            foreach (var (solsticeWinter, youton) in
+            foreach (var (winter, youton) in
                      new (bool, bool)[] { (false, false), (true, true) })
             {
-                var winter = solsticeWinter;
                 var center = NearestKoshi(SolsticeDateJst(yr, winter));
                 if (prev is null)
                 {
