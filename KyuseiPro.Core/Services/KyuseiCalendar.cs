@@ -354,7 +354,7 @@ public static class KyuseiCalendar
         // The search starts from 12:00 JST on the 21st, converted to UTC, and brackets five days
         // on each side. It assumes the solstice lies in that window and that longitude rises
         // through it.
-        var approxUtc = new DateTime(year, winter ? 12 : 6, winter ? 21 : 21, 12, 0, 0, DateTimeKind.Unspecified) - JstOffset;
+        var approxUtc = new DateTime(year, winter ? 12 : 6, 21, 12, 0, 0, DateTimeKind.Unspecified) - JstOffset;
         var lo = approxUtc.AddDays(-5);
         var hi = approxUtc.AddDays(5);
         for (var i = 0; i < 64; i++)
