@@ -50,11 +50,11 @@ public sealed class KyuseiKoyomiPdfExporter : IKyuseiKoyomiPdfExporter
     // ------------------------------------------------------------------
     // 計算エンジン
     // ------------------------------------------------------------------
-    private readonly IKyuseiCalculationEngine ei;
+    private readonly IKyuseiCalculationEngine _engine;
 
     public KyuseiKoyomiPdfExporter(IKyuseiCalculationEngine engine)
     {
-        ei = engine;
+        _engine = engine;
     }
 
     public KyuseiKoyomiPdfResult Export(KyuseiKoyomiPdfRequest request)
@@ -93,7 +93,7 @@ public sealed class KyuseiKoyomiPdfExporter : IKyuseiKoyomiPdfExporter
         // plate in force from the 2025 spring-start term until the next one. Only the Year-kind
         // plate is kept, and First throws if none is returned. A year outside 1 to 9999 makes the
         // DateOnly constructor throw.
-        var yearPlate = ei.BuildPlates(new DateOnly(request.Year, 7, 1).ToDateTime(noonTime), false)
+        var yearPlate = _engine.BuildPlates(new DateOnly(request.Year, 7, 1).ToDateTime(noonTime), false)
             .First(pl => pl.Kind == PlateKind.Year);
         // The star number and the sexagenary name are computed from the year number alone,
         // independently of the engine plate above.
@@ -215,7 +215,7 @@ public sealed class KyuseiKoyomiPdfExporter : IKyuseiKoyomiPdfExporter
         // Each month's term begins in its first days, so the 20th is past the entry and the engine
         // returns the plate for the term that started in this month. Days before the entry still
         // belong to the previous term, which the footnote under the table warns about.
-        var monthPlate = ei.BuildPlates(new DateOnly(year, month, 20).ToDateTime(noonTime), false)
+        var monthPlate = _engine.BuildPlates(new DateOnly(year, month, 20).ToDateTime(noonTime), false)
             .First(pl => pl.Kind == PlateKind.Month);
         // DaysInMonth gives 28 to 31, for example 29 for February in a leap year, and the table
         // gets that many day rows.

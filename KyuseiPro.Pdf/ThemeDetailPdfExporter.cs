@@ -33,11 +33,11 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     /// <summary>
     /// Engine used here for annual rows and also handed to ThemeScoreCalculator for scoring.
     /// </summary>
-    private readonly IKyuseiCalculationEngine en;
+    private readonly IKyuseiCalculationEngine _engine;
 
     public ThemeDetailPdfExporter(IKyuseiCalculationEngine engine)
     {
-        en = engine;
+        _engine = engine;
     }
 
     /// <summary>
@@ -90,18 +90,18 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         int? yearStep = DetectUniformStep(orderedYears);
         // Each year asks the engine for a one-year range starting at that year and takes its
         // single row.
-        var annuals = orderedYears.Select(y => this.en.BuildAnnualRange(chart, y, 1)[0]).ToList();
+        var annuals = orderedYears.Select(y => _engine.BuildAnnualRange(chart, y, 1)[0]).ToList();
         // Scores only the requested theme; keying by Year lets both pages find a row's score
         // directly.
-        var scores = ThemeScoreCalculator.Compute(chart, annuals, this.en, new[] { theme }).ToDictionary(s => s.Year);
+        var scores = ThemeScoreCalculator.Compute(chart, annuals, _engine, new[] { theme }).ToDictionary(s => s.Year);
         var profile = ThemeScoreCalculator.BuildProfile(chart, theme);
         // The current year comes from the local clock and may lie outside the requested years,
         // which is why it gets its own row and score. Both page builders read DateTime.Now again,
         // so a run that crosses New Year could label a different year there.
         var today = DateTime.Now;
         int thisYear = today.Year;
-        var currentAnnual = this.en.BuildAnnualRange(chart, thisYear, 1)[0];
-        var currentScore = ThemeScoreCalculator.Compute(chart, new[] { currentAnnual }, this.en, new[] { theme })[0];
+        var currentAnnual = _engine.BuildAnnualRange(chart, thisYear, 1)[0];
+        var currentScore = ThemeScoreCalculator.Compute(chart, new[] { currentAnnual }, _engine, new[] { theme })[0];
 
         byte[] pdf;
         try
