@@ -196,9 +196,9 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
 
                     table.Header(header =>
                     {
-                        foreach (string column in new[] { "No", "お名前", "生年月日" })
+                        foreach (string label in new[] { "No", "お名前", "生年月日" })
                         {
-                            header.Cell().Background(p.Navy).Padding(6).Text(column).FontColor(Colors.White).FontSize(9.5f).SemiBold();
+                            header.Cell().Background(p.Navy).Padding(6).Text(label).FontColor(Colors.White).FontSize(9.5f).SemiBold();
                         }
                     });
 
@@ -255,9 +255,9 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
 
                     table.Header(header =>
                     {
-                        foreach (string column in new[] { "お名前", "本命星", "月命星", "傾斜宮", "最大吉方" })
+                        foreach (string label in new[] { "お名前", "本命星", "月命星", "傾斜宮", "最大吉方" })
                         {
-                            header.Cell().Background(p.Navy).Padding(5).Text(column).FontColor(Colors.White).FontSize(8.8f).SemiBold();
+                            header.Cell().Background(p.Navy).Padding(5).Text(label).FontColor(Colors.White).FontSize(8.8f).SemiBold();
                         }
                     });
 

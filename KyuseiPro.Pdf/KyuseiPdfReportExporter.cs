@@ -434,7 +434,7 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
     // ================================================================
     // 表紙・基本情報
     // ================================================================
-    private static void AddCoverPage(IDocumentContainer container, ReportExportRequest request, PdfReportContext ctx, string subtitle)
+    private static void AddCoverPage(IDocumentContainer container, ReportExportRequest request, PdfReportContext ctx, string typeLabel)
     {
         // Only the type label changes between report kinds; the main title, subtitle, centre mark
         // and disclaimer are the same on every cover.
@@ -442,7 +442,7 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
             MainTitle: "九\u3000星\u3000気\u3000学\u3000鑑\u3000定\u3000書",
             SubTitle: "―\u3000本命星と傾斜が照らす、性質と運気の流れ\u3000―",
             CenterMark: "九",
-            TypeLabel: subtitle,
+            TypeLabel: typeLabel,
             Disclaimer: "本書は九星気学に基づく鑑定の参考資料です。"));
     }
 
@@ -646,11 +646,11 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
                 }
 
                 // Only the first row with that label is drawn; any later duplicates are dropped.
-                var hakkou = rows.FirstOrDefault(r => r.Label == "八方塞がりの心得");
-                if (hakkou is not null)
+                var happouFusagariRow = rows.FirstOrDefault(r => r.Label == "八方塞がりの心得");
+                if (happouFusagariRow is not null)
                 {
                     column.Item().PaddingTop(16).Text("八方塞がりの心得").FontSize(11).SemiBold().FontColor(p.Navy);
-                    column.Item().PaddingTop(4).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10).Text(hakkou.Note).FontSize(9.6f).LineHeight(1.6f).FontColor(p.Ink);
+                    column.Item().PaddingTop(4).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10).Text(happouFusagariRow.Note).FontSize(9.6f).LineHeight(1.6f).FontColor(p.Ink);
                 }
             });
             PdfReportComponents.AddFooter(page, ctx);
@@ -985,11 +985,11 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
                     column.Item().PaddingTop(3).Text(note).FontSize(9.4f).LineHeight(1.6f).FontColor(p.Ink);
                 }
 
-                var hakkou = rows.FirstOrDefault(r => r.Label == "八方塞がりの心得");
-                if (hakkou is not null)
+                var happouFusagariRow = rows.FirstOrDefault(r => r.Label == "八方塞がりの心得");
+                if (happouFusagariRow is not null)
                 {
                     column.Item().PaddingTop(16).Text("八方塞がりの心得").FontSize(11).SemiBold().FontColor(p.Navy);
-                    column.Item().PaddingTop(4).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10).Text(hakkou.Note).FontSize(9.6f).LineHeight(1.6f).FontColor(p.Ink);
+                    column.Item().PaddingTop(4).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10).Text(happouFusagariRow.Note).FontSize(9.6f).LineHeight(1.6f).FontColor(p.Ink);
                 }
             });
             PdfReportComponents.AddFooter(page, ctx);

@@ -310,22 +310,22 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
 
                     // Rows follow the order of row.Directions without filtering, so directions
                     // that are neither lucky nor cautionary still get a row marked ―.
-                    foreach (var judgize in row.Directions)
+                    foreach (var judgement in row.Directions)
                     {
                         // IsKippou is checked first in all three choices. A direction that is both
                         // kippou and has Satsu entries therefore shows green as 吉方 here, even
                         // though the overview also lists it under caution. Otherwise any Satsu
                         // entry makes it 注意 on a pale red background.
-                        var bg = judgize.IsKippou ? "#E9F5EC" : (judgize.Satsu.Count > 0 ? "#F6E7E4" : "#FFFFFF");
-                        var judgeLabel = judgize.IsKippou ? "吉方" : (judgize.Satsu.Count > 0 ? "注意" : "―");
-                        var judgeColor = judgize.IsKippou ? "#1F9D57" : (judgize.Satsu.Count > 0 ? palette.Enji : palette.SubInk);
+                        var bg = judgement.IsKippou ? "#E9F5EC" : (judgement.Satsu.Count > 0 ? "#F6E7E4" : "#FFFFFF");
+                        var judgeLabel = judgement.IsKippou ? "吉方" : (judgement.Satsu.Count > 0 ? "注意" : "―");
+                        var judgeColor = judgement.IsKippou ? "#1F9D57" : (judgement.Satsu.Count > 0 ? palette.Enji : palette.SubInk);
 
                         t.Cell().Background(bg).BorderBottom(0.6f).BorderColor(palette.Line).Padding(3.5f)
-                            .Text(KyuseiStarTables.DirectionName(judgize.Direction)).FontSize(8.4f);
+                            .Text(KyuseiStarTables.DirectionName(judgement.Direction)).FontSize(8.4f);
                         t.Cell().Background(bg).BorderBottom(0.6f).BorderColor(palette.Line).Padding(3.5f)
                             .Text(judgeLabel).FontSize(8.4f).SemiBold().FontColor(judgeColor);
                         t.Cell().Background(bg).BorderBottom(0.6f).BorderColor(palette.Line).Padding(3.5f)
-                            .Text(judgize.Note).FontSize(8.2f).FontColor(palette.SubInk);
+                            .Text(judgement.Note).FontSize(8.2f).FontColor(palette.SubInk);
                     }
                 });
             });

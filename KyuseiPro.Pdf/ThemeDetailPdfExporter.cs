@@ -256,11 +256,11 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
                         var isThisYear = row.Year == thisYear;
                         // For the moving theme the reason cell also carries that year's direction
                         // summary, joined with an ideographic space.
-                        var lastViewing = isMoving ? score.ReasonText + "\u3000" + ThemeScoreCalculator.MovingDirectionSummary(row) : score.ReasonText;
+                        var reasonText = isMoving ? score.ReasonText + "\u3000" + ThemeScoreCalculator.MovingDirectionSummary(row) : score.ReasonText;
                         table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text($"{row.Year}年（{ThemeScoreCalculator.AgeOf(request.PersonChart, row.Year)}歳）").FontSize(7.6f).LineHeight(1.15f);
                         // Level 3 is drawn in Enji, every other level in Navy.
                         table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(LabelFor(score.Level)).FontSize(8).SemiBold().LineHeight(1.15f).FontColor(score.Level == 3 ? palette.Enji : palette.Navy);
-                        table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(lastViewing).FontSize(7.4f).LineHeight(1.3f);
+                        table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(reasonText).FontSize(7.4f).LineHeight(1.3f);
                     }
                 });
 
