@@ -117,7 +117,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
         // ToList materializes the lazy Select, so the engine is called once per member and not
         // again whenever the sequence is enumerated.
         var timelines = members
-            .Select(m => (Name: m.DisplayName, Rows: (IReadOnlyList<AnnualFortuneRow>)_engine.BuildAnnualRange(m.Chart, currentYear, TimelineYears)))
+            .Select(m => (Name: m.DisplayName, Rows: _engine.BuildAnnualRange(m.Chart, currentYear, TimelineYears)))
             .ToList();
 
         // QuestPDF lays out pages in the order they are added, so this sequence of calls is the
