@@ -243,7 +243,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
                         var headerNames = new[] { "日", "曜", "運気", "日干支", "吉方位" };
                         foreach (var name in headerNames)
                         {
-                            header.Cell().Background(p.Navy).Padding(cellPadding + 0.4f).Text(name).FontColor(QuestPDF.Helpers.Colors.White).FontSize(cellFontSize).SemiBold();
+                            header.Cell().Background(p.Navy).Padding(cellPadding + 0.4f).Text(name).FontColor(Colors.White).FontSize(cellFontSize).SemiBold();
                         }
                     });
                     for (var i = 0; i < days.Count; i++)

@@ -14,7 +14,6 @@ using KyuseiPro.Core.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using Document = QuestPDF.Fluent.Document;
 
 namespace KyuseiPro.Pdf;
 

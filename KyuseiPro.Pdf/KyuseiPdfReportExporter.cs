@@ -740,7 +740,7 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
                             {
                                 foreach (string h in new[] { "年齢", "年盤・同会・フェーズ", "万人共通の凶方位" })
                                 {
-                                    header.Cell().Background(p.Navy).Padding(4).Text(h).FontSize(8.6f).SemiBold().FontColor(QuestPDF.Helpers.Colors.White);
+                                    header.Cell().Background(p.Navy).Padding(4).Text(h).FontSize(8.6f).SemiBold().FontColor(Colors.White);
                                 }
                             });
 
