@@ -134,7 +134,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
             PdfReportComponents.ConfigurePage(page, ctx);
             page.Content().Column(column =>
             {
-                PdfReportComponents.AddHeading(column, ctx, $"月運深掘りレポート", $"{request.Year}年　{ctx.Profile.Brand}");
+                PdfReportComponents.AddHeading(column, ctx, "月運深掘りレポート", $"{request.Year}年　{ctx.Profile.Brand}");
                 column.Item().PaddingTop(24).AlignCenter().Text($"{request.Year}").FontSize(44).SemiBold().FontColor(palette.Navy);
                 column.Item().PaddingTop(4).AlignCenter().Text("年の月運を1か月ずつ深掘り").FontSize(12).FontColor(palette.SubInk);
                 column.Item().PaddingTop(34).AlignCenter().Text(request.CustomerName + "　様").FontSize(20).Bold().FontColor(palette.Navy);

@@ -160,7 +160,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
             page.Content().Column(column =>
             {
                 // The subtitle shows the range and any step, for example "2024〜2030年（3年刻み）".
-                PdfReportComponents.AddHeading(column, ctx, $"{themeLabel}", $"{annuals[0].Year}〜{annuals[^1].Year}年{HeadingSuffix(yearStep)}　テーマ別ライフマップ（個別）");
+                PdfReportComponents.AddHeading(column, ctx, themeLabel, $"{annuals[0].Year}〜{annuals[^1].Year}年{HeadingSuffix(yearStep)}　テーマ別ライフマップ（個別）");
                 column.Item().PaddingTop(16).AlignCenter().Text(request.CustomerName + "　様").FontSize(20).Bold().FontColor(palette.Navy);
                 column.Item().PaddingTop(16).AlignCenter().Width(220).LineHorizontal(0.8f).LineColor(palette.Gold);
 
