@@ -98,8 +98,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         // The current year comes from the local clock and may lie outside the requested years,
         // which is why it gets its own row and score. Both page builders read DateTime.Now again,
         // so a run that crosses New Year could label a different year there.
-        var today = DateTime.Now;
-        int thisYear = today.Year;
+        int thisYear = DateTime.Now.Year;
         var currentAnnual = _engine.BuildAnnualRange(chart, thisYear, 1)[0];
         var currentScore = ThemeScoreCalculator.Compute(chart, new[] { currentAnnual }, _engine, new[] { theme })[0];
 
