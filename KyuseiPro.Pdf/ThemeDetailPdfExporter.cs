@@ -33,11 +33,11 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     /// <summary>
     /// Engine used here for annual rows and also handed to ThemeScoreCalculator for scoring.
     /// </summary>
-    private readonly IKyuseiCalculationEngine en;
+    private readonly IKyuseiCalculationEngine _engine;
 
     public ThemeDetailPdfExporter(IKyuseiCalculationEngine engine)
     {
-        en = engine;
+        _engine = engine;
     }
 
     /// <summary>
@@ -90,18 +90,17 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         int? yearStep = DetectUniformStep(orderedYears);
         // Each year asks the engine for a one-year range starting at that year and takes its
         // single row.
-        var annuals = orderedYears.Select(y => this.en.BuildAnnualRange(chart, y, 1)[0]).ToList();
+        var annuals = orderedYears.Select(y => _engine.BuildAnnualRange(chart, y, 1)[0]).ToList();
         // Scores only the requested theme; keying by Year lets both pages find a row's score
         // directly.
-        var scores = ThemeScoreCalculator.Compute(chart, annuals, this.en, new[] { theme }).ToDictionary(s => s.Year);
+        var scores = ThemeScoreCalculator.Compute(chart, annuals, _engine, new[] { theme }).ToDictionary(s => s.Year);
         var profile = ThemeScoreCalculator.BuildProfile(chart, theme);
         // The current year comes from the local clock and may lie outside the requested years,
         // which is why it gets its own row and score. Both page builders read DateTime.Now again,
         // so a run that crosses New Year could label a different year there.
-        var today = DateTime.Now;
-        int thisYear = today.Year;
-        var currentAnnual = this.en.BuildAnnualRange(chart, thisYear, 1)[0];
-        var currentScore = ThemeScoreCalculator.Compute(chart, new[] { currentAnnual }, this.en, new[] { theme })[0];
+        int thisYear = DateTime.Now.Year;
+        var currentAnnual = _engine.BuildAnnualRange(chart, thisYear, 1)[0];
+        var currentScore = ThemeScoreCalculator.Compute(chart, new[] { currentAnnual }, _engine, new[] { theme })[0];
 
         byte[] pdf;
         try
@@ -160,7 +159,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
             page.Content().Column(column =>
             {
                 // The subtitle shows the range and any step, for example "2024〜2030年（3年刻み）".
-                PdfReportComponents.AddHeading(column, ctx, $"{themeLabel}", $"{annuals[0].Year}〜{annuals[^1].Year}年{HeadingSuffix(yearStep)}　テーマ別ライフマップ（個別）");
+                PdfReportComponents.AddHeading(column, ctx, themeLabel, $"{annuals[0].Year}〜{annuals[^1].Year}年{HeadingSuffix(yearStep)}　テーマ別ライフマップ（個別）");
                 column.Item().PaddingTop(16).AlignCenter().Text(request.CustomerName + "　様").FontSize(20).Bold().FontColor(palette.Navy);
                 column.Item().PaddingTop(16).AlignCenter().Width(220).LineHorizontal(0.8f).LineColor(palette.Gold);
 
@@ -256,11 +255,11 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
                         var isThisYear = row.Year == thisYear;
                         // For the moving theme the reason cell also carries that year's direction
                         // summary, joined with an ideographic space.
-                        var lastViewing = isMoving ? score.ReasonText + "\u3000" + ThemeScoreCalculator.MovingDirectionSummary(row) : score.ReasonText;
+                        var reasonText = isMoving ? score.ReasonText + "\u3000" + ThemeScoreCalculator.MovingDirectionSummary(row) : score.ReasonText;
                         table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text($"{row.Year}年（{ThemeScoreCalculator.AgeOf(request.PersonChart, row.Year)}歳）").FontSize(7.6f).LineHeight(1.15f);
                         // Level 3 is drawn in Enji, every other level in Navy.
                         table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(LabelFor(score.Level)).FontSize(8).SemiBold().LineHeight(1.15f).FontColor(score.Level == 3 ? palette.Enji : palette.Navy);
-                        table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(lastViewing).FontSize(7.4f).LineHeight(1.3f);
+                        table.Cell().Background(isThisYear ? "#F2EEDE" : bg).BorderBottom(0.6f).BorderColor(palette.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(reasonText).FontSize(7.4f).LineHeight(1.3f);
                     }
                 });
 
