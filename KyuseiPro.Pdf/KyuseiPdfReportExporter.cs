@@ -382,11 +382,11 @@ public sealed class KyuseiPdfReportExporter : IReadingReportExporter, IReadingRe
         // SplitReadingTextOrdered yields heading and body pairs in document order. Any heading
         // that contains 深読み is dropped by an ordinal, case-sensitive match.
         var sections = PdfReportComponents.SplitReadingTextOrdered(readingText)
-            .Where(s => !s.Item1.Contains("深読み", StringComparison.Ordinal));
+            .Where(s => !s.Heading.Contains("深読み", StringComparison.Ordinal));
         // The kept sections are rebuilt as 【heading】, a newline and the body, joined by blank
         // lines. For example, the pairs (総合所見, A), (本命星深読み, B) and (開運, C) become
         // "【総合所見】\nA\n\n【開運】\nC".
-        return string.Join("\n\n", sections.Select(s => $"【{s.Item1}】\n{s.Item2}"));
+        return string.Join("\n\n", sections.Select(s => $"【{s.Heading}】\n{s.Body}"));
     }
 
     // ================================================================
