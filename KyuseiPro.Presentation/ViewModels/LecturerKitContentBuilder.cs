@@ -14,7 +14,7 @@ namespace KyuseiPro.Presentation.ViewModels;
 
 /// <summary>
 /// 講師キットと学習キットが共有する「線・コンテンツ単一化」の実体。
-/// 仕様: PrintMaterials.md。コンテンツ差は<see cref="LecturerKitLevel"/>だけで決まる。
+/// コンテンツ差は<see cref="LecturerKitLevel"/>だけで決まる。
 /// </summary>
 public static class LecturerKitContentBuilder
 {
@@ -49,7 +49,7 @@ public static class LecturerKitContentBuilder
     }
 
     /// <summary>
-    /// Application層POCOへのAdapter（PrintMaterials.md B-1）。
+    /// Application層POCOへのAdapter。
     /// </summary>
     public static LecturerKitPdfRequest ToPdfRequest(
         this LecturerKitWorksheet worksheet,

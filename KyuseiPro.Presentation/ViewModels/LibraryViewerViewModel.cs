@@ -17,9 +17,9 @@ namespace KyuseiPro.Presentation.ViewModels;
 public sealed record LibraryCategoryItem(string Name, string DisplayName, int Count);
 
 /// <summary>
-/// 文章ライブラリビューアの状態管理（ViewModel方針 V1: 先に生成し受け取る。単体テスト可能）。
+/// 文章ライブラリビューアの状態管理（先に生成し受け取る。単体テスト可能）。
 /// 分類リストの絞り込み＝カテゴリ単位、検索文字列＝タイトル・本文横断のOR。
-/// 「この命式で読めるもの」は現在の計算結果からのみ判定する（PremiumReadingSpec §2.5）。
+/// 「この命式で読めるもの」は現在の計算結果からのみ判定する。
 /// </summary>
 public sealed partial class LibraryViewerViewModel : ObservableObject
 {
@@ -149,7 +149,7 @@ public sealed partial class LibraryViewerViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 「この命式で読める」集合を現在の計算結果から組む（PremiumReadingSpec §2.5）。
+    /// 「この命式で読める」集合を現在の計算結果から組む。
     /// 本命星→7分野、傾斜宮→3視点の組を引き、見つかった項目を集合へ加える。
     /// </summary>
     private static HashSet<PremiumReadingEntry> BuildRelatedEntries(KyuseiChart chart)

@@ -23,7 +23,7 @@ using KyuseiPro.Presentation.Navigation;
 namespace KyuseiPro.Presentation.ViewModels;
 
 /// <summary>
-/// ライブ鑑定コックピットの状態（職人機能 P3-3）。
+/// ライブ鑑定コックピットの状態（職人機能）。
 /// 貼り付けた鑑定書＋クライアントの当日スナップ（プロ限定）と鑑定タイマー＋鑑定メモ（自動選択中のクライアントに保存）を束ねる。
 /// </summary>
 public sealed partial class LiveCockpitViewModel : ObservableObject

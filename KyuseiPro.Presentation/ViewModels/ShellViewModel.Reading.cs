@@ -182,7 +182,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private IReadOnlyList<KyuseiPro.Core.Domain.AnnualFortuneRow> AnnualFortunes { get; set; }
 
-    // v1.9 追補: 一生の運勢マップ（101年＝0〜100歳）。
+    // 一生の運勢マップ（101年＝0〜100歳）。
     public ObservableCollection<LifeCycleRow> LifeCycleRows { get; }
 
     public IReadOnlyList<int> FortuneYearOptions { get; }
@@ -384,7 +384,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var status = "鑑定を実行しました。";
             if (SelectedCustomer is not null)
             {
-                // v1.9: 鑑定履歴に入力情報（流派/テーマ/補足）も保存する。
+                // 鑑定履歴に入力情報（流派/テーマ/補足）も保存する。
                 try
                 {
                     await _createReadingSession.ExecuteAsync(new CreateReadingSessionRequest(
@@ -444,14 +444,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // 流派比較は未計算の時だけ再計算（全流派分の計算を毎回走らせない）。
             if (RuleSetComparisonRows.Count == 0)
                 RebuildRuleSetComparison(request);
-            // v1.11: コックピット／プレゼンモードを現在の対象顧客に同期する。
+            // コックピット／プレゼンモードを現在の対象顧客に同期する。
             // 顧客が切り替わると、入力欄（文字列）が変わらなくても表示対象が
             // 確実に切り替わるよう、顧客IDも渡します。
             var cockpitCustomerId = SelectedCustomer?.CustomerId ?? "";
             // The editor text is passed when set, otherwise the preview text. An empty editor
             // string is passed as is, because only null falls back.
             LiveCockpit.SetChart(LastChart, cockpitCustomerId, ReadingEditorText ?? PreviewText);
-            // v1.12: メール鑑定パックも同期する（キャッシュが同じ
+            // メール鑑定パックも同期する（キャッシュが同じ
             // 理由で古くならないよう、顧客IDと流派を渡します）。
             MailReadingPack.SetChart(LastChart, SelectedRuleSetId, cockpitCustomerId);
             Presentation.SetChart(LastChart, ReadingEditorText ?? PreviewText, cockpitCustomerId);
@@ -527,7 +527,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         return notes.Count == 0 ? "標準条件" : string.Join("-", notes);
     }
 
-    // ── v1.9 Phase 6: 相性鑑定（1対1） ──
+    // ── 相性鑑定（1対1） ──
 
     [RelayCommand]
     private void ExecuteCompatibility()

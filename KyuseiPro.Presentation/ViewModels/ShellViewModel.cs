@@ -65,11 +65,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// customer, or to null when the customer list is empty.
     /// </summary>
     [ObservableProperty] private CustomerListItem? _selectedCustomer;
-    // 相性（c2）
+    // 相性
     [ObservableProperty] private CustomerListItem? _selectedCompatibilityCustomerB;
-    // 計算ルール（c3）
+    // 計算ルール
     [ObservableProperty] private string _selectedRuleSetId = "KYUSEI_STANDARD";
-    // 鑑定（c5）
+    // 鑑定
     [ObservableProperty] private string _intakeDisplayName = "";
     /// <summary>
     /// Intake values stay as raw text. In the trial edition EnforceTrialSample overwrites the name,
@@ -97,7 +97,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _selectedPlateLabel = "";
     [ObservableProperty] private IReadOnlyList<DirectionRow> _selectedDirectionRows = [];
 
-    // 設定（c30）— 方位の分割方式
+    // 設定 — 方位の分割方式
     [ObservableProperty] private CompassSectorMode _sectorMode;
 
     // 予約・売上
@@ -351,7 +351,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     public IReadOnlyList<string> PlateKindOptions { get; }
 
-    // ---- 設定: 方位の分割方式（c30）----
+    // ---- 設定: 方位の分割方式 ----
 
     /// <summary>分割方式の表示順。index 0 = 10方位、1 = 伝統方式(30/60度)。</summary>
     public IReadOnlyList<string> SectorModeOptions { get; }
