@@ -98,19 +98,19 @@ public static class KyuseiSvgBuilder
             var (lx1, ly1) = CompassGeometry.PointAtRadiusRatio(cx, cy, rOuter, 0.4, azHere);
             sb.Append($"<text x='{F(lx1)}' y='{F(ly1)}' text-anchor='middle' font-size='12' fill='{Sub}'>{Esc(dirLabel)}</text>");
 
-            var (oxo, oyo) = CompassGeometry.PointAtRadiusRatio(cx, cy, rOuter, 0.58, azHere);
-            sb.Append($"<text x='{F(oxo)}' y='{F(oyo)}' text-anchor='middle' font-size='19' font-weight='bold' fill='{Ink}'>{Esc(info.ShortName)} {star}</text>");
+            var (starX, starY) = CompassGeometry.PointAtRadiusRatio(cx, cy, rOuter, 0.58, azHere);
+            sb.Append($"<text x='{F(starX)}' y='{F(starY)}' text-anchor='middle' font-size='19' font-weight='bold' fill='{Ink}'>{Esc(info.ShortName)} {star}</text>");
 
             // The judgement's satsu names, joined by "-", take priority. Otherwise the plate flags
             // are checked in the order five-yellow, dark-sword, then ha, and ha uses
             // plate.HaLabel. The result is cut to 12 characters plus an ellipsis.
-            string onayo = j is { Satsu.Count: > 0 }
+            string satsuText = j is { Satsu.Count: > 0 }
                 ? string.Join("-", j.Satsu.Select(KyuseiStarTables.SatsuName))
                 : isG ? "五黄殺" : isA ? "暗剣殺" : isH ? plate.HaLabel : "";
-            if (!string.IsNullOrEmpty(onayo))
+            if (!string.IsNullOrEmpty(satsuText))
             {
                 var (sx, sy) = CompassGeometry.PointAtRadiusRatio(cx, cy, rOuter, 0.75, azHere);
-                sb.Append($"<text x='{F(sx)}' y='{F(sy)}' text-anchor='middle' font-size='10.5' fill='{Sub}'>{Esc(Trunc(onayo, 12))}</text>");
+                sb.Append($"<text x='{F(sx)}' y='{F(sy)}' text-anchor='middle' font-size='10.5' fill='{Sub}'>{Esc(Trunc(satsuText, 12))}</text>");
             }
         }
 
@@ -153,8 +153,8 @@ public static class KyuseiSvgBuilder
     {
         // Y maps score 0 to the baseline at 190 and score 100 to 34. Score 50 gives 190 - 78 =
         // 112, and out-of-range scores are clamped, so 120 also plots at 34.
-        const double width = 640, height = 236, x0 = 46, x1 = 620, y0 = 190, halfr = 156;
-        double Y(int score) => y0 - halfr * Math.Clamp(score, 0, 100) / 100.0;
+        const double width = 640, height = 236, x0 = 46, x1 = 620, y0 = 190, plotHeight = 156;
+        double Y(int score) => y0 - plotHeight * Math.Clamp(score, 0, 100) / 100.0;
 
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(width)} {F(height)}' font-family='sans-serif'>");
@@ -167,7 +167,7 @@ public static class KyuseiSvgBuilder
         // Five dashed lines are drawn from y 34 down to 190 in steps of 39.
         for (int gy = 0; gy <= 4; gy++) // 100/75/50/25/0 の補助線
         {
-            double gyv = y0 - halfr + halfr * gy / 4.0;
+            double gyv = y0 - plotHeight + plotHeight * gy / 4.0;
             sb.Append($"<line x1='{F(x0)}' y1='{F(gyv)}' x2='{F(x1)}' y2='{F(gyv)}' stroke='{Line}' stroke-width='0.5' stroke-dasharray='3,3'/>");
         }
 
@@ -225,12 +225,12 @@ public static class KyuseiSvgBuilder
         string[] lv = { "×", "▲", "△", "○", "◎" };
         // Level n is drawn at score n × 20, so level 1, marked ×, is at y 44 + 146 × 0.8 = 160.8
         // and level 5, marked ◎, is at the top. The labels are right-aligned at x 36.
-        for (int lvl2 = 1; lvl2 <= 5; lvl2++) // 運気レベル1-5 の補助線（5が上）
+        for (int level = 1; level <= 5; level++) // 運気レベル1-5 の補助線（5が上）
         {
-            int scoreLvl = lvl2 * 20;
+            int scoreLvl = level * 20;
             double gyv = yTop + span * (1 - scoreLvl / 100.0);
             sb.Append($"<line x1='{F(x0)}' y1='{F(gyv)}' x2='{F(x1)}' y2='{F(gyv)}' stroke='{Line}' stroke-width='0.5' stroke-dasharray='3,3'/>");
-            sb.Append($"<text x='{F(36)}' y='{F(gyv + 4)}' text-anchor='end' font-size='11' fill='{Sub}'>{lv[lvl2 - 1]}</text>");
+            sb.Append($"<text x='{F(36)}' y='{F(gyv + 4)}' text-anchor='end' font-size='11' fill='{Sub}'>{lv[level - 1]}</text>");
         }
 
         // The row index is taken as the age. For 101 rows, maxAge is 100 and X advances 694 / 100
@@ -287,7 +287,7 @@ public static class KyuseiSvgBuilder
     /// <summary>月運グラフ（0-100・棒＋記号）。</summary>
     public static string BuildMonthlyGraphSvg(IReadOnlyList<MonthlyFortuneRow> rows)
     {
-        const double width = 640, height = 230, x0 = 30, x1 = 620, y0 = 190, halfr = 156;
+        const double width = 640, height = 230, x0 = 30, x1 = 620, y0 = 190, plotHeight = 156;
 
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(width)} {F(height)}' font-family='sans-serif'>");
@@ -305,7 +305,7 @@ public static class KyuseiSvgBuilder
             double x = x0 + i * (bw + 6);
             // Bars grow up from the baseline at y0. Score 75 gives a height of 117 and a top at
             // 73. Scores are clamped to 0 to 100.
-            double hv = halfr * Math.Clamp(row.Score, 0, 100) / 100.0;
+            double hv = plotHeight * Math.Clamp(row.Score, 0, 100) / 100.0;
             double yv = y0 - hv; // 棒の上端（下端は y0）
             sb.Append($"<rect x='{F(x)}' y='{F(yv)}' width='{F(bw)}' height='{F(hv)}' fill='{Accent}'/>");
             sb.Append($"<text x='{F(x + bw / 2)}' y='{F(206)}' text-anchor='middle' font-size='11' fill='{Ink}'>{row.MonthNo}</text>");
@@ -335,10 +335,10 @@ public static class KyuseiSvgBuilder
         // A null FilterDirection is shown as 全方位 in the period line.
         string filt = result.FilterDirection is { } f ? KyuseiStarTables.DirectionName(f) : "全方位";
         sb.Append($"<text x='{F(x0)}' y='{yMeta}' font-size='11' fill='{Sub}'>期間 {Esc(result.From.ToString("yyyy-MM-dd"))} - {Esc(result.To.ToString("yyyy-MM-dd"))}（{Esc(filt)}）</text>");
-        double colDate = x0, colDayGano = 146, colBest = 246; // 日付／日干支／吉方位
+        double colDate = x0, colDayKanshi = 146, colBest = 246; // 日付／日干支／吉方位
         sb.Append($"<line x1='{F(x0)}' y1='{F(yLine)}' x2='{F(x1)}' y2='{F(yLine)}' stroke='{Ink}' stroke-width='1'/>");
         sb.Append($"<text x='{F(colDate)}' y='{F(60)}' font-size='11' fill='{Sub}'>日付</text>");
-        sb.Append($"<text x='{F(colDayGano)}' y='{F(60)}' font-size='11' fill='{Sub}'>日干支</text>");
+        sb.Append($"<text x='{F(colDayKanshi)}' y='{F(60)}' font-size='11' fill='{Sub}'>日干支</text>");
         sb.Append($"<text x='{F(colBest)}' y='{F(60)}' font-size='11' fill='{Sub}'>吉方位</text>");
         if (days.Count == 0)
         {
@@ -354,7 +354,7 @@ public static class KyuseiSvgBuilder
                 // top.
                 if (i % 2 == 1) sb.Append($"<rect x='{F(x0)}' y='{F(rowY + 2)}' width='{F(608)}' height='{F(26)}' fill='{Light}'/>");
                 sb.Append($"<text x='{F(colDate)}' y='{F(rowY + 18)}' font-size='11' fill='{Ink}'>{Esc(d.Date.ToString("yyyy-MM-dd"))}</text>");
-                sb.Append($"<text x='{F(colDayGano)}' y='{F(rowY + 18)}' font-size='11' fill='{Ink}'>{Esc(d.DayKanshi)}</text>");
+                sb.Append($"<text x='{F(colDayKanshi)}' y='{F(rowY + 18)}' font-size='11' fill='{Ink}'>{Esc(d.DayKanshi)}</text>");
                 // The best directions are joined with "-" and cut to 34 characters so they fit the
                 // last column.
                 string bestStr = string.Join("-", d.BestDirections.Select(KyuseiStarTables.DirectionName));

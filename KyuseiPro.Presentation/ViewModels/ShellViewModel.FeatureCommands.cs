@@ -457,7 +457,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             "未実行");
         // Set only on the failure path, where it keeps the failure message from being overwritten
         // by the success message below.
-        var saved = false;
+        var saveFailed = false;
         try
         {
             // Waits synchronously on the save use case.
@@ -468,7 +468,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         catch (Exception exception)
         {
-            saved = true;
+            saveFailed = true;
             StatusMessage = "DB保存に失敗したため一覧のみへ追加しました: " + exception.Message;
         }
 
@@ -477,7 +477,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         Customers.Insert(0, draft);
         GroupMembers.Insert(0, new SelectableMember(draft));
         SelectedCustomer = draft;
-        if (!saved) StatusMessage = $"顧客「{request.DisplayName}」を登録しました。";
+        if (!saveFailed) StatusMessage = $"顧客「{request.DisplayName}」を登録しました。";
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         // Kept as a local constant so the same text appears in the cycle section and in every age
         // block that contains a year with the natal star in the center palace.
-        const string bahohsagariWisdom =
+        const string happousagariWisdom =
             "本命星が年盤（または月盤）の中宮に回座する年・月は「八方塞がり」と呼ばれ、どの方位を取っても凶方位となる特別な期間です。"
             + "エネルギー自体は一年（一月）の中でも最も強まりますが、外へ向けて動くよりも、内面の充実・健康管理・これまでの総点検に力を注ぐのが本来の過ごし方です。"
             + "新規の契約・引っ越し・大きな投資などは可能であれば時期をずらし、静観の姿勢で力を蓄えることで、次の「発展」の時期を力強く迎えられます。";
@@ -74,7 +74,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             "9年サイクルの読み方",
             "八方塞がりの心得",
             "中宮回座の年・月",
-            bahohsagariWisdom));
+            happousagariWisdom));
 
         // Each yearly row's age is its year minus the chart's setsu year, so the first row is age
         // 0.
@@ -130,11 +130,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
             // A year counts as a center-palace year when its doukai palace is Center. All such
             // years in the block are listed together, followed once by the full guidance text.
-            var bahohsagariYears = rows.Where(row => row.DoukaiPalace == Palace.Chu).ToList();
-            if (bahohsagariYears.Count > 0)
+            var happousagariYears = rows.Where(row => row.DoukaiPalace == Palace.Chu).ToList();
+            if (happousagariYears.Count > 0)
             {
-                var years = string.Join("・", bahohsagariYears.Select(row => $"{row.Year}年（{row.Year - chart.SetsuYear}歳）"));
-                sb.Append($"\u3000{years}は八方塞がり（中宮回座）にあたります。{bahohsagariWisdom}");
+                var years = string.Join("・", happousagariYears.Select(row => $"{row.Year}年（{row.Year - chart.SetsuYear}歳）"));
+                sb.Append($"\u3000{years}は八方塞がり（中宮回座）にあたります。{happousagariWisdom}");
             }
 
             lines.Add(new ReadingLineDto(

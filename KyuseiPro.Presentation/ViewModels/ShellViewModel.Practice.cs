@@ -238,9 +238,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
                 // A missing gender column becomes 不明, which maps to Unknown like any other
                 // unrecognized value.
-                string g = cols.Length > 2 ? cols[2] : "不明";
-                Gender gender = g == "男" || g == "男性" ? Gender.Male
-                    : g == "女" || g == "女性" ? Gender.Female
+                string genderText = cols.Length > 2 ? cols[2] : "不明";
+                Gender gender = genderText == "男" || genderText == "男性" ? Gender.Male
+                    : genderText == "女" || genderText == "女性" ? Gender.Female
                     : Gender.Unknown;
 
                 try
@@ -494,10 +494,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         get
         {
             var names = new List<string>();
-            string? w = LastChart?.Profile.DisplayName;
-            if (!string.IsNullOrWhiteSpace(w))
+            string? chartName = LastChart?.Profile.DisplayName;
+            if (!string.IsNullOrWhiteSpace(chartName))
             {
-                names.Add(w);
+                names.Add(chartName);
             }
 
             string? customerName = SelectedCustomer?.DisplayName;
