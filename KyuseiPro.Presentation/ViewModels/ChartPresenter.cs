@@ -18,7 +18,7 @@ public sealed class ChartPresenter
     /// The three northern directions share first value 0 and the southern ones 2, the western ones
     /// share second value 0 and the eastern ones 2, and Center sits at (1, 1).
     /// </summary>
-    private static readonly Dictionary<Direction, (int Col, int Row)> DirectionCell = new()
+    private static readonly Dictionary<Direction, (int Row, int Col)> DirectionCell = new()
     {
         [Direction.NorthWest] = (0, 0),
         [Direction.North]     = (0, 1),
@@ -120,7 +120,7 @@ public sealed class ChartPresenter
         // judgements for one direction make ToDictionary throw.
         var byDir = judgements?.ToDictionary(j => j.Direction) ?? new Dictionary<Direction, DirectionJudgement>();
 
-        foreach (var (dir, (col, row)) in DirectionCell)
+        foreach (var (dir, (row, col)) in DirectionCell)
         {
             // A direction missing from plate.Stars falls back to the centre star number instead of
             // failing.
@@ -143,7 +143,7 @@ public sealed class ChartPresenter
 
             // The ha label is passed only for the ha cell.
             cells.Add(new PlateCell(
-                col, row,
+                row, col,
                 isCenter ? "中宮" : KyuseiStarTables.DirectionName(dir),
                 star,
                 KyuseiStarTables.Get(star).ShortName,
