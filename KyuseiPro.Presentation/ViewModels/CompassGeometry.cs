@@ -85,7 +85,7 @@ public static class CompassGeometry
             // Each sector's end angle is also the next sector's start, so the eight end edges draw
             // every boundary exactly once.
             double edge = SectorRange(dir, mode).to;
-            var inner = PointAtAzimuth(cx, cy, outerRadius * 0.30, edge);
+            var inner = PointAtAzimuth(cx, cy, outerRadius * SectorInnerRatio, edge);
             var outer = PointAtAzimuth(cx, cy, outerRadius * SectorOuterRatio, edge);
             lines.Add((inner, outer));
         }

@@ -352,7 +352,7 @@ public static class KyuseiSvgBuilder
                 double rowY = yRow0 + i * rowH;
                 // Odd rows get a stripe 608 px wide, exactly x1 - x0, offset 2 px below the row
                 // top.
-                if (i % 2 == 1) sb.Append($"<rect x='{F(x0)}' y='{F(rowY + 2)}' width='{F(608)}' height='{F(26)}' fill='{Light}'/>");
+                if (i % 2 == 1) sb.Append($"<rect x='{F(x0)}' y='{F(rowY + 2)}' width='{F(608)}' height='{F(rowH)}' fill='{Light}'/>");
                 sb.Append($"<text x='{F(colDate)}' y='{F(rowY + 18)}' font-size='11' fill='{Ink}'>{Esc(d.Date.ToString("yyyy-MM-dd"))}</text>");
                 sb.Append($"<text x='{F(colDayKanshi)}' y='{F(rowY + 18)}' font-size='11' fill='{Ink}'>{Esc(d.DayKanshi)}</text>");
                 // The best directions are joined with "-" and cut to 34 characters so they fit the
