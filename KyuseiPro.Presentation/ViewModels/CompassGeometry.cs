@@ -144,7 +144,6 @@ public static class CompassGeometry
         int arcCW = sweep >= 0 ? 1 : 0;
         int arcCCW = sweep >= 0 ? 0 : 1;
 
-        const string sp = " ";
         string[] format = [
             $"M{F(x1)},{F(y1)}",                          // 始点（内側・azFrom）
             $"A{F(rInner)},{F(rInner)} 0 {largeArc} {arcCW} {F(x2)},{F(y2)}",   // 内側の弧（azTo へ）
@@ -152,7 +151,7 @@ public static class CompassGeometry
             $"A{F(rOuter)},{F(rOuter)} 0 {largeArc} {arcCCW} {F(x4)},{F(y4)}",  // 外側の弧（azFrom へ）
             "Z",                                            // 閉じる
         ];
-        return string.Join(sp, format);
+        return string.Join(" ", format);
     }
 
     /// <summary>

@@ -135,14 +135,13 @@ public static class KyuseiSvgBuilder
             sb.Append($"<text x='{F(ux)}' y='{F(uy + 4)}' text-anchor='middle' font-size='12.5' font-weight='{weight}' fill='{color}'>{Esc(mt)}</text>");
         }
 
-        double gr = innerR;
         // The white-filled centre disc is drawn after the dividers and mountain labels, so
         // anything already drawn inside radius 75 is covered by it.
-        sb.Append($"<circle cx='{F(cx)}' cy='{F(cy)}' r='{F(gr)}' fill='#FFFFFF' stroke='{Ink}' stroke-width='1.2'/>");
+        sb.Append($"<circle cx='{F(cx)}' cy='{F(cy)}' r='{F(innerR)}' fill='#FFFFFF' stroke='{Ink}' stroke-width='1.2'/>");
         var ch = KyuseiStarTables.Get(plate.CenterStarNo);
         // The 中宮 caption sits 0.42 × 75 = 31.5 px above the centre, and the centre star sits 6 px
         // below it.
-        sb.Append($"<text x='{F(cx)}' y='{F(cy - gr * 0.42)}' text-anchor='middle' font-size='11' fill='{Sub}'>中宮</text>");
+        sb.Append($"<text x='{F(cx)}' y='{F(cy - innerR * 0.42)}' text-anchor='middle' font-size='11' fill='{Sub}'>中宮</text>");
         sb.Append($"<text x='{F(cx)}' y='{F(cy + 6)}' text-anchor='middle' font-size='21' font-weight='bold' fill='{Ink}'>{Esc(ch.ShortName)} {plate.CenterStarNo}</text>");
         sb.Append("</svg>");
         return sb.ToString();

@@ -351,7 +351,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
                 Theme,
                 ThemeLifeMapViewModel.BuildYearList(_chart, SelectedRangeOption.Mode),
                 folder,
-                (PractitionerProfile?)null,
+                null,
                 false,
                 null);
             var result = _pdfExporter.Export(request);
