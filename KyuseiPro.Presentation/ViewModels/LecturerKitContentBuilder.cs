@@ -22,12 +22,12 @@ public static class LecturerKitContentBuilder
     {
         // At the Intermediate level the month star and inclination palace are masked along with the
         // main star, and the full quiz is kept. Other levels mask only the main star.
-        var isStudent = level == LecturerKitLevel.Intermediate;
+        var isIntermediate = level == LecturerKitLevel.Intermediate;
         var fields = new List<LecturerKitField>
         {
             new("本命星", chart.Honmei.Name, true),
-            new("月命星", chart.Getsumei.Name, isStudent),
-            new("傾斜宮", chart.KeishaName, isStudent),
+            new("月命星", chart.Getsumei.Name, isIntermediate),
+            new("傾斜宮", chart.KeishaName, isIntermediate),
             new("日命星", chart.Nichimei.Name, false),
             new("本命干支", chart.YearKanshi, false),
             new("吉方に取れる星", chart.KichiStars.Count == 0 ? "（該当なし）"
@@ -44,7 +44,7 @@ public static class LecturerKitContentBuilder
         var allQuiz = LearningContentBuilder.BuildQuiz(chart, 0);
         // For the Beginner level the quiz is cut to its first three questions, or fewer if
         // BuildQuiz returns fewer.
-        var quiz = isStudent ? allQuiz : allQuiz.Take(3).ToList();
+        var quiz = isIntermediate ? allQuiz : allQuiz.Take(3).ToList();
         return new LecturerKitWorksheet(fields, steps, quiz, maskedCount, maskableCount);
     }
 
