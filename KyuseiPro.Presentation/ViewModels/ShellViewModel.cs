@@ -166,9 +166,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private IReadOnlyList<PlateCell> _selectedAnnualPlateCells = [];
     /// <summary>
     /// Changing the year also raises a change for FortuneFlowTitle, so a title bound to it
-    /// refreshes. The fully qualified nameof still resolves to just the property name.
+    /// refreshes.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(KyuseiPro.Presentation.ViewModels.ShellViewModel.FortuneFlowTitle))] private int _fortuneYear = DateTime.Today.Year;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(FortuneFlowTitle))] private int _fortuneYear = DateTime.Today.Year;
     [ObservableProperty] private int _fortuneMonth = DateTime.Today.Month;
     [ObservableProperty] private string _hourPlateDateText = DateOnly.FromDateTime(DateTime.Today).ToString("yyyy-MM-dd");
     /// <summary>
