@@ -85,7 +85,7 @@ public static class CompassGeometry
             // Each sector's end angle is also the next sector's start, so the eight end edges draw
             // every boundary exactly once.
             double edge = SectorRange(dir, mode).to;
-            var inner = PointAtAzimuth(cx, cy, outerRadius * 0.30, edge);
+            var inner = PointAtAzimuth(cx, cy, outerRadius * SectorInnerRatio, edge);
             var outer = PointAtAzimuth(cx, cy, outerRadius * SectorOuterRatio, edge);
             lines.Add((inner, outer));
         }
@@ -144,7 +144,6 @@ public static class CompassGeometry
         int arcCW = sweep >= 0 ? 1 : 0;
         int arcCCW = sweep >= 0 ? 0 : 1;
 
-        const string sp = " ";
         string[] format = [
             $"M{F(x1)},{F(y1)}",                          // 始点（内側・azFrom）
             $"A{F(rInner)},{F(rInner)} 0 {largeArc} {arcCW} {F(x2)},{F(y2)}",   // 内側の弧（azTo へ）
@@ -152,7 +151,7 @@ public static class CompassGeometry
             $"A{F(rOuter)},{F(rOuter)} 0 {largeArc} {arcCCW} {F(x4)},{F(y4)}",  // 外側の弧（azFrom へ）
             "Z",                                            // 閉じる
         ];
-        return string.Join(sp, format);
+        return string.Join(" ", format);
     }
 
     /// <summary>
