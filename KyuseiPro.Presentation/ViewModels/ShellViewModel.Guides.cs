@@ -1,6 +1,6 @@
 /*
  * Builds report rows for two guides and the PDF design-theme list of the main screen. The
- * palace-visit guide needs a chart: for each Palace value it reads the phase and period from the
+ * palace-visit guide needs a chart: for each Palace value it reads the phase and symbol from the
  * chart's fortune curve, adds premium text when there is any, and then appends one fixed closing
  * row. The unlucky-direction guide needs no input and emits one row per SatsuKind, with a scope
  * label chosen by a private switch. The PDF theme list adds two extra themes only in the premium
@@ -31,7 +31,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // palace in that order.
         foreach (Palace palace in Enum.GetValues<Palace>())
         {
-            var (phase, star, period) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
+            var (phase, level, symbol) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
             // The lookup runs only when the premium library is enabled. It is keyed by the honmei
             // star number and the palace, and a null result leaves only the base theme.
             var pro = PremiumReadingLibrary.Enabled
@@ -45,7 +45,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             lines.Add(new ReadingLineDto(
                 "同会完全ガイド",
                 $"{KyuseiStarTables.PalaceName(palace)}回座　{phase}",
-                period,
+                symbol,
                 theme));
         }
 

@@ -61,12 +61,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         foreach (var palace in Enum.GetValues<Palace>())
         {
             // The middle value of the returned tuple is not needed here; only the phase name and
-            // the fortune text go into the line.
-            var (phase, _, fortune) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
+            // the symbol go into the line.
+            var (phase, _, symbol) = KyuseiStarTables.DoukaiPhase(palace, chart.Calculation.FortuneCurve);
             lines.Add(new ReadingLineDto(
                 "9年サイクルの読み方",
                 $"{KyuseiStarTables.PalaceName(palace)}回座　{phase}",
-                fortune,
+                symbol,
                 KyuseiReadingMaster.DoukaiTheme(palace)));
         }
 
